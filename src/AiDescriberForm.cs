@@ -220,13 +220,13 @@ sealed class AiDescriberForm : Form
             AutoSize = false, Dock = DockStyle.Top, Height = 28, UseMnemonic = false, AutoEllipsis = true,
             Font = new Font("Segoe UI Semibold", 14f), Padding = new Padding(10, 0, 0, 0),
         };
-        var model = new Label
+        var modelLabel = new Label
         {
             Text = AiDescriber.Name(provider) + (_model.Length > 0 ? ", " + _model : ""),
             AutoSize = false, Dock = DockStyle.Top, Height = 20, UseMnemonic = false,
             Padding = new Padding(10, 0, 0, 0),
         };
-        head.Controls.Add(model);
+        head.Controls.Add(modelLabel);
         head.Controls.Add(title);
         head.Controls.Add(sender);
 
@@ -293,7 +293,7 @@ sealed class AiDescriberForm : Form
             head.BackColor = scriptBack;
             sender.BackColor = accent;
             title.ForeColor = ink;
-            model.ForeColor = quiet;
+            modelLabel.ForeColor = quiet;
             left.BackColor = scriptBack;
             _preview.BackColor = pictureBack;
             right.BackColor = scriptBack;

@@ -87,7 +87,7 @@ sealed class AiSetupForm : Form
         // providers then empties the box instead of filling it.
         _keyFor = p => existingKey is null && settings is not null ? AiChat.KeyOf(settings, p) : null;
 
-        Text = AiDescriber.Name(AiProvider.Anthropic) + (wizard ? " setup" : " key");
+        Text = AiDescriber.Name(AiProvider.Claude) + (wizard ? " setup" : " key");
         StartPosition = wizard ? FormStartPosition.CenterParent : FormStartPosition.CenterScreen;
         MinimizeBox = false;
         ShowInTaskbar = wizard;

@@ -253,7 +253,7 @@ internal sealed class AppleMusicClient
     // Returns the first page as soon as it comes, and the rest as a task the caller can wait
     // on or leave. `token` gates the first page and `rest` the pages still to come, so a
     // question asked again while the first is still coming in need not wait that page out.
-    public async Task<(List<AppleMusicItem> First, Task<List<AppleMusicItem>>? Rest)> ListStartAsync(string path, CancellationToken token, CancellationToken rest, int most = 50000)
+    public async Task<(List<AppleMusicItem> First, Task<List<AppleMusicItem>>? Remaining)> ListStartAsync(string path, CancellationToken token, CancellationToken rest, int most = 50000)
     {
         await StartAsync(token).ConfigureAwait(false);
         path = path.Replace("{sf}", Storefront);

@@ -143,5 +143,5 @@ public static class DriveOnlyFolders
 
     /// <summary>True when a pair can meaningfully carry drive-only subfolders.</summary>
     public static bool Offered(DriveSyncPair pair) =>
-        pair.IncludeSubfolders && pair.Mode != SyncMode.MirrorUp;
+        pair.IncludeSubfolders && pair.Mode != SyncMode.UploadOnly;
 }

@@ -4,8 +4,8 @@ namespace ExplorerNative;
 
 /// <summary>
 /// One synced folder pair — a local folder and the matching folder on Google
-/// Drive, in one of the three modes: MirrorUp (one-way up), MirrorDown (one-way
-/// down), TwoWay (both ways).
+/// Drive, in one of the three modes: UploadOnly (one-way up), DownloadOnly
+/// (one-way down), TwoWay (both ways).
 /// </summary>
 public sealed class DriveSyncPair
 {
@@ -36,7 +36,7 @@ public sealed class DriveSyncPair
     /// that would turn that local removal into a remote deletion.
     /// </summary>
     [JsonIgnore]
-    public bool FreesUpSpace => DeleteAfterUpload && Mode == SyncMode.MirrorUp && !CopyDeletes;
+    public bool FreesUpSpace => DeleteAfterUpload && Mode == SyncMode.UploadOnly && !CopyDeletes;
 
     /// <summary>
     /// Copied by Copy, so a task holding a copy keeps the paused state it was handed.

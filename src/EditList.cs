@@ -39,6 +39,9 @@ sealed class EditList {
     /// </summary>
     public double Seconds => SampleRate > 0 ? (double)Length / SampleRate : 0;
 
+    public EditList(long sourceFrames, int sampleRate)
+        : this(sampleRate, sourceFrames, [new EditSegment(0, sourceFrames, 0)]) { }
+
     private EditList(int sampleRate, long sourceFrames,
                      List<EditSegment> segments) {
         SampleRate = sampleRate;

@@ -177,7 +177,7 @@ namespace ExplorerNative
             AnnounceOperation("filter.cleared", FolderFilterWords.ShowingAll(filter.All.Count));
         }
 
-        private bool ClearFilter(Pane pane, bool say)
+        private bool ClearFilter(Pane pane, bool say = true)
         {
             var filter = pane.Filter;
             if (filter == null)
@@ -214,13 +214,15 @@ namespace ExplorerNative
             return to + path.Substring(from.Length);
         }
 
-        internal static void RegisterCommand(string id, string does, Action run, bool items = false)
+        internal static void RegisterCommand(string id, string does, Action run, bool items = true)
             => Commands.Register(id, does, _ => run(), true, items, false);
 
         /// <summary>
         /// A probe result is stale once the pane has navigated, changed path, begun another probe,
         /// load or search, or once the form is disposed.
         /// </summary>
+        private struct ProbeState { public Pane pane; public int navigation; public string path; }
+
         private bool IsStale(ref ProbeState probe)
             => IsDisposed
                || probe.pane.NavigationId != probe.navigation

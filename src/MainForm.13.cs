@@ -26,7 +26,7 @@ public sealed partial class MainForm : Form
         if (keepFocus && sameFolder)
             preferPath = previousRow ?? preferPath;
         // Rows are shown while reading only when a different folder is loaded.
-        var partial = new ProgressiveLoad(this, pane, path, preferPath, token, forListing: !sameFolder);
+        var partial = new ProgressiveLoad(this, pane, path, preferPath, token, enabled: !sameFolder);
         pane.Loading = true;
 
         List<Entry> result;
@@ -48,7 +48,7 @@ public sealed partial class MainForm : Form
             if (IsDisposed || token.IsCancellationRequested || NavigationMovedOn(pane, navigation))
                 return false;
             AnnounceOperation("nav.gone", $"{FolderDisplayName(path)} disappeared, going to {DescribePath(nearest)}");
-            await NavigateAsync(nearest, target: null, pane: pane, history: false, aware: false);
+            await NavigateAsync(nearest, null, pane, false, false);
             return true;
         }
         catch (IOException ex)
@@ -57,8 +57,8 @@ public sealed partial class MainForm : Form
             var nearest2 = await NearestExistingAncestorAsync(path);
             if (IsDisposed || token.IsCancellationRequested || NavigationMovedOn(pane, navigation))
                 return false;
-            Announce($"{FolderDisplayName(path)} is unreadable ({ex.Message}), going to {DescribePath(nearest2)}", alert: true);
-            await NavigateAsync(nearest2, target: null, pane: pane, history: false, aware: false);
+            Announce($"{FolderDisplayName(path)} is unreadable ({ex.Message}), going to {DescribePath(nearest2)}", true);
+            await NavigateAsync(nearest2, null, pane, false, false);
             return true;
         }
         catch (UnauthorizedAccessException)
@@ -68,7 +68,7 @@ public sealed partial class MainForm : Form
         }
         catch (Exception ex)
         {
-            Announce($"Could not list folder: {ex.Message}", alert: true);
+            Announce($"Could not list folder: {ex.Message}", true);
             return ListingFailed(pane, navigation);
         }
         finally
@@ -128,7 +128,7 @@ public sealed partial class MainForm : Form
             && previousRow != null
             && string.Equals(previousRow, FocusedPathOf(pane), StringComparison.OrdinalIgnoreCase);
         // The caret is placed unless this is a quiet refresh and the focused row stayed the same.
-        FocusListAndRow(pane, place: !(quiet && rowKept));
+        FocusListAndRow(pane, !(quiet && rowKept));
         if (result.Count == 0 && pane == Active)
         {
             // Repeated refreshes of a folder that was already empty stay silent.

@@ -20,19 +20,19 @@ public sealed partial class MainForm : WinForms.Form
     {
         if (_checkingForUpdates)
         {
-            Announce("Already checking for updates", overRead: false);
+            Announce("Already checking for updates", false);
             return;
         }
         _checkingForUpdates = true;
         try
         {
-            Announce("Checking for updates", overRead: false);
+            Announce("Checking for updates", false);
             Updater.Release release;
             try { release = await Updater.CheckAsync(); }
             catch (System.Exception ex)
             {
                 WinForms.MessageBox.Show(this,
-                    $"Could not check for updates. {ErrorText(ex)}",
+                    $"Could not check for updates. {UpdateFailureText(ex)}",
                     "Check for updates", WinForms.MessageBoxButtons.OK,
                     WinForms.MessageBoxIcon.Warning);
                 return;
@@ -58,13 +58,13 @@ public sealed partial class MainForm : WinForms.Form
             string exe;
             try
             {
-                Announce("Downloading update", overRead: false);
+                Announce("Downloading update", false);
                 exe = await Updater.DownloadAsync(release);
             }
             catch (System.Exception ex)
             {
                 WinForms.MessageBox.Show(this,
-                    $"The update could not be downloaded. {ErrorText(ex)}",
+                    $"The update could not be downloaded. {UpdateFailureText(ex)}",
                     "Update", WinForms.MessageBoxButtons.OK,
                     WinForms.MessageBoxIcon.Warning);
                 return;
@@ -80,7 +80,7 @@ public sealed partial class MainForm : WinForms.Form
             // saved state reflects where that work left things.
             await CarryOnLaterAsync();
 
-            Announce("Installing update. Explorer Native will restart", overRead: false);
+            Announce("Installing update. Explorer Native will restart", false);
             // State, geometry and settings are saved before the installer starts, so the restarted
             // window comes back as it was left.
             CaptureState();
@@ -92,7 +92,7 @@ public sealed partial class MainForm : WinForms.Form
             catch (System.Exception ex)
             {
                 WinForms.MessageBox.Show(this,
-                    $"The update could not be started. {ErrorText(ex)}",
+                    $"The update could not be started. {UpdateFailureText(ex)}",
                     "Update", WinForms.MessageBoxButtons.OK,
                     WinForms.MessageBoxIcon.Warning);
                 // The start failed after work was paused for the update, so it is set going here
@@ -164,7 +164,7 @@ public sealed partial class MainForm : WinForms.Form
             CaptureState();
             CaptureWindowGeometry();
             _settings.Save();
-            Announce("Restarting", overRead: false);
+            Announce("Restarting", false);
             var psi = new ProcessStartInfo(WinForms.Application.ExecutablePath)
             {
                 Arguments = "--restart",
@@ -176,7 +176,7 @@ public sealed partial class MainForm : WinForms.Form
         }
         catch (System.Exception ex)
         {
-            Announce($"Could not restart: {ex.Message}", overRead: true);
+            Announce($"Could not restart: {ex.Message}", true);
             CarryOnHereAsync();
             return;
         }
@@ -215,7 +215,7 @@ public sealed partial class MainForm : WinForms.Form
             }
             // A folder that does not answer within StartupProbeMs is passed over like a missing
             // one, so a slow share cannot hold up start-up.
-            if (await ProbeDirectoryAsync(candidate, StartupProbeMs) == FolderProbe.Ready)
+            if (await ProbeDirectoryAsync(candidate, StartupProbeMs) == FolderProbe.Present)
                 return (candidate, waitFor);
         }
         // The profile folder is the fallback.
@@ -300,10 +300,10 @@ public sealed partial class MainForm : WinForms.Form
         foreach (var pane in _panes)
         {
             if (pane is null) continue;
-            // MountedPath gives null for a path not on the old letter, and that pane is skipped.
-            string path = MountedPath(pane.CurrentPath, from, to);
+            // Rebase gives null for a path not on the old letter, and that pane is skipped.
+            string path = Rebase(pane.CurrentPath, from, to);
             if (path is null) continue;
-            string focus = MountedPath(FocusedPathOf(pane), from, to);
+            string focus = Rebase(FocusedPathOf(pane), from, to);
             NavigateAsync(path, focus, pane, true,
                 !ReferenceEquals(pane, Active));
         }
@@ -493,7 +493,7 @@ public sealed partial class MainForm : WinForms.Form
         if (DriveMonitor.Current is not { } monitor
             || !DriveMonitorForm.OnFileMenu(_settings))
         {
-            Announce("Google Drive is not switched on", overRead: false);
+            Announce("Google Drive is not switched on", false);
             return;
         }
         AnnounceOperation("sync.all", monitor.SyncAllNow());
@@ -533,9 +533,9 @@ public sealed partial class MainForm : WinForms.Form
             Item("New f&ile", WinForms.Keys.F7, CreateNewFile),
             Item("New &folder", WinForms.Keys.Control | WinForms.Keys.N, CreateNewFolder),
             Item("&Rename", WinForms.Keys.F2, RenameSelected),
-            Item("&Delete", WinForms.Keys.Delete, () => DeleteSelected(permanent: false)),
+            Item("&Delete", WinForms.Keys.Delete, () => DeleteSelected(false)),
             Item("Delete &permanently", WinForms.Keys.Shift | WinForms.Keys.Delete,
-                () => DeleteSelected(permanent: true)),
+                () => DeleteSelected(true)),
         };
         foreach (var i in edit) file.DropDownItems.Add(i);
         _archiveHidden.AddRange(edit);

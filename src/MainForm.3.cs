@@ -141,7 +141,7 @@ public sealed partial class MainForm : Form
 		}
 	}
 
-	private void OpenAudioPreferences() => OpenPreferences("Audio", announceOnClose: false);
+	private void OpenAudioPreferences() => OpenPreferences("Audio");
 
 	/// <summary>Speaks after the menu has closed; layout changes while it's open eat the text.</summary>
 	private void AnnounceAfterMenu(string id, string text)
@@ -222,7 +222,7 @@ public sealed partial class MainForm : Form
 		// offered for them. The same applies to any file TagEditing refuses.
 		bool safeCache = song.StartsWith(ArchiveBrowser.CacheRoot + Path.DirectorySeparatorChar,
 			StringComparison.OrdinalIgnoreCase);
-		Func<IWin32Window, Task<bool>> offerTags = safeCache || TagEditing.RefusalFor(song, IsOnDrive) is not null
+		Func<IWin32Window, Task<bool>> offerTags = safeCache || TagEditing.RefusalFor(song, IsOnDrive, null) is not null
 			? null
 			: owner => EditTagsAsync(new[] { song }, owner);
 		using var dialog = new SongPropertiesForm(focused, offerTags);

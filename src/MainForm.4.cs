@@ -2,9 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
-using ExplorerNative.UI;
 using Microsoft.Web.WebView2.Core;
-using static ExplorerNative.NativeHelpers;
 using IODirectory = System.IO.Directory;
 
 namespace ExplorerNative;
@@ -17,35 +15,35 @@ public sealed partial class MainForm : Form
     private void RegisterCommands()
     {
         // Things the keyboard has to decide from context, which is exactly why they belong here too.
-        cca("switch-tab", "Switch to the other tab", SwitchTab, false);
+        RegisterCommand("switch-tab", "Switch to the other tab", SwitchTab, false);
         // Registered without the trailing false, so the default for acting on items applies.
-        cca("context-menu", "Open the context menu for the selection", ShowOurContextMenu);
-        cca("activate", "Open the focused item, as Enter does", () => ActivateFocused());
-        cca("open-in-its-own-app", "Open the focused item in its own app, as Shift+Enter does", () => ActivateFocused(inOwnApp: true));
-        cca("toggle-selection", "Select or unselect the focused row, as Space does", () => ToggleFocusedRow(Active));
-        cca("escape", "Cancel a search, show a filtered list whole again, or leave search results, as Escape does", () =>
+        RegisterCommand("context-menu", "Open the context menu for the selection", ShowOurContextMenu);
+        RegisterCommand("activate", "Open the focused item, as Enter does", () => ActivateFocused());
+        RegisterCommand("open-in-its-own-app", "Open the focused item in its own app, as Shift+Enter does", () => ActivateFocused(openExternally: true));
+        RegisterCommand("toggle-selection", "Select or unselect the focused row, as Space does", () => ToggleFocusedRow(Active));
+        RegisterCommand("escape", "Cancel a search, show a filtered list whole again, or leave search results, as Escape does", () =>
         {
             var p = Active;
             if (p.Searching && !p.SearchQuietly) CancelSearch();
             else if (p.Filter != null) ClearFilter(p);
             else if (p.SearchTerm != null) LeaveSearch();
         }, false);
-        cca("add-favourite", "Add this folder to the favourites", AddFavourite, false);
-        cca("remove-favourite", "Take this folder out of the favourites", RemoveFavouriteHere, false);
-        cca("organise-favourites", "Open the favourites list to reorder or remove", OrganiseFavourites, false);
+        RegisterCommand("add-favourite", "Add this folder to the favourites", AddFavourite, false);
+        RegisterCommand("remove-favourite", "Take this folder out of the favourites", RemoveFavouriteHere, false);
+        RegisterCommand("organise-favourites", "Open the favourites list to reorder or remove", OrganiseFavourites, false);
         // Copied into number so each lambda keeps its own value, not the loop variable.
         for (var i = 1; i <= 9; i++)
         {
             var number = i;
-            cca($"favourite-{number}", $"Go to favourite folder {number}", () => GoToFavourite(number), false);
+            RegisterCommand($"favourite-{number}", $"Go to favourite folder {number}", () => GoToFavourite(number), false);
         }
 
         Commands.Register("go", "Go to a folder, or to a file's folder with the file picked out: go <path>",
-            given => { if (given.Length > 0) ShowFolderFromOutside(given[0]); }, acceptsArguments: true, actsOnItems: false);
+            given => { if (given.Length > 0) ShowFolderFromOutside(given[0]); }, window: true, items: false);
         Commands.Register("select", "Go to the items given and select them: select <path> [<path> ...]",
-            _ => { }, acceptsArguments: true, actsOnItems: true);   // the selecting is the run's own job
+            _ => { }, window: true, items: true);   // the selecting is the run's own job
         Commands.Register("menu", "Choose any menu item by its names, lists that fill in as they open included: menu <menu> <item> [<item> ...]",
-            RunMenuPath, acceptsArguments: true, actsOnItems: false);
+            RunMenuPath, window: true, items: false);
         Commands.Register("add-to-playlist", "Apple Music: add the focused song to a playlist of yours: add-to-playlist <playlist name>",
             given =>
             {
@@ -56,7 +54,7 @@ public sealed partial class MainForm : Form
                     string.Equals(p.Name, given[0], StringComparison.OrdinalIgnoreCase));
                 if (playlist == null) { Announce("There is no playlist of yours called " + given[0], true); return; }
                 AddFocusedAppleSongToPlaylist(playlist);
-            }, acceptsArguments: true, actsOnItems: false);
+            }, window: true, items: false);
 
         // Every menu item in the app, by the menus' own names. Walking the menus themselves is what
         // catches the ones defined in other partial files too, which no hand-written list would.
@@ -72,7 +70,7 @@ public sealed partial class MainForm : Form
                 if (item.DropDownItems.Count > 0) Walk(item.DropDownItems, id + "-");
                 else if (!_commandItems.Contains(item) && item.Enabled)
                     Commands.Register(id, Commands.Plain(item.Text),
-                        _ => ClickFromOutside(item), acceptsArguments: true, actsOnItems: true);
+                        _ => ClickFromOutside(item), window: true, items: true);
             }
         }
         if (MainMenuStrip != null) foreach (var top in MainMenuStrip.Items.OfType<ToolStripMenuItem>()) Walk(top.DropDownItems, "");

@@ -140,7 +140,7 @@ public sealed partial class MainForm : Form
                         pane.NeedsRefresh = true;
                         pane.ReloadQuietly = true;
                         if (pane != Active) continue;
-                        ScheduleWatchCheck(immediate: true);
+                        ScheduleWatchCheck(retry: true);
                         continue;
                     // The device is gone or going away for good. Only the handle is dropped; the
                     // pane's own availability checks handle navigation.
@@ -254,7 +254,7 @@ public sealed partial class MainForm : Form
         if (pane.Loading || pane.Probing != 0)
         {
             if (pane.NeedsRefresh || pane.Debounce.Pending)
-                ScheduleWatchCheck(immediate: true);
+                ScheduleWatchCheck(retry: true);
             return;
         }
         var (full, paths) = pane.Debounce.Take();
@@ -275,7 +275,7 @@ public sealed partial class MainForm : Form
         if (!pane.NeedsRefresh) return;
         if (IsTransferTarget(pane.CurrentPath)) return;
         if (pane.SearchTerm != null) return;
-        if (pane.Searching || pane.Loading || pane.Probing != 0) { ScheduleWatchCheck(immediate: true); return; }
+        if (pane.Searching || pane.Loading || pane.Probing != 0) { ScheduleWatchCheck(retry: true); return; }
         // A full reload is deferred until the window is foreground; NeedsRefresh stays set so
         // OnActivated picks it up.
         if (Form.ActiveForm != this) return;
@@ -338,7 +338,7 @@ public sealed partial class MainForm : Form
             var ancestor = await NearestExistingAncestorAsync(path);
             if (NavigationChanged()) return;
             Announce(FolderDisplayName(path) + " is no longer available, going to "
-                     + DescribePath(ancestor), assertive: true);
+                     + DescribePath(ancestor), true);
             await NavigateAsync(ancestor, null, pane, false, false);
         }
         catch { }
@@ -366,7 +366,7 @@ public sealed partial class MainForm : Form
     {
         DriveInfo[] drives;
         try { drives = DriveInfo.GetDrives(); }
-        catch (Exception ex) { Announce("Could not list drives: " + ex.Message, assertive: true); return; }
+        catch (Exception ex) { Announce("Could not list drives: " + ex.Message, true); return; }
 
         var wasDrives = pane.LastLoadedPath == DrivesPath;
         var previousFocus = wasDrives ? FocusedPathOf(pane) : null;
@@ -385,7 +385,7 @@ public sealed partial class MainForm : Form
         // list.
         bool sameView = wasDrives && previousFocus != null
             && string.Equals(previousFocus, FocusedPathOf(pane), StringComparison.OrdinalIgnoreCase);
-        FocusListAndRow(pane, focusList: !(quiet && sameView));
+        FocusListAndRow(pane, !(quiet && sameView));
 
         foreach (var d in drives) FillDriveDetailsAsync(pane, d, token);
     }

@@ -74,7 +74,7 @@ public sealed partial class MainForm : Form
         List<AppleMusic.Row> rows;
         try
         {
-            rows = await AppleMusic.ListAsync(full, refresh: false, token, true);
+            rows = await AppleMusic.ListAsync(full, fresh: false, token, true);
         }
         catch (OperationCanceledException)
         {
@@ -160,7 +160,7 @@ public sealed partial class MainForm : Form
     {
         List<AppleMusic.Row> fresh;
         // Any failure of a background refresh is ignored; the cached rows already shown stay.
-        try { fresh = await AppleMusic.ListAsync(folder, refresh: true, token); }
+        try { fresh = await AppleMusic.ListAsync(folder, fresh: true, token); }
         catch { return; }
         // The pane must still be on the same navigation and folder, or fresh rows for another
         // folder would replace what is shown.
@@ -186,7 +186,7 @@ public sealed partial class MainForm : Form
                     {
                         // A failed re-read leaves that pane as it was, and the other panes are
                         // still updated.
-                        try { var fresh = await AppleMusic.ListAsync(folder, refresh: false, CancellationToken.None); ShowAppleRowsQuietly(pane, folder, fresh); }
+                        try { var fresh = await AppleMusic.ListAsync(folder, fresh: false, CancellationToken.None); ShowAppleRowsQuietly(pane, folder, fresh); }
                         catch (Exception) { }
                     }
             });
@@ -345,7 +345,7 @@ public sealed partial class MainForm : Form
             // Thirty seconds bounds the wait; the timeout surfaces as OperationCanceledException
             // and is announced as too slow.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-            var all = await AppleMusic.ListAsync(station, refresh: true, cts.Token);
+            var all = await AppleMusic.ListAsync(station, fresh: true, cts.Token);
             if (IsDisposed) return;
             var ordered = AppleMusic.Ordered(station, all, AppleMusic.Sort.Apple, true);
             // Row is a value type, so an empty result gives a default row whose Path is null.
@@ -556,7 +556,7 @@ public sealed partial class MainForm : Form
             RestoreListFocus();
             return;
         }
-        if (probe == FolderProbe.Exists)
+        if (probe == FolderProbe.Present)
         {
             await NavigateAsync(typed);
             RestoreListFocus();

@@ -1,8 +1,6 @@
 using System.Buffers;
 using System.Runtime.InteropServices;
-using ExplorerNative.Ai;
 using ExplorerNative.Smb;
-using Concentus.Oggfile;
 using Concentus.Structs;
 
 namespace ExplorerNative
@@ -17,10 +15,10 @@ namespace ExplorerNative
             // array.
             int other = 1 - _activeIndex;
             // Only in two-tab mode does another tab's name mean anything.
-            string? otherLabel = _settings.TwoTabs && other >= 0 && other < _panes.Length && HasTitleLabel(_panes[other])
+            string? otherLabel = _settings.TwoTabs && other >= 0 && other < _panes.Length && HasFolder(_panes[other])
                 ? TitleLabelFor(_panes[other]) : null;
             // The other tab's number is shown one-based, so pane index 1 is passed as 2.
-            string title = NameRules.WindowTitle(_settings.DisplayTitle, HasTitleLabel(Active) ? TitleLabelFor(Active) : null, otherLabel, other + 1);
+            string title = NameRules.WindowTitle(_settings.DisplayTitle, HasFolder(Active) ? TitleLabelFor(Active) : null, otherLabel, other + 1);
             // Setting Text only on a change avoids re-raising the title change for the same
             // string.
             if (Text != title)
@@ -217,7 +215,7 @@ namespace ExplorerNative
                     }
                     else if (pane.Filter != null)
                     {
-                        ClearFilter(pane, announce: true);
+                        ClearFilter(pane, say: true);
                         e.Handled = e.SuppressKeyPress = true;
                     }
                     else if (pane.SearchTerm != null)
@@ -319,7 +317,7 @@ namespace ExplorerNative
             bool wasChecked = pane.List.SelectedIndices.Contains(row);
             // Only the selected bit is changed through LVM_SETITEMSTATE. The focus state is left
             // alone, so the cursor doesn't move.
-            LVITEM item = new() { mask = LVIF_STATE, state = wasChecked ? 0u : LVIS_SELECTED, stateMask = LVIS_SELECTED };
+            LVITEM item = new() { mask = LVIF_STATE, state = wasChecked ? 0 : LVIS_SELECTED, stateMask = LVIS_SELECTED };
             SendMessage(pane.List.Handle, LVM_SETITEMSTATE, (IntPtr)row, ref item);
             ScheduleSelectionAnnouncement();
             return true;
@@ -341,7 +339,7 @@ namespace ExplorerNative
             if (pending is { Enabled: true })
             {
                 pending.Stop();
-                AnnounceSelectionChange(force: true);
+                AnnounceSelectionChange(ctrlHeld: true);
             }
 
             int selected = Active.List.SelectedIndices.Count;

@@ -94,7 +94,7 @@ public sealed partial class MainForm : Form
             string? parent = Path.GetDirectoryName(entry.Path);
             if (!string.IsNullOrEmpty(parent))
             {
-                NavigateAsync(parent, entry.Path, null, pushHistory: false, augment: false);
+                NavigateAsync(parent, entry.Path, null, false, false);
                 return;
             }
         }
@@ -431,7 +431,7 @@ public sealed partial class MainForm : Form
                 : $"{(move ? "Moving" : "Copying")} {paths.Length} items");
         var clock = Stopwatch.StartNew();
         using var window = new ProgressForm(heading, _settings, cts, showReplace: false);
-        var shown = new Progress<TransferProgress>(window.Update);
+        IProgress<TransferProgress> shown = new Progress<TransferProgress>(window.Update);
         var rate = new RecentRate();
 
         int handled = 0;                       // paths worked on, whatever their fate
@@ -462,7 +462,7 @@ public sealed partial class MainForm : Form
             shown.Report(new TransferProgress(
                 bytesDone, bytesTotal,
                 filesDone, known ? filesTotal : handled,
-                current, rate.BytesPerSecond(), clock.Elapsed, false,
+                current, rate.Observe(bytesDone, clock.Elapsed), clock.Elapsed, false,
                 2097152L, false, false, null, null));
         }
 
@@ -634,7 +634,7 @@ public sealed partial class MainForm : Form
                     {
                         // A move onto its own folder counts as neither done nor failed.
                         if (move) continue; // Dragged onto itself: it is already there.
-                        if (conflicts != PasteConflictPolicy.KeepBoth)
+                        if (conflicts != PasteConflictPolicy.AutoRename)
                         {
                             errors.Add(wanted + ": it is already in this folder, and only keeping both can copy it here");
                             continue;

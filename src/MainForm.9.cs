@@ -654,7 +654,7 @@ public sealed partial class MainForm : Form
             // could hang the window.
             FolderProbe folderState = await ProbeDirectoryAsync(folder, MenuNameWindowMs);
             if (IsDisposed) return;
-            if (folderState != FolderProbe.Available)
+            if (folderState != FolderProbe.Present)
             {
                 Announce(folderState == FolderProbe.NotResponding
                     ? FolderDisplayName(folder) + " is not responding, so the Windows menu cannot be built"
@@ -734,7 +734,7 @@ public sealed partial class MainForm : Form
                 Announce(Path.GetFileName(path.TrimEnd('\\')) + " is not answering, so its size can't be measured now", true);
                 return;
             }
-            if (state != FolderProbe.Available)
+            if (state != FolderProbe.Present)
             {
                 Announce("Select a folder first");
                 return;

@@ -1,7 +1,5 @@
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
-using ExplorerNative.UI;
-using static ExplorerNative.NativeHelpers;
 
 namespace ExplorerNative;
 
@@ -74,8 +72,8 @@ public sealed partial class MainForm
         _contextCopyPathItem = AppleHidden(Item("Copy pat&h", Keys.None, CopyPath));
         _contextMenu.Items.Add(_contextCopyPathItem);
         // Drive link items are built by DriveLinkItem, which looks after their own visibility.
-        _contextMenu.Items.Add(DriveLinkItem("Copy Drive &link", Keys.None, public_: false));
-        _contextMenu.Items.Add(DriveLinkItem("Copy p&ublic Drive link", Keys.None, public_: true));
+        _contextMenu.Items.Add(DriveLinkItem("Copy Drive &link", Keys.None, makePublic: false));
+        _contextMenu.Items.Add(DriveLinkItem("Copy p&ublic Drive link", Keys.None, makePublic: true));
         _keepOnDriveItem = Item("&Keep on Drive only", Keys.None, KeepFocusedOnDriveOnly);
         _putBackItem = Item("Put &back on PC", Keys.None, PutFocusedBackOnPc);
         _keepOnDriveItem.Visible = _putBackItem.Visible = false;

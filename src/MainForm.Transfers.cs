@@ -623,14 +623,14 @@ public sealed partial class MainForm
         // refused, so two plans cannot run at once.
         if (_convertPlanning)
         {
-            Announce("Still looking for audio to convert.", interrupt: false);
+            Announce("Still looking for audio to convert.", false);
             return;
         }
         try
         {
             if (IsDrivesView)
             {
-                Announce("Cannot convert the drive list", interrupt: true);
+                Announce("Cannot convert the drive list", true);
                 return;
             }
             var extensions = _settings.AudioExtensions;
@@ -647,7 +647,7 @@ public sealed partial class MainForm
             {
                 if (InDriveTrash(Active.CurrentPath) || selected.Any(InDriveTrash))
                 {
-                    Announce("Audio in the Google Drive trash cannot be converted. Restore it first.", interrupt: true);
+                    Announce("Audio in the Google Drive trash cannot be converted. Restore it first.", true);
                     RestoreListFocus();
                     return;
                 }
@@ -655,7 +655,7 @@ public sealed partial class MainForm
                 // is refused before any dialog opens.
                 if (!drive.LetterShown && selected.Any(drive.Owns))
                 {
-                    Announce("Google Drive is offline, so nothing on it can be converted right now.", interrupt: true);
+                    Announce("Google Drive is offline, so nothing on it can be converted right now.", true);
                     RestoreListFocus();
                     return;
                 }
@@ -665,7 +665,7 @@ public sealed partial class MainForm
             if (await Task.Run(() => selected.Any(p => AudioConverter.IsOnDisc(p))))
             {
                 if (IsDisposed) { return; }
-                Announce("Audio on a CD or DVD cannot be converted where it is. Copy it to a local folder first.", interrupt: true);
+                Announce("Audio on a CD or DVD cannot be converted where it is. Copy it to a local folder first.", true);
                 RestoreListFocus();
                 return;
             }
@@ -678,7 +678,7 @@ public sealed partial class MainForm
                 : $"Converting {NameRules.Items(selected.Length, "item")}";
             var request = AudioConvertForm.Ask(this, "Convert audio", subject,
                 AudioFormats.ById(_settings.AudioConvertFormat), available, hasFolder,
-                _settings.AudioConvertSubfolders, "C&onvert", offerDriveReadback: true);
+                _settings.AudioConvertSubfolders, "C&onvert", offerDelete: true);
             if (request == null)
             {
                 RestoreListFocus();
@@ -699,7 +699,7 @@ public sealed partial class MainForm
             // open. This repeat check keeps to one plan at a time.
             if (_convertPlanning) { return; }
             _convertPlanning = true;
-            Announce("Looking for audio to convert. This may take a moment.", interrupt: false);
+            Announce("Looking for audio to convert. This may take a moment.", false);
             var already = 0;
             ConvertPlan plan;
             try

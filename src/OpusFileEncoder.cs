@@ -276,13 +276,6 @@ internal sealed class OpusFileEncoder : IAudioEncoder
     }
 }
 
-internal interface IOpusSection : IDisposable
-{
-    int Lookahead { get; }
-    bool PredictionDisabled { set; }
-    int Encode(ReadOnlySpan<float> interleaved, int frames, byte[] packet);
-}
-
 /// <summary>The bundled Concentus encoder, used where the native library cannot load.</summary>
 internal sealed class ManagedOpus : IOpusSection
 {

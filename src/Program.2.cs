@@ -368,7 +368,7 @@ public sealed partial class MainForm : Form
         var (currentBy, currentAsc) = AppleSortFor(folder);
         foreach (var sort in sorts)
         {
-            string text = sort != AppleMusic.Sort.AppleOrder
+            string text = sort != AppleMusic.Sort.Apple
                 ? Capitalise(AppleMusic.SortName(sort))
                 : AppleMusic.AppleOrderName(folder) ?? "Apple's order";
             var item = new ToolStripMenuItem(text) { Checked = sort == currentBy };
@@ -389,7 +389,7 @@ public sealed partial class MainForm : Form
         ascendingItem.Click += (_, _) => SetAppleSort(folder, (currentBy, true));
         descendingItem.Click += (_, _) => SetAppleSort(folder, (currentBy, false));
         // For a recently added order, descending (newest first) is listed above ascending.
-        bool newestFirst = currentBy == AppleMusic.Sort.AppleOrder && IsRecentlyAddedOrder(folder);
+        bool newestFirst = currentBy == AppleMusic.Sort.Apple && IsRecentlyAddedOrder(folder);
         menu.DropDownItems.Add(newestFirst ? descendingItem : ascendingItem);
         menu.DropDownItems.Add(newestFirst ? ascendingItem : descendingItem);
         menu.DropDownItems.Add(new ToolStripSeparator());

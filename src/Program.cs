@@ -293,8 +293,8 @@ namespace ExplorerNative
                 pane.NeedsRefresh=false;
                 pane.ReloadQuietly=false;
                 pane.Debounce.Clear();
-                bool rows=await LoadEntriesAsync(pane,full,token,
-                        preferPath??PreferredRowFor(pane,full,cameFrom),quiet,keepFocus);
+                bool rows=await LoadFolderAsync(pane,full,
+                        preferPath??PreferredRowFor(pane,full,cameFrom),token,keepFocus,quiet);
                 if(token.IsCancellationRequested||IsDisposed)return false;
                 // A folder owned by Drive is not watched by a FileSystemWatcher, so refresh flags
                 // raised while loading are dropped to avoid an immediate second reload.

@@ -6,18 +6,12 @@ namespace ExplorerNative;
 /// <summary>
 /// These enums are also saved as numbers, so keep the existing member order when adding values.
 /// </summary>
-internal enum SortColumn { Name, Date, Size, Type, Overall }
-internal enum SizeUnitStyle { Decimal, Binary }
-internal enum FolderSizeMode { Immediate, OnDemand, Never }
-internal enum DeleteMode { Bin, Immediate }
-internal enum PasteConflictPolicy { Ask, OverwriteOlder, Skip }
-
 /// <summary>
 /// Preferences read and written through SettingsJson. Property initializers are the defaults for
 /// any key absent from the file. Renaming a property changes its JSON key, and the old saved value
 /// is then lost.
 /// </summary>
-internal class Settings
+public partial class Settings
 {
     public int Theme { get; set; } = 0;
     public string? CustomTheme { get; set; }
@@ -55,11 +49,11 @@ internal class Settings
     public bool ShowExtensions { get; set; } = false;
     public bool FoldersFirst { get; set; } = true;
     public bool TwoTabs { get; set; } = false;
-    public SortColumn SortBy { get; set; } = SortColumn.Overall;
+    public SortColumn SortBy { get; set; } = SortColumn.Name;
     public bool SortAscending { get; set; } = true;
     public Dictionary<string, string>? FolderSorts { get; set; }
     public List<string>? FavouriteFolders { get; set; }
-    public SizeUnitStyle SizeUnits { get; set; } = SizeUnitStyle.Decimal;
+    public SizeUnitStyle SizeUnits { get; set; } = SizeUnitStyle.FullWords;
     public bool VerboseModifiedInfo { get; set; } = false;
     /// <summary>
     /// Left at 0 when absent. Nothing in this class gives a nonzero default.
@@ -77,12 +71,12 @@ internal class Settings
     /// </summary>
     public int TypeAheadMilliseconds { get; set; }
     public bool ConfirmDelete { get; set; } = true;
-    public DeleteMode Delete { get; set; } = DeleteMode.Bin;
+    public DeleteMode Delete { get; set; } = DeleteMode.RecycleBin;
     public PasteConflictPolicy PasteConflict { get; set; } = PasteConflictPolicy.Ask;
     public bool RememberLastFolder { get; set; } = true;
     public bool CloseToTray { get; set; } = true;
     public bool SelectFirstItemOnNavigate { get; set; } = false;
-    public FolderSizeMode FolderSizes { get; set; } = FolderSizeMode.Immediate;
+    public FolderSizeMode FolderSizes { get; set; } = FolderSizeMode.OnDemand;
     public int FolderSizeTimeoutSeconds { get; set; } = 10;
     public int CopyBufferKilobytes { get; set; } = 1024;
     public string? ArchiveFormatId { get; set; }
@@ -135,8 +129,8 @@ internal class Settings
     public bool HighlightRows { get; set; } = true;
     public bool SortEveryFolderOnOpen { get; set; } = false;
     public bool ShowViewToolbar { get; set; } = true;
-    public int? WindowX { get; set; }
-    public int? WindowY { get; set; }
+    public int WindowX { get; set; } = -1;
+    public int WindowY { get; set; } = -1;
     public bool ShortcutNewTab { get; set; } = true;
     public bool ShortcutNewWindow { get; set; } = true;
     public bool ShortcutClose { get; set; } = true;

@@ -49,7 +49,7 @@ public static class SyncMoves
                     // Contents changed on the drive since the last sync need a download, not a
                     // move.
                     if (SyncPlanner.RemoteChanged(there, gone.before)) continue;
-                    moves.Add(new SyncMove(gone.path, path, Downward: false, gone.before));
+                    moves.Add(new SyncMove(gone.path, path, OnDrive: true, gone.before));
                     // Each departed id pairs with one new path at most.
                     departed.Remove(there.Id);
                 }
@@ -93,7 +93,7 @@ public static class SyncMoves
                     // as "a/x.txt" to "b/y.txt".
                     if (olds.Count == 1 && news.Count == 1)
                     {
-                        moves.Add(new SyncMove(olds[0], news[0], Downward: true, last[olds[0]]));
+                        moves.Add(new SyncMove(olds[0], news[0], OnDrive: false, last[olds[0]]));
                         continue;
                     }
                     // Several files share one size and time, as in a moved folder. They are
@@ -106,7 +106,7 @@ public static class SyncMoves
                         // A leaf that appears twice among the new files, or is not unique among
                         // the old, is left to the planner's own actions.
                         if (group.Count() != 1 || !oldByLeaf.TryGetValue(group.Key, out var was)) continue;
-                        moves.Add(new SyncMove(was, group.First(), Downward: true, last[was]));
+                        moves.Add(new SyncMove(was, group.First(), OnDrive: false, last[was]));
                     }
                 }
             }

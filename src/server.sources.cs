@@ -182,7 +182,7 @@ internal sealed partial class DriveSizeIndex
         if (data.Length < FormatMagic.Length || !data.AsSpan(0, FormatMagic.Length).SequenceEqual(FormatMagic))
             throw new InvalidDataException("not a saved size index");
         using var input = new MemoryStream(data, FormatMagic.Length, data.Length - FormatMagic.Length);
-        using var brotli = new BrotliStream(input, CompressionMode.Decompress);
+        using var brotli = new BrotliStream(input, System.IO.Compression.CompressionMode.Decompress);
         using var reader = new BinaryReader(brotli, Encoding.UTF8);
         if (reader.ReadInt32() != FormatVersion) throw new InvalidDataException("saved by another version");
         if (reader.ReadString() != (driveId ?? "")) throw new InvalidDataException("saved for another drive");
