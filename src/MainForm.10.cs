@@ -465,7 +465,7 @@ public sealed partial class MainForm : Form
     /// Announces a finished operation: shown in the status bar, raised as a Windows toast, and spoken
     /// where the notification's channels allow it.
     /// </summary>
-    private void AnnounceOperation(string notificationId, string message)
+    internal void AnnounceOperation(string notificationId, string message)
     {
         ShowStatus(message);
         WindowsToasts.Raise(notificationId, message, _settings);
@@ -661,7 +661,7 @@ public sealed partial class MainForm : Form
 
     // Saves the transfers that can be carried on, stops every running transfer, and waits a while
     // for them to let go.
-    private async Task CarryOnLaterAsync()
+    internal async Task CarryOnLaterAsync()
     {
         _carryOnAgreed = null;
         List<CarryOnTransfers.Job> jobs = _carryable.Values.ToList();

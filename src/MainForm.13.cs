@@ -45,7 +45,7 @@ public sealed partial class MainForm : Form
             var nearest = await NearestExistingAncestorAsync(path);
             // After the await the form may be gone or the user may have moved on, so a stale
             // failure must not navigate the pane.
-            if (IsDisposed || token.IsCancellationRequested || NavigationMovedOn(pane, navigation))
+            if (IsDisposed || token.IsCancellationRequested || pane.NavigationId != navigation)
                 return false;
             AnnounceOperation("nav.gone", $"{FolderDisplayName(path)} disappeared, going to {DescribePath(nearest)}");
             await NavigateAsync(nearest, null, pane, false, false);
@@ -55,7 +55,7 @@ public sealed partial class MainForm : Form
         {
             // Network shares and removable media fail this way when the share goes away
             var nearest2 = await NearestExistingAncestorAsync(path);
-            if (IsDisposed || token.IsCancellationRequested || NavigationMovedOn(pane, navigation))
+            if (IsDisposed || token.IsCancellationRequested || pane.NavigationId != navigation)
                 return false;
             Announce($"{FolderDisplayName(path)} is unreadable ({ex.Message}), going to {DescribePath(nearest2)}", true);
             await NavigateAsync(nearest2, null, pane, false, false);
@@ -64,12 +64,12 @@ public sealed partial class MainForm : Form
         catch (UnauthorizedAccessException)
         {
             AnnounceOperation("nav.denied", $"No permission to read {FolderDisplayName(path)}");
-            return ListingFailed(pane, navigation);
+            return false;
         }
         catch (Exception ex)
         {
             Announce($"Could not list folder: {ex.Message}", true);
-            return ListingFailed(pane, navigation);
+            return false;
         }
         finally
         {
@@ -106,7 +106,7 @@ public sealed partial class MainForm : Form
             preferPath = previousRow ?? preferPath;
             quietSelection = SelectedPathsOf(pane);
         }
-        if (quiet && keepFocus && sameFolder && previousRow != null && result.Exists(e => string.Equals(e.FullPath, previousRow, StringComparison.OrdinalIgnoreCase)))
+        if (quiet && keepFocus && sameFolder && previousRow != null && result.Exists(e => string.Equals(e.Path, previousRow, StringComparison.OrdinalIgnoreCase)))
         {
             SwapEntriesQuietly(pane, result, previousRow, quietSelection ?? []);
             pane.LastLoadedPath = path;

@@ -529,11 +529,12 @@ namespace ExplorerNative
                     IncludeSubdirectories=true,
                     InternalBufferSize=0x10000,
                 };
-                watcher.Created+=(_,_)=>{if(current())OnSizeChange();};
-                watcher.Deleted+=(_,_)=>{if(current())OnSizeChange();};
-                watcher.Changed+=(_,_)=>{if(current())OnSizeChange();};
-                watcher.Renamed+=(_,_)=>{if(current())OnSizeChange();};
-                watcher.Error+=(_,_)=>{if(current())OnSizeError();};
+                var handlers=new SizeWatchHandlers{path=path,pane=pane,current=current,form=this};
+                watcher.Created+=handlers.OnCreated;
+                watcher.Deleted+=handlers.OnDeleted;
+                watcher.Changed+=handlers.OnChanged;
+                watcher.Renamed+=handlers.OnRenamed;
+                watcher.Error+=handlers.OnError;
                 watcher.EnableRaisingEvents=true;
                 return watcher;
             }
@@ -571,6 +572,7 @@ namespace ExplorerNative
                     pane.SizeWalks.Clear();
                     pane.SizeWalksFor=listed;
                 }
+                var due=new SizeWalkCheck{pane=pane,now=now};
                 if(pane.SizeAllDirty)
                 {
                     pane.SizeAllDirty=false;
@@ -578,14 +580,14 @@ namespace ExplorerNative
                     foreach(var entry in pane.Entries)
                     {
                         if(!entry.IsDir)continue;
-                        if(CanWalkUnder(entry.Path))
+                        if(due.IsDue(entry.Path))
                         {
                             folders.Add(entry.Path);
                             pane.SizeDirty.TryRemove(entry.Path,out _);
                         }else pane.SizeDirty[entry.Path]=0;
                     }
                 }else{
-                    folders=pane.SizeDirty.Keys.Where(CanWalkUnder).ToList();
+                    folders=pane.SizeDirty.Keys.Where(due.IsDue).ToList();
                     foreach(string folder in folders)pane.SizeDirty.TryRemove(folder,out _);
                 }
             }

@@ -55,10 +55,7 @@ public partial class Settings
     public List<string>? FavouriteFolders { get; set; }
     public SizeUnitStyle SizeUnits { get; set; } = SizeUnitStyle.FullWords;
     public bool VerboseModifiedInfo { get; set; } = false;
-    /// <summary>
-    /// Left at 0 when absent. Nothing in this class gives a nonzero default.
-    /// </summary>
-    public int FontSize { get; set; }
+    public int FontSize { get; set; } = 10;
     public string? WindowTitle { get; set; }
     /// <summary>
     /// Not persisted. It is set at runtime and is not read back from the settings file.
@@ -66,10 +63,7 @@ public partial class Settings
     [JsonIgnore]
     public string? DisplayTitle { get; set; }
     public bool WrapArrowNavigation { get; set; } = false;
-    /// <summary>
-    /// Left at 0 when absent. Nothing in this class gives a nonzero default.
-    /// </summary>
-    public int TypeAheadMilliseconds { get; set; }
+    public int TypeAheadMilliseconds { get; set; } = 1000;
     public bool ConfirmDelete { get; set; } = true;
     public DeleteMode Delete { get; set; } = DeleteMode.RecycleBin;
     public PasteConflictPolicy PasteConflict { get; set; } = PasteConflictPolicy.Ask;

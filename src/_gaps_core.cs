@@ -3,5 +3,5 @@ namespace ExplorerNative {
 public class FolderPositionMemory {}
 public class WatchDebounce {}
 public class SearchFacts {}
-public enum ListViewMode { Default }
+
 }

@@ -1,0 +1,441 @@
+using System.Diagnostics;
+using System.IO.Pipes;
+using System.Runtime.InteropServices;
+using System.Security.Principal;
+using System.Text;
+
+namespace ExplorerNative;
+
+/// <summary>
+/// The start: one window per account. A second start hands its folder or its `--do` request to the
+/// window already running, over a named pipe, prints the answer and ends.
+/// </summary>
+internal static class Program
+{
+    private static readonly string Account = WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName;
+    private static readonly string MutexName = @"Local\ExplorerNative-" + Account;
+    private static readonly string PipeName = "ExplorerNative-" + Account;
+
+    private static Settings _settings = new();
+    private static MainForm? _form;
+    private static Mutex? _mutex;
+    private static NotifyIcon? _tray;
+    private static FileServers? _servers;
+    private static HotkeyWindow? _hotkeys;
+
+    [DllImport("kernel32.dll")]
+    private static extern bool AttachConsole(int processId);
+
+    [STAThread]
+    private static int Main(string[] args)
+    {
+        Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+        Application.ThreadException += (_, e) => LogError(e.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, e) => LogError(e.ExceptionObject as Exception);
+
+        bool restart = args.Contains("--restart", StringComparer.OrdinalIgnoreCase);
+        bool quiet = args.Contains("--quiet", StringComparer.OrdinalIgnoreCase);
+        var request = Commands.FromArguments(args);
+        if (request is not null || args.Contains("--read-log", StringComparer.OrdinalIgnoreCase))
+            AttachConsole(-1);
+        if (args.Contains("--read-log", StringComparer.OrdinalIgnoreCase))
+            return ReadLog();
+        string? path = request is null ? args.FirstOrDefault(a => !a.StartsWith("--", StringComparison.Ordinal)) : null;
+
+        _mutex = new Mutex(true, MutexName, out bool first);
+        if (!first)
+        {
+            if (!restart) return Forward(request, path, quiet);
+            // A restart waits for the window it replaces to let go.
+            try { first = _mutex.WaitOne(TimeSpan.FromSeconds(30)); }
+            catch (AbandonedMutexException) { first = true; }
+            if (!first) return 1;
+        }
+
+        _settings = Settings.Load();
+        _settings.DisplayTitle = string.IsNullOrWhiteSpace(_settings.WindowTitle) ? "Explorer Native" : _settings.WindowTitle;
+        _settings.RegisteredExePath = Application.ExecutablePath;
+        if (path is not null) _settings.InitialFolderOverride = NameRules.NormaliseLaunchPath(path);
+        RegisterOutsideCommands();
+
+        // A request that needs no window is answered here, without one.
+        if (request is var (name, given) && (name == Commands.ListName || Commands.Find(name) is { NeedsWindow: false }))
+        {
+            var (answer, refused) = Answer(name, given);
+            if (!quiet && answer.Length > 0) Console.WriteLine(answer);
+            _mutex.ReleaseMutex();
+            return refused ? 1 : 0;
+        }
+
+        _ = Task.Run(() => LegacyCloudFiles.Sweep(line => Trace.WriteLine(line)));
+
+        var form = _form = new MainForm(_settings);
+        AppleMusicPlayer.BindUiThread();
+        AppleMusicPlayer.Say = form.AnnounceOperation;
+        _tray = NewTray(form);
+        WindowsToasts.Show = (title, text) => _tray.ShowBalloonTip(5000, title.Length > 0 ? title : "Explorer Native", text, ToolTipIcon.None);
+        _servers = new FileServers
+        {
+            Said = (id, sentence) => form.BeginInvoke(() => form.AnnounceOperation(id, sentence)),
+            UseTailscale = _settings.FileServersUseTailscale,
+        };
+        if (FileServers.EnsureKeys(_settings)) TrySave(_settings);
+        _servers.Apply(_settings, false);
+        form.Load += (_, _) =>
+        {
+            _hotkeys = new HotkeyWindow();
+            RegisterHotkeys();
+            new Thread(Listen) { IsBackground = true, Name = "Requests from other starts" }.Start();
+        };
+        form.Shown += (_, _) =>
+        {
+            // Transfers a quit or a restart left to carry on are taken up, once.
+            form.CarryOnAfterRestart();
+            if (request is var (name, given)) RunInWindow(name, given, null);
+        };
+
+        Application.Run(form);
+
+        TrySave(_settings);
+        Shutdown();
+        return 0;
+    }
+
+    /// <summary>Hands the request or folder to the running window and prints its answer.</summary>
+    private static int Forward((string name, string[] arguments)? request, string? path, bool quiet)
+    {
+        string? reply = request is null || quiet ? null : Commands.NewReplyPath();
+        string message = request is var (name, given) ? Commands.Encode(name, given, reply)
+            : path is null ? "" : NameRules.NormaliseLaunchPath(path);
+        try
+        {
+            using var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.Out);
+            pipe.Connect(10_000);
+            var bytes = Encoding.UTF8.GetBytes(message);
+            pipe.Write(bytes);
+        }
+        catch (Exception e) when (e is IOException or TimeoutException)
+        {
+            Console.Error.WriteLine("Explorer Native is running but did not answer: " + e.Message);
+            return 1;
+        }
+        if (reply is null) return 0;
+        // Window commands wait up to ten seconds for the window to finish starting.
+        for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(50))
+        {
+            if (!File.Exists(reply)) continue;
+            string text;
+            try { text = File.ReadAllText(reply); File.Delete(reply); }
+            catch (IOException) { continue; }
+            bool refused = text.StartsWith(Commands.SaidMark, StringComparison.Ordinal);
+            if (refused) text = text[Commands.SaidMark.Length..];
+            if (text.Length > 0) (refused ? Console.Error : Console.Out).WriteLine(text);
+            return refused ? 1 : 0;
+        }
+        Console.Error.WriteLine("Explorer Native did not answer in time.");
+        return 1;
+    }
+
+    /// <summary>Takes requests from later starts, one at a time, for as long as the window lives.</summary>
+    private static void Listen()
+    {
+        while (_form is { IsDisposed: false } form)
+        {
+            string message;
+            try
+            {
+                using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1);
+                pipe.WaitForConnection();
+                using var reader = new StreamReader(pipe, Encoding.UTF8);
+                message = reader.ReadToEnd();
+            }
+            catch (IOException) { Thread.Sleep(200); continue; }
+            try { form.BeginInvoke(() => Take(message)); }
+            catch (InvalidOperationException) { return; }
+        }
+    }
+
+    private static void Take(string message)
+    {
+        if (_form is not { IsDisposed: false } form) return;
+        if (!Commands.TryDecode(message, out var name, out var given, out var reply))
+        {
+            BringForward();
+            if (message.Length > 0) form.ShowFolderFromOutside(message);
+            return;
+        }
+        RunInWindow(name, given, reply);
+    }
+
+    /// <summary>Runs a request in the running window and answers it at the reply path, if any.</summary>
+    private static void RunInWindow(string name, string[] given, string? reply)
+    {
+        if (name != Commands.ListName && Commands.Find(name) is { NeedsWindow: true } command)
+        {
+            _form?.RunCommandFromOutside(command, given);
+            if (reply is not null) Commands.WriteReply(reply, "");
+            return;
+        }
+        var (answer, refused) = Answer(name, given);
+        if (reply is not null) Commands.WriteReply(reply, (refused ? Commands.SaidMark : "") + answer);
+        else if (answer.Length > 0) Console.WriteLine(answer);
+    }
+
+    /// <summary>What a command that needs no window says, and whether it refused.</summary>
+    private static (string answer, bool refused) Answer(string name, string[] given)
+    {
+        if (name == Commands.ListName) return (Commands.List(), false);
+        if (Commands.Find(name) is not { } command)
+        {
+            var near = Commands.Near(name);
+            return ($"There is no command called {name}." + (near.Count > 0 ? " Close to it: " + string.Join(", ", near) + "." : "")
+                + " Run ExplorerNative --commands for the whole list.", true);
+        }
+        try
+        {
+            command.Run(given);
+            return ("", false);
+        }
+        catch (Commands.Answer answer) { return (answer.Message, answer.Refused); }
+        catch (Exception e) { return ("Could not run " + command.Id + ": " + e.Message, true); }
+    }
+
+    /// <summary>The commands that work without a window: the settings and the player's keys.</summary>
+    private static void RegisterOutsideCommands()
+    {
+        Commands.Register("settings", "List every setting and its value", _ => throw new Commands.Answer(SettingCommands.List(_settings)), window: false);
+        Commands.Register("setting", "Read one setting, change it, or put it back: setting <name> [<value> | reset]", given =>
+        {
+            if (given.Length == 0) throw new Commands.Answer("Say which setting: setting <name> [<value> | reset]", true);
+            if (given.Length == 1)
+                throw new Commands.Answer(SettingCommands.Read(_settings, given[0]), SettingCommands.Find(given[0]) is null);
+            string value = string.Join(" ", given.Skip(1));
+            var changed = value.Equals("reset", StringComparison.OrdinalIgnoreCase)
+                ? SettingCommands.Reset(_settings, given[0], out var refusal, out var said)
+                : SettingCommands.Change(_settings, given[0], value, out refusal, out said);
+            if (changed is null) throw new Commands.Answer(refusal, true);
+            bool saved = _form is null ? TrySave(changed) : ApplySettings(changed);
+            throw new Commands.Answer(said + (saved ? "" : ". It could not be saved, so it holds for this session only"));
+        }, window: false);
+        foreach (var action in Enum.GetValues<AudioAction>())
+            Commands.Register(Commands.IdFor(action), Commands.Plain(AudioActions.For(action).MenuText), _ => RunAudioAction(action), window: false);
+    }
+
+    // ---------------------------------------------------------------- settings
+
+    /// <summary>
+    /// Checks the settings, saves them and hands them to the window and everything that follows
+    /// them. False when they could not be saved: they then hold for this session only.
+    /// </summary>
+    public static bool ApplySettings(Settings settings)
+    {
+        settings = settings.Validated();
+        settings.DisplayTitle = string.IsNullOrWhiteSpace(settings.WindowTitle) ? "Explorer Native" : settings.WindowTitle;
+        settings.RegisteredExePath = Application.ExecutablePath;
+        FileServers.EnsureKeys(settings);
+        bool saved = TrySave(settings);
+        _settings = settings;
+        _form?.ApplyNewSettings(settings);
+        if (_servers is not null)
+        {
+            _servers.UseTailscale = settings.FileServersUseTailscale;
+            _servers.Apply(settings, true);
+        }
+        RegisterHotkeys();
+        return saved;
+    }
+
+    private static bool TrySave(Settings settings)
+    {
+        try { settings.Save(); return true; }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException) { return false; }
+    }
+
+    // ---------------------------------------------------------------- quitting
+
+    /// <summary>
+    /// File, Exit: asks about running transfers, open editors and Drive's unsent work, and closes
+    /// for good when all agree. True when the quit was dealt with here.
+    /// </summary>
+    public static bool QuitAsked()
+    {
+        if (_form is not { IsDisposed: false } form) return false;
+        if (!form.ConfirmCarryOn("Exit")) return true;
+        if (!AudioEditorForm.ConfirmEndingEditors(form, "Exit")) return true;
+        if (!ConfirmUnsavedDrive("closes", "Exit anyway?")) return true;
+        ExitAfterCarryOn(form);
+        return true;
+    }
+
+    private static async void ExitAfterCarryOn(MainForm form)
+    {
+        try { await form.CarryOnLaterAsync(); }
+        catch (Exception e) { LogError(e); }
+        if (!form.IsDisposed) form.ForceClose();
+    }
+
+    /// <summary>Ends the process at once, without asking: a restart has already started its successor.</summary>
+    public static void QuitForRestart()
+    {
+        Shutdown();
+        Environment.Exit(0);
+    }
+
+    /// <summary>Whether to go ahead while Google Drive still has work it has not sent.</summary>
+    public static bool ConfirmUnsavedDrive(string happening, string question)
+    {
+        if (_form?.Drive is null) return true;
+        throw new NotImplementedException("Google Drive");
+    }
+
+    private static void Shutdown()
+    {
+        try { AppleMusicPlayer.Shutdown(); } catch (Exception e) { LogError(e); }
+        _servers?.Dispose();
+        _hotkeys?.DestroyHandle();
+        if (_tray is not null) { _tray.Visible = false; _tray.Dispose(); }
+        try { _mutex?.ReleaseMutex(); } catch (ApplicationException) { }
+    }
+
+    // ---------------------------------------------------------------- the tray and keys
+
+    private static NotifyIcon NewTray(MainForm form)
+    {
+        var menu = new ContextMenuStrip();
+        menu.Items.Add("&Open Explorer Native", null, (_, _) => BringForward());
+        menu.Items.Add("E&xit", null, (_, _) => { if (!QuitAsked()) form.Close(); });
+        var tray = new NotifyIcon
+        {
+            Icon = form.Icon ?? SystemIcons.Application,
+            Text = "Explorer Native",
+            ContextMenuStrip = menu,
+            Visible = true,
+        };
+        tray.MouseClick += (_, e) => { if (e.Button == MouseButtons.Left) BringForward(); };
+        return tray;
+    }
+
+    private static void BringForward()
+    {
+        if (_form is not { IsDisposed: false } form) return;
+        form.Show();
+        if (form.WindowState == FormWindowState.Minimized) form.WindowState = FormWindowState.Normal;
+        form.Activate();
+    }
+
+    private const int ShowWindowId = 1, AudioIdBase = 100;
+
+    [DllImport("user32.dll", SetLastError = true)]
+    private static extern bool RegisterHotKey(nint window, int id, uint modifiers, uint key);
+
+    [DllImport("user32.dll")]
+    private static extern bool UnregisterHotKey(nint window, int id);
+
+    /// <summary>
+    /// Takes the keys the settings name anywhere in Windows: the one that brings the window
+    /// forward, and the player's. Chords with the Windows key go through <see cref="WinKeyHook"/>.
+    /// </summary>
+    private static void RegisterHotkeys()
+    {
+        if (_hotkeys is null) return;
+        var keys = new List<(int id, Shortcut shortcut)>();
+        if (_settings.GlobalHotkeyEnabled) keys.Add((ShowWindowId, new Shortcut(_settings.HotkeyModifiers, _settings.HotkeyKey)));
+        foreach (var action in Enum.GetValues<AudioAction>())
+            keys.Add((AudioIdBase + (int)action, Shortcut.Parse(AudioActions.For(action).Get(_settings))));
+        nint window = _hotkeys.Handle;
+        foreach (var id in _hotkeys.Taken)
+        {
+            UnregisterHotKey(window, id);
+            WinKeyHook.Remove(window, id);
+        }
+        _hotkeys.Taken.Clear();
+        foreach (var (id, shortcut) in keys)
+        {
+            if (!shortcut.IsAssigned) continue;
+            bool taken = (shortcut.Modifiers & Shortcut.Win) != 0
+                ? WinKeyHook.Add(window, id, shortcut, onlyWhenInFront: false)
+                : RegisterHotKey(window, id, shortcut.Modifiers, shortcut.Key);
+            if (taken) _hotkeys.Taken.Add(id);
+        }
+    }
+
+    /// <summary>The hidden window WM_HOTKEY arrives at, from RegisterHotKey and from WinKeyHook.</summary>
+    private sealed class HotkeyWindow : NativeWindow
+    {
+        private const int WM_HOTKEY = 0x0312;
+        public readonly List<int> Taken = [];
+
+        public HotkeyWindow() => CreateHandle(new CreateParams());
+
+        protected override void WndProc(ref Message m)
+        {
+            if (m.Msg == WM_HOTKEY)
+            {
+                int id = (int)m.WParam;
+                if (id == ShowWindowId) BringForward();
+                else if (id >= AudioIdBase) RunAudioAction((AudioAction)(id - AudioIdBase));
+                return;
+            }
+            base.WndProc(ref m);
+        }
+    }
+
+    // ---------------------------------------------------------------- audio
+
+    /// <summary>What the player is doing, or null when nothing has been played.</summary>
+    public static AudioSnapshot? AudioState => null;
+
+    /// <summary>The gain the player applies now, or null when nothing plays.</summary>
+    public static float? AudioGain => null;
+
+    public static void RunAudioAction(AudioAction action) => throw new NotImplementedException("Audio playback");
+
+    public static bool PlayAudioFile(string path) => throw new NotImplementedException("Audio playback");
+
+    public static void PrefetchAudioFile(string path) => throw new NotImplementedException("Audio playback");
+
+    public static void CancelAudioPrepare() { }
+
+    public static void PlayAppleMusic(string path) => throw new NotImplementedException("Apple Music");
+
+    public static void PlayAppleMusicNext(string path) => throw new NotImplementedException("Apple Music");
+
+    public static void PlayAppleMusicList(List<string> songs, string? startingAt, bool shuffle, string announce) =>
+        throw new NotImplementedException("Apple Music");
+
+    public static void PlayAppleMusicListNext(List<string> songs, string? startingAt, string said, string saidIfIdle) =>
+        throw new NotImplementedException("Apple Music");
+
+    public static void CycleAppleRepeat() => throw new NotImplementedException("Apple Music");
+
+    // ---------------------------------------------------------------- logs
+
+    /// <summary>`--read-log`: prints the install log, which only this account can read.</summary>
+    private static int ReadLog()
+    {
+        try
+        {
+            Console.Write(Encoding.UTF8.GetString(ProtectedFile.ReadAllBytes(Updater.LogPath)));
+            return 0;
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or System.Security.Cryptography.CryptographicException)
+        {
+            Console.Error.WriteLine("There is no install log to read: " + e.Message);
+            return 1;
+        }
+    }
+
+    private static void LogError(Exception? e)
+    {
+        if (e is null) return;
+        try
+        {
+            Directory.CreateDirectory(Settings.AppDataDir);
+            File.AppendAllText(Path.Combine(Settings.AppDataDir, "errors.log"), $"{DateTime.Now:u} {e}{Environment.NewLine}");
+        }
+        catch (IOException) { }
+    }
+}
