@@ -461,7 +461,7 @@ internal static class AppleMusicPlayer
 
     /// <summary>Plays the given songs as one list, in order or shuffled. False when
     /// there are none or the first can't be played.</summary>
-    public static bool PlayList(System.Collections.Generic.List<string> songs, string folder, bool shuffle, int volumePercent = -1)
+    public static bool PlayList(System.Collections.Generic.List<string> songs, string? folder, bool shuffle, int volumePercent = -1)
     {
         // A copy is shuffled, so the caller's list is not changed.
         var list = songs.ToList();

@@ -103,6 +103,9 @@ internal sealed class FtpServer : IDisposable
         _requireTls = requireTls;
     }
 
+    /// <summary>Starts listening on the port and taking clients.</summary>
+    public void Start() => throw new NotImplementedException("File servers");
+
     private TcpListener Listen(IPAddress address)
     {
         var listener = new TcpListener(address, _port);

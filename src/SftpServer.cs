@@ -148,6 +148,9 @@ internal sealed class SftpServer : IDisposable
         return point;
     }
 
+    /// <summary>Starts listening on the port and taking clients.</summary>
+    public void Start() => throw new NotImplementedException("File servers");
+
     private TcpListener Listen(IPAddress address)
     {
         var listener = new TcpListener(address, _port);
