@@ -1,0 +1,4 @@
+namespace ExplorerNative;
+
+/// <summary>The clipboard as a connected device last saw it.</summary>
+public sealed record ClipState;
