@@ -34,7 +34,7 @@ public sealed partial class MainForm : Form
         {
             // Read on the UI thread before the worker starts, so the worker only uses this copy.
             var drive = Drive;
-            result = await partial.RunUntil(Task.Run(() => ReadFolder(drive, path, token), token));
+            result = await partial.RunUntil(Task.Run(() => ReadFolder(drive, path, partial, token), token));
         }
         catch (OperationCanceledException)
         {
