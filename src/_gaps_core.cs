@@ -1,7 +1,4 @@
 // Scratch placeholders for the build; each goes to its own file and this file is deleted.
 namespace ExplorerNative {
-public class FolderPositionMemory {}
-public class WatchDebounce {}
-public class SearchFacts {}
 public enum ListViewMode { Default }
 }
