@@ -12,8 +12,12 @@ internal static class AudioActions
     public sealed record Info(AudioAction Action, string MenuText, string AlternateMenuText)
     {
         /// <summary>The key bound to the action in these settings, or null when none is.</summary>
-        public string? Get(Settings settings) =>
-            throw new NotImplementedException("Audio playback");
+        public string? Get(Settings settings) => Action switch
+        {
+            AudioAction.LimiterDialog => settings.AudioLimiterDialogShortcut,
+            AudioAction.EqualiserDialog => settings.AudioEqualiserDialogShortcut,
+            _ => null,
+        };
     }
 
     // The mnemonics differ from each other and from the menu's fixed items (Shuffle, Up next,
