@@ -81,6 +81,5 @@ internal sealed class FolderSizeCalculator : IDisposable
     public void Dispose()
     {
         _life.Cancel();
-        _life.Dispose();
     }
 }

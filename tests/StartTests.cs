@@ -14,11 +14,14 @@ public sealed class StartTests
     internal static IEnumerable<Control> Controls(Control root) =>
         root.Controls.Cast<Control>().SelectMany(c => Controls(c).Prepend(c));
 
-    /// <summary>Pumps the window's messages until the condition holds or the time is up.</summary>
+    /// <summary>
+    /// Pumps the window's messages until the condition holds or the time is up. A condition that
+    /// throws (a list caught mid-change) counts as not yet.
+    /// </summary>
     internal static bool WaitFor(Func<bool> condition, int seconds = 30)
     {
         var clock = Stopwatch.StartNew();
-        while (!condition())
+        while (!Holds(condition))
         {
             if (clock.Elapsed.TotalSeconds > seconds) return false;
             Application.DoEvents();
@@ -27,8 +30,27 @@ public sealed class StartTests
         return true;
     }
 
+    private static bool Holds(Func<bool> condition)
+    {
+        try { return condition(); }
+        catch (ArgumentOutOfRangeException) { return false; }
+    }
+
+    /// <summary>
+    /// Gives the test's thread the Windows Forms context for good, so the window's awaits come
+    /// back to it as they do in the program: without it, every message loop (a dialog, DoEvents)
+    /// puts the test runner's context back, and the window's work carries on on pool threads.
+    /// </summary>
+    internal static void UseFormsContext()
+    {
+        WindowsFormsSynchronizationContext.AutoInstall = false;
+        if (SynchronizationContext.Current is not WindowsFormsSynchronizationContext)
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+    }
+
     internal static MainForm Open(string folder, Action<Settings>? change = null)
     {
+        UseFormsContext();
         var settings = new Settings().Validated();
         settings.InitialFolderOverride = folder;
         settings.ShowExtensions = true;

@@ -1,0 +1,21 @@
+namespace ExplorerNative.Tests;
+
+/// <summary>What the whole test run shares: where the program's sentences are written.</summary>
+[TestClass]
+public static class TestSetup
+{
+    public static readonly string SpeechLog = Path.Combine(Path.GetTempPath(), "explorer-native-tests-speech.log");
+
+    [AssemblyInitialize]
+    public static void Begin(TestContext _)
+    {
+        File.Delete(SpeechLog);
+        Environment.SetEnvironmentVariable("EXPLORERNATIVE_SPEECHLOG", SpeechLog);
+    }
+
+    /// <summary>The sentences said since the given count of lines.</summary>
+    public static List<string> SaidSince(int lines) =>
+        File.Exists(SpeechLog) ? File.ReadAllLines(SpeechLog).Skip(lines).ToList() : [];
+
+    public static int SaidSoFar() => File.Exists(SpeechLog) ? File.ReadAllLines(SpeechLog).Length : 0;
+}
