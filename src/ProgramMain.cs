@@ -175,8 +175,9 @@ internal static class Program
     {
         if (name != Commands.ListName && Commands.Find(name) is { NeedsWindow: true } command)
         {
-            _form?.RunCommandFromOutside(command, given);
+            // Answered first: a command that opens a dialog returns only once the dialog is closed.
             if (reply is not null) Commands.WriteReply(reply, "");
+            _form?.RunCommandFromOutside(command, given);
             return;
         }
         var (answer, refused) = Answer(name, given);
@@ -225,6 +226,9 @@ internal static class Program
     }
 
     // ---------------------------------------------------------------- settings
+
+    /// <summary>The settings in force now.</summary>
+    internal static Settings Current => _settings;
 
     /// <summary>
     /// Checks the settings, saves them and hands them to the window and everything that follows

@@ -30,6 +30,8 @@ public partial class Settings
     /// <summary>A folder handed in on the command line; it wins over the remembered one, once.</summary>
     [JsonIgnore]
     public string? InitialFolderOverride { get; set; }
+    /// <summary>Where a newer version is looked for: the project's latest release on GitHub.</summary>
+    public string UpdateFeed { get; set; } = "https://api.github.com/repos/example-user/explorer-native/releases/latest";
 
     public bool GoogleDriveEnabled { get; set; }
     public string GoogleDriveLetter { get; set; } = "";
