@@ -70,7 +70,13 @@ internal static class Program
             return refused ? 1 : 0;
         }
 
-        _ = Task.Run(() => LegacyCloudFiles.Sweep(line => Trace.WriteLine(line)));
+        _ = Task.Run(() =>
+        {
+            bool swept = false;
+            LegacyCloudFiles.Sweep(line => { swept = true; Trace.WriteLine(line); });
+            // A letter the sweep took away leaves the drives list.
+            if (swept && _form is { IsDisposed: false, IsHandleCreated: true } shown) shown.BeginInvoke(shown.RefreshDrivesList);
+        });
 
         var form = _form = new MainForm(_settings);
         AppleMusicPlayer.BindUiThread();

@@ -8,13 +8,16 @@
 #   GET /repos/<owner>/<name>/releases/latest   the highest version, in GitHub's shape (404 if none)
 #   GET /download/<version>/<file>             the file's bytes
 #
-# Start: python3 stubs/update-feed/feed.py RELEASES_FOLDER [PORT]   (PORT 0 or none: any free port)
-# It prints "listening on http://127.0.0.1:PORT" once it answers. Point the program at it with
+# Start: python3 stubs/update-feed/feed.py RELEASES_FOLDER [PORT [SECONDS]]
+# PORT 0 or none takes any free port. It stops by itself when the releases folder is removed, and
+# after SECONDS when given. It prints "listening on http://127.0.0.1:PORT" once it answers. Point the program at it with
 #   Program.exe --do setting update-feed http://127.0.0.1:PORT/repos/example-user/explorer-native/releases/latest
 import json
 import os
 import re
 import sys
+import threading
+import time
 import urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
@@ -93,10 +96,20 @@ class Feed(BaseHTTPRequestHandler):
 
 def main():
     if len(sys.argv) < 2:
-        sys.exit("usage: feed.py RELEASES_FOLDER [PORT]")
+        sys.exit("usage: feed.py RELEASES_FOLDER [PORT [SECONDS]]")
     Feed.root = sys.argv[1]
     port = int(sys.argv[2]) if len(sys.argv) > 2 else 0
     server = ThreadingHTTPServer(("127.0.0.1", port), Feed)
+    if len(sys.argv) > 3:
+        timer = threading.Timer(float(sys.argv[3]), server.shutdown)
+        timer.daemon = True
+        timer.start()
+
+    def watch():
+        while os.path.isdir(Feed.root):
+            time.sleep(0.5)
+        server.shutdown()
+    threading.Thread(target=watch, daemon=True).start()
     print("listening on http://127.0.0.1:%d" % server.server_address[1], flush=True)
     server.serve_forever()
 
