@@ -70,7 +70,13 @@ internal static class Program
             return refused ? 1 : 0;
         }
 
-        _ = Task.Run(() => LegacyCloudFiles.Sweep(line => Trace.WriteLine(line)));
+        _ = Task.Run(() =>
+        {
+            bool swept = false;
+            LegacyCloudFiles.Sweep(line => { swept = true; Trace.WriteLine(line); });
+            // A letter the sweep took away leaves the drives list.
+            if (swept && _form is { IsDisposed: false, IsHandleCreated: true } shown) shown.BeginInvoke(shown.RefreshDrivesList);
+        });
 
         var form = _form = new MainForm(_settings);
         AppleMusicPlayer.BindUiThread();
@@ -175,8 +181,9 @@ internal static class Program
     {
         if (name != Commands.ListName && Commands.Find(name) is { NeedsWindow: true } command)
         {
-            _form?.RunCommandFromOutside(command, given);
+            // Answered first: a command that opens a dialog returns only once the dialog is closed.
             if (reply is not null) Commands.WriteReply(reply, "");
+            _form?.RunCommandFromOutside(command, given);
             return;
         }
         var (answer, refused) = Answer(name, given);
@@ -225,6 +232,9 @@ internal static class Program
     }
 
     // ---------------------------------------------------------------- settings
+
+    /// <summary>The settings in force now.</summary>
+    internal static Settings Current => _settings;
 
     /// <summary>
     /// Checks the settings, saves them and hands them to the window and everything that follows
