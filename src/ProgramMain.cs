@@ -21,6 +21,12 @@ internal static class Program
     private static Mutex? _mutex;
     private static NotifyIcon? _tray;
     private static FileServers? _servers;
+
+    /// <summary>The file servers the start owns, for Preferences to show their state.</summary>
+    internal static FileServers? Servers => _servers;
+
+    /// <summary>Raised, on a background thread, when the file servers' state has changed.</summary>
+    internal static event Action? ServersChanged;
     private static HotkeyWindow? _hotkeys;
 
     [DllImport("kernel32.dll")]
@@ -80,8 +86,10 @@ internal static class Program
         _servers = new FileServers
         {
             Said = (id, sentence) => form.BeginInvoke(() => form.AnnounceOperation(id, sentence)),
+            Changed = () => ServersChanged?.Invoke(),
             UseTailscale = _settings.FileServersUseTailscale,
         };
+        TailscaleWeb.ExePath = _settings.TailscaleExePath;
         if (FileServers.EnsureKeys(_settings)) TrySave(_settings);
         _servers.Apply(_settings, false);
         form.Load += (_, _) =>
@@ -242,6 +250,7 @@ internal static class Program
         if (_servers is not null)
         {
             _servers.UseTailscale = settings.FileServersUseTailscale;
+            TailscaleWeb.ExePath = settings.TailscaleExePath;
             _servers.Apply(settings, true);
         }
         RegisterHotkeys();

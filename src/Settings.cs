@@ -63,6 +63,8 @@ public partial class Settings
     public string SftpServerHostKey { get; set; } = "";
     /// <summary>Whether the file servers' ports are also forwarded through Tailscale.</summary>
     public bool FileServersUseTailscale { get; set; }
+    /// <summary>Where tailscale.exe is; empty for where Tailscale installs itself, or the PATH.</summary>
+    public string TailscaleExePath { get; set; } = "";
 
     /// <summary>The provider that describes pictures, by name; empty when none is set up.</summary>
     public string AiActiveProvider { get; set; } = "";

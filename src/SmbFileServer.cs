@@ -1,3 +1,12 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using SMBLibrary;
+using SMBLibrary.Authentication.GSSAPI;
+using SMBLibrary.Authentication.NTLM;
+using SMBLibrary.Server;
+
 namespace ExplorerNative.Smb;
 
 /// <summary>
@@ -23,9 +32,48 @@ internal sealed class SmbFileServer : IDisposable
         _readOnly = readOnly;
     }
 
-    /// <summary>Starts listening on the port and taking clients. Throws when the port can't be had.</summary>
-    public void Start() => throw new NotImplementedException("File servers");
+    private SMBServer? _server;
+    private SmbFolderStore? _store;
 
-    // Nothing is listening until Start has run, so there is nothing to stop yet.
-    public void Dispose() { }
+    // SMBLibrary's public Start always takes port 445, which Windows keeps for its own file
+    // sharing; this overload takes a port of its own, and is found by what it takes.
+    private static readonly MethodInfo? StartOnPort = typeof(SMBServer).GetMethod("Start",
+        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
+        [typeof(IPAddress), typeof(SMBTransportType), typeof(int), typeof(bool), typeof(bool), typeof(bool), typeof(TimeSpan?)], null);
+
+    /// <summary>Starts listening on the port and taking clients. Throws when the port can't be had.</summary>
+    public void Start()
+    {
+        if (StartOnPort is null) throw new InvalidOperationException("This build's SMB library cannot listen on a port of its own.");
+        var store = new SmbFolderStore(_root, _share, _readOnly);
+        var shares = new SMBShareCollection { new FileSystemShare(_share, store) };
+        // NTLM sign-in with the one user; any other name has no password and is turned away.
+        var signIn = new IndependentNTLMAuthenticationProvider(name =>
+            string.Equals(name, _user, StringComparison.OrdinalIgnoreCase) ? _password : null!);
+        var server = new SMBServer(shares, new GSSProvider(signIn));
+        try
+        {
+            // SMB 2 and 3 only: SMB 1 is the old dialect Windows itself no longer turns on.
+            StartOnPort.Invoke(server, [IPAddress.Any, SMBTransportType.DirectTCPTransport, _port, false, true, true, null]);
+        }
+        catch (TargetInvocationException e) when (e.InnerException is SocketException { SocketErrorCode: SocketError.AddressAlreadyInUse or SocketError.AccessDenied } taken)
+        {
+            throw new IOException($"Port {_port} is already in use by another program. Choose another port.", taken);
+        }
+        catch (TargetInvocationException e) when (e.InnerException is not null)
+        {
+            ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+        }
+        _store = store;
+        _server = server;
+    }
+
+    public void Dispose()
+    {
+        // Nothing is listening until Start has run, so there is nothing to stop then.
+        try { _server?.Stop(); } catch { }
+        _server = null;
+        _store?.CloseAll();
+        _store = null;
+    }
 }
