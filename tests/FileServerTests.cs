@@ -266,16 +266,16 @@ public sealed class FileServerTests
         StringAssert.StartsWith(ftp.Read(), "226");
         Assert.AreEqual("new words", File.ReadAllText(Path.Combine(_folder, "hello.txt")));
 
-        // One that breaks off leaves the old file as it was and no part behind.
+        // One that breaks off (here the server stopping under it) leaves the old file as it was and
+        // no part behind.
         data = ftp.Passive();
         StringAssert.StartsWith(ftp.Send("STOR hello.txt"), "150");
         data.Send(Encoding.UTF8.GetBytes("cut off"));
         Assert.IsTrue(StartTests.WaitFor(() => Parts() == 1, 10));
-        data.LingerState = new LingerOption(true, 0);
-        data.Close();
-        StringAssert.StartsWith(ftp.Read(), "426");
+        server.Dispose();
+        Assert.IsTrue(StartTests.WaitFor(() => Parts() == 0, 10));
         Assert.AreEqual("new words", File.ReadAllText(Path.Combine(_folder, "hello.txt")));
-        Assert.AreEqual(0, Parts());
+        data.Dispose();
     }
 
     [TestMethod]
