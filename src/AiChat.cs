@@ -5,5 +5,5 @@ internal static class AiChat
 {
     /// <summary>The key saved for a provider, or null when there is none.</summary>
     public static string? KeyOf(Settings settings, AiProvider provider) =>
-        throw new NotImplementedException("AI picture descriptions");
+        settings.AiKeyFor(provider).Trim() is { Length: > 0 } key ? key : null;
 }

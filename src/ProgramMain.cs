@@ -84,6 +84,7 @@ internal static class Program
         };
         if (FileServers.EnsureKeys(_settings)) TrySave(_settings);
         _servers.Apply(_settings, false);
+        AiHttp.Server = _settings.AiServer;
         form.Load += (_, _) =>
         {
             _hotkeys = new HotkeyWindow();
@@ -244,6 +245,7 @@ internal static class Program
             _servers.UseTailscale = settings.FileServersUseTailscale;
             _servers.Apply(settings, true);
         }
+        AiHttp.Server = settings.AiServer;
         RegisterHotkeys();
         return saved;
     }

@@ -76,6 +76,10 @@ public partial class Settings
     public string AiOpenRouterModel { get; set; } = "";
     public bool AiDescribeOnEnter { get; set; }
     public bool AiBriefFirst { get; set; } = true;
+    /// <summary>Where the AI providers are asked: empty for each provider's own address, or one
+    /// address that serves them all, each under its own prefix (/claude, /gemini, /openai,
+    /// /openrouter), as the stand-in in stubs/ai does.</summary>
+    public string AiServer { get; set; } = "";
 
     public AiProvider? AiActive() =>
         Enum.TryParse(AiActiveProvider, true, out AiProvider p) && AiKeyFor(p).Trim().Length > 0 ? p : null;
