@@ -52,7 +52,7 @@ internal static class AiDescriber
     /// <summary>How the provider charges, in a few words.</summary>
     public static string Pricing(AiProvider provider) => provider switch
     {
-        AiProvider.Claude => "pay as you go, for what each answer reads and writes",
+        AiProvider.Claude => "pay as you go, for what it reads and writes",
         AiProvider.Gemini => "free up to a daily limit, then pay as you go",
         AiProvider.OpenAI => "pay as you go, from credit bought ahead",
         _ => "one key for many makers' models, some of them free",
@@ -420,8 +420,7 @@ internal static class AiDescriber
             _ => await OpenAIClient.AskAsync(provider, key, model, picture, system, turns, MostTokens, token).ConfigureAwait(false),
         };
         if (reply.Text.Length == 0)
-            throw new AiException(Speaker(provider, model) + (reply.CutShort ? " ran out of room before it could answer." : " sent an empty answer.")
-                                  + " Press Enter to try again.");
+            throw new AiException(Speaker(provider, model) + (reply.CutShort ? " ran out of room before it could answer." : " sent an empty answer."));
         return reply;
     }
 

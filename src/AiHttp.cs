@@ -82,11 +82,11 @@ internal static class AiHttp
             catch (HttpRequestException e)
             {
                 throw new AiException(AiDescriber.Company(provider) + " couldn't be reached: " + AiDescriber.Short(e.Message)
-                                      + " Check the connection, then press Enter to try again.");
+                                      + " Check the connection.");
             }
             catch (TaskCanceledException) when (!token.IsCancellationRequested)
             {
-                throw new AiException(AiDescriber.Company(provider) + " took too long to answer. Press Enter to try again.");
+                throw new AiException(AiDescriber.Company(provider) + " took too long to answer.");
             }
             using (response)
             {
@@ -98,7 +98,7 @@ internal static class AiHttp
                 }
                 catch (System.Text.Json.JsonException)
                 {
-                    throw new AiException(AiDescriber.Company(provider) + " sent an answer that couldn't be read. Press Enter to try again.");
+                    throw new AiException(AiDescriber.Company(provider) + " sent an answer that couldn't be read.");
                 }
             }
         }
@@ -138,12 +138,12 @@ internal static class AiHttp
         if (code == 429)
             return new AiException(company + (provider == AiProvider.Gemini && kind.Contains("resource_exhausted")
                 ? " says this key has reached its limit for now." : " is busy right now.") + reason
-                + " Wait a minute, then press Enter to try again.");
+                + " Wait a minute before asking again.");
         if (code == 404)
             return new AiException(company + " doesn't offer that model any more." + reason
                                    + " Choose another in Preferences, AI image describer.");
         if (code >= 500)
-            return new AiException(company + " had a problem answering (" + code + ")." + reason + " Press Enter to try again.");
+            return new AiException(company + " had a problem answering (" + code + ")." + reason);
         return new AiException(company + " turned the request down (" + code + ")." + reason);
     }
 

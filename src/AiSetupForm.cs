@@ -229,6 +229,8 @@ sealed class AiSetupForm : Form
         Controls.Add(_back);
         Controls.Add(_next);
         Controls.Add(_cancel);
+        // The pages reach down behind the buttons, so the buttons go in front of them.
+        foreach (Control b in new Control[] { _back, _next, _cancel }) b.BringToFront();
         AcceptButton = _next;
         CancelButton = _cancel;
         FormBorderStyle = wizard ? FormBorderStyle.None : FormBorderStyle.FixedDialog;
