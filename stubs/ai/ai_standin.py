@@ -14,7 +14,9 @@ What it does, all from its input and the files beside it:
   out from the request and, for OpenRouter, the cost from the prices.
 
 Python 3, standard library only. Start: python3 stubs/ai/ai_standin.py [--port 8790]
-[--keys FILE] [--models FILE]; it prints the address it listens on, then serves until stopped.
+[--keys FILE] [--models FILE] [--quiet]; it prints the address it listens on, then serves until
+stopped. With --address-file FILE it also writes the address there, and stops by itself once that
+file is deleted (which is how the tests, started under Wine, start and stop it).
 """
 import argparse
 import base64
@@ -25,6 +27,7 @@ import os
 import re
 import struct
 import sys
+import threading
 import time
 import zlib
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
@@ -531,9 +534,11 @@ class Handler(BaseHTTPRequestHandler):
     server_version = "AiStandIn/1"
     keys = {}
     models = {}
+    quiet = False
 
     def log_message(self, fmt, *args):
-        sys.stderr.write("ai stand-in: " + (fmt % args) + "\n")
+        if not self.quiet:
+            sys.stderr.write("ai stand-in: " + (fmt % args) + "\n")
 
     def do_GET(self):
         self.route("GET")
@@ -870,12 +875,26 @@ def main():
     parser.add_argument("--port", type=int, default=8790, help="0 picks a free port")
     parser.add_argument("--keys", default=os.path.join(HERE, "keys.txt"))
     parser.add_argument("--models", default=os.path.join(HERE, "models.json"))
+    parser.add_argument("--address-file", help="write the address here; stop once the file is deleted")
+    parser.add_argument("--quiet", action="store_true", help="don't log each request")
     args = parser.parse_args()
+    Handler.quiet = args.quiet
     Handler.keys = load_keys(args.keys)
     with open(args.models, encoding="utf-8") as f:
         Handler.models = json.load(f)
     server = ThreadingHTTPServer(("127.0.0.1", args.port), Handler)
-    print("listening on http://127.0.0.1:%d" % server.server_address[1], flush=True)
+    address = "http://127.0.0.1:%d" % server.server_address[1]
+    print("listening on " + address, flush=True)
+    if args.address_file:
+        with open(args.address_file + ".part", "w", encoding="utf-8") as f:
+            f.write(address)
+        os.replace(args.address_file + ".part", args.address_file)
+
+        def stop_when_gone():
+            while os.path.exists(args.address_file):
+                time.sleep(0.5)
+            server.shutdown()
+        threading.Thread(target=stop_when_gone, daemon=True).start()
     try:
         server.serve_forever()
     except KeyboardInterrupt:
