@@ -98,6 +98,7 @@ internal static class Program
         TailscaleWeb.ExePath = _settings.TailscaleExePath;
         if (FileServers.EnsureKeys(_settings)) TrySave(_settings);
         _servers.Apply(_settings, false);
+        AiHttp.Server = _settings.AiServer;
         form.Load += (_, _) =>
         {
             _hotkeys = new HotkeyWindow();
@@ -263,6 +264,7 @@ internal static class Program
             TailscaleWeb.ExePath = settings.TailscaleExePath;
             _servers.Apply(settings, true);
         }
+        AiHttp.Server = settings.AiServer;
         RegisterHotkeys();
         return saved;
     }
