@@ -463,7 +463,7 @@ public sealed partial class MainForm : Form
                 bytesDone, bytesTotal,
                 filesDone, known ? filesTotal : handled,
                 current, rate.Observe(bytesDone, clock.Elapsed), clock.Elapsed, false,
-                2097152L, false, false, null, null));
+                2097152L, false, true, null, null));
         }
 
         void Report(string item)

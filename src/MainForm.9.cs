@@ -30,11 +30,12 @@ public sealed partial class MainForm : Form
         string newName = PromptForm.Ask(this, "Rename", "New name:", oldName, selectStem: !isFolder);
         // A blank answer, an unchanged name, or one differing only by surrounding spaces counts as
         // no rename, so nothing touches the disk.
-        if (newName is null || newName == oldName || newName == oldName.Trim())
+        if (newName is null || newName == oldName || newName.Trim() == oldName)
         {
             RestoreListFocus();
             return;
         }
+        newName = newName.Trim();
         string problem = DescribeBadName(newName);
         if (problem is not null)
         {

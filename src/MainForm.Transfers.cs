@@ -348,7 +348,7 @@ public sealed partial class MainForm
                 if (move && fromDrive && !result.Cancelled && result.Failed == 0)
                 {
                     progressWindow.Update(new TransferProgress(0, 0, 0, 0,
-                        "Checking the copies before removing the originals", 0, TimeSpan.Zero, false));
+                        "Checking the copies before removing the originals", 0, TimeSpan.Zero, false, ItemIsStatus: true));
                     try
                     {
                         keptInDrive = await FinishMoveOutOfDrive(paths, destination, result.Collisions, merged, renamedAway, cancellation.Token);

@@ -1,0 +1,18 @@
+#!/usr/bin/env bash
+# Builds the stand-ins for the Windows programs Wine lacks (robocopy.exe that can copy several
+# files at once, tar.exe) and puts them where the program looks for them: the Wine prefix's
+# system32. Run with WINEPREFIX set, after the prefix exists or to create it.
+set -euo pipefail
+cd "$(dirname "$0")/.."
+: "${WINEPREFIX:?set WINEPREFIX to the Wine prefix the program runs in}"
+rid=win-x64; [ "$(uname -m)" = aarch64 ] && rid=win-arm64
+[ -d "$WINEPREFIX/drive_c/windows/system32" ] || wineboot -i >/dev/null 2>&1 || true
+wineserver -w || true
+for stub in robocopy tar; do
+  [ -f "stubs/$stub/$stub.csproj" ] || continue
+  dotnet publish "stubs/$stub/$stub.csproj" -c Release -r "$rid" -o "out/stubs/$stub"
+  cp "out/stubs/$stub/$stub.exe" "$WINEPREFIX/drive_c/windows/system32/$stub.exe"
+  # Wine would otherwise run its own robocopy from system32 in place of the file put there.
+  wine reg add 'HKCU\Software\Wine\DllOverrides' /v "$stub.exe" /d native /f >/dev/null
+done
+wineserver -w || true
