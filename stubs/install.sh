@@ -6,8 +6,10 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 : "${WINEPREFIX:?set WINEPREFIX to the Wine prefix the program runs in}"
 rid=win-x64; [ "$(uname -m)" = aarch64 ] && rid=win-arm64
-[ -d "$WINEPREFIX/drive_c/windows/system32" ] || wineboot -i >/dev/null 2>&1 || true
-wineserver -w || true
+if [ ! -d "$WINEPREFIX/drive_c/windows/system32" ]; then
+  wineboot -i >/dev/null 2>&1 || true
+  wineserver -w || true
+fi
 for stub in robocopy tar; do
   [ -f "stubs/$stub/$stub.csproj" ] || continue
   dotnet publish "stubs/$stub/$stub.csproj" -c Release -r "$rid" -o "out/stubs/$stub"
@@ -15,4 +17,3 @@ for stub in robocopy tar; do
   # Wine would otherwise run its own robocopy from system32 in place of the file put there.
   wine reg add 'HKCU\Software\Wine\DllOverrides' /v "$stub.exe" /d native /f >/dev/null
 done
-wineserver -w || true

@@ -93,7 +93,8 @@ Parallel.ForEach(files, new ParallelOptions { MaxDegreeOfParallelism = threads }
 {
     var from = new FileInfo(Path.Combine(source, relative));
     var to = new FileInfo(Path.Combine(target, relative));
-    Interlocked.Add(ref bytesTotal, from.Length);
+    var length = from.Length;
+    Interlocked.Add(ref bytesTotal, length);
     string kind;
     bool copy;
     if (!to.Exists) { kind = "New File"; copy = true; }
@@ -104,10 +105,10 @@ Parallel.ForEach(files, new ParallelOptions { MaxDegreeOfParallelism = threads }
     if (!copy)
     {
         Interlocked.Increment(ref skipped);
-        Interlocked.Add(ref bytesSkipped, from.Length);
+        Interlocked.Add(ref bytesSkipped, length);
         return;
     }
-    var size = on.Contains("/BYTES") ? from.Length.ToString(CultureInfo.InvariantCulture) : Size(from.Length);
+    var size = on.Contains("/BYTES") ? length.ToString(CultureInfo.InvariantCulture) : Size(length);
     Say($"\t{(on.Contains("/NC") ? "" : kind)}\t\t{size,14}\t{(on.Contains("/FP") ? from.FullName : from.Name)}");
     for (int attempt = 0; ; attempt++)
     {
@@ -116,7 +117,7 @@ Parallel.ForEach(files, new ParallelOptions { MaxDegreeOfParallelism = threads }
             Copy(from, to);
             if (moveFiles) from.Delete();
             Interlocked.Increment(ref copied);
-            Interlocked.Add(ref bytesCopied, from.Length);
+            Interlocked.Add(ref bytesCopied, length);
             return;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
