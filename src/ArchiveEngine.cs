@@ -256,11 +256,11 @@ internal static class ArchiveEngine
                 files = ExtractEntries(archivePath, format, (inner, _) => Path.Combine(staging, inner.Replace('/', '\\')),
                     progress, total, errors, token);
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException e) when (e is not ArchivePasswords.Declined)
             {
                 return new ArchiveResult(0, 0, true, errors);
             }
-            catch (Exception e) when (e is InvalidDataException or EndOfStreamException or IOException && !(e is ArchivePasswords.Declined))
+            catch (Exception e) when (e is InvalidDataException or EndOfStreamException or IOException)
             {
                 errors.Add("The archive is damaged: " + e.Message);
                 files = Directory.EnumerateFiles(staging, "*", SearchOption.AllDirectories).Count();
@@ -290,7 +290,7 @@ internal static class ArchiveEngine
             var conflicts = log.Snapshot();
             return new ArchiveResult(files, errors.Count, false, errors, 0, null, conflicts.Total > 0 ? conflicts : null);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException e) when (e is not ArchivePasswords.Declined)
         {
             return new ArchiveResult(0, 0, true, errors);
         }
@@ -502,7 +502,7 @@ internal static class ArchiveEngine
             token.ThrowIfCancellationRequested();
             File.Move(partial, archivePath, overwrite: true);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException e) when (e is not ArchivePasswords.Declined)
         {
             TryDelete(partial);
             return new ArchiveResult(items, failed, true, errors, leftOut);

@@ -150,7 +150,7 @@ static IEnumerable<(string Key, bool IsDirectory, long Size, DateTime? Modified,
         // A compressed tar is read as a tar; anything else compressed is one file.
         var peek = new byte[512];
         var seen = single.ReadAtLeast(peek, peek.Length, false);
-        if (seen >= 262 && peek.AsSpan(257, 5).SequenceEqual("ustar"u8))
+        if (LooksLikeTar(peek.AsSpan(0, seen)))
         {
             using var tar = ReaderFactory.Open(file, options);
             while (tar.MoveToNextEntry())
@@ -159,7 +159,8 @@ static IEnumerable<(string Key, bool IsDirectory, long Size, DateTime? Modified,
         }
         var replay = new ReplayStream(peek.AsSpan(0, seen).ToArray(), single);
         var name = Path.GetFileNameWithoutExtension(path);
-        yield return (name, false, -1, File.GetLastWriteTime(path), () => replay);
+        // How long the file is, is not known before it is read.
+        yield return (name, false, 0, File.GetLastWriteTime(path), () => replay);
         yield break;
     }
     IReader reader;
@@ -180,6 +181,20 @@ static IEnumerable<(string Key, bool IsDirectory, long Size, DateTime? Modified,
             yield return (entry.Key ?? "", entry.IsDirectory, entry.Size, entry.LastModifiedTime, () => reader.OpenEntryStream());
         }
     }
+}
+
+// A tar header's check sum is the sum of its bytes with the sum's own field read as spaces,
+// which is how a tar is known whether or not it says "ustar".
+static bool LooksLikeTar(ReadOnlySpan<byte> header)
+{
+    if (header.Length < 512) return false;
+    var field = System.Text.Encoding.ASCII.GetString(header.Slice(148, 8)).Trim(' ', '\0');
+    if (field.Length == 0) return false;
+    int stored;
+    try { stored = Convert.ToInt32(field, 8); } catch (FormatException) { return false; }
+    int sum = 0;
+    for (int i = 0; i < 512; i++) sum += i is >= 148 and < 156 ? ' ' : header[i];
+    return sum == stored;
 }
 
 static void Create(string archive, string format, string? compression, int level, List<(string Directory, string Name)> names, StreamWriter? verbose)
