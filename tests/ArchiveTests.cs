@@ -72,7 +72,7 @@ public sealed class ArchiveTests
     {
         var here = Folder("formats");
         var paths = Makings(here);
-        foreach (var id in new[] { "zip", "tar", "tar.gz", "tar.bz2", "tar.zst" })
+        foreach (var id in new[] { "zip", "7z", "tar", "tar.gz", "tar.bz2", "tar.xz", "tar.zst" })
         {
             var format = ArchiveFormats.ById(id)!;
             var archive = Path.Combine(here, "pack" + format.Extension);
@@ -87,7 +87,7 @@ public sealed class ArchiveTests
             Assert.AreEqual(File.ReadAllText(paths[1]), File.ReadAllText(Path.Combine(into, "loose.txt")), id);
             Assert.IsFalse(Directory.EnumerateDirectories(into).Any(d => Path.GetFileName(d).StartsWith(".extracting")), id + " left its staging folder");
         }
-        foreach (var id in new[] { "gz", "bz2", "zst" })
+        foreach (var id in new[] { "gz", "bz2", "xz", "zst" })
         {
             var archive = Path.Combine(here, "loose.txt." + id);
             Assert.AreEqual(0, Compress([paths[1]], archive).Failed, id);

@@ -7,8 +7,8 @@
 //   tar -cvf OUT --format pax|raw|7zip [--bzip2|--xz|--zstd] [--options compression-level=N]
 //       -C DIR NAME [-C DIR NAME ..]                 create ("a NAME" on stderr for each)
 // Reads zip (with passwords), 7z, rar, tar and tar or single files compressed with gzip, bzip2,
-// xz, lzip or Zstandard. Writes tar with bzip2 or Zstandard, and single files with bzip2 or
-// Zstandard. Exit code 0, or 1 with "tar: why" on stderr.
+// xz, lzip or Zstandard. Writes 7z, tar with bzip2, xz or Zstandard, and single files with
+// bzip2, xz or Zstandard. Exit code 0, or 1 with "tar: why" on stderr.
 using System.Globalization;
 using System.Text;
 using SharpCompress.Archives;
@@ -177,7 +177,9 @@ static IEnumerable<(string Key, bool IsDirectory, long Size, DateTime? Modified,
         while (reader.MoveToNextEntry())
         {
             var entry = reader.Entry;
-            if (entry.IsEncrypted && password is null) throw new Fail("Passphrase required for this entry");
+            // Empty entries of a 7z are reported as encrypted too; only data needs the password.
+            if (entry.IsEncrypted && password is null && !entry.IsDirectory && entry.Size > 0)
+                throw new Fail("Passphrase required for this entry");
             yield return (entry.Key ?? "", entry.IsDirectory, entry.Size, entry.LastModifiedTime, () => reader.OpenEntryStream());
         }
     }
@@ -199,13 +201,34 @@ static bool LooksLikeTar(ReadOnlySpan<byte> header)
 
 static void Create(string archive, string format, string? compression, int level, List<(string Directory, string Name)> names, StreamWriter? verbose)
 {
-    if (format == "7zip") throw new Fail("Writing 7-Zip archives is not supported by this tar");
-    if (compression == "xz") throw new Fail("Writing xz compression is not supported by this tar");
+    if (format == "7zip")
+    {
+        using var file = File.Create(archive);
+        var seven = new SevenZipWriter(file, level);
+        foreach (var (dir, name) in names)
+        {
+            var root = Path.Combine(dir, name);
+            if (File.Exists(root)) { verbose?.WriteLine("a " + name); using var one = File.OpenRead(root); seven.AddFile(name, one, File.GetLastWriteTime(root)); continue; }
+            if (!Directory.Exists(root)) throw new Fail($"{name}: Cannot stat: No such file or directory");
+            verbose?.WriteLine("a " + name);
+            seven.AddFolder(name, Directory.GetLastWriteTime(root));
+            foreach (var entry in new DirectoryInfo(root).EnumerateFileSystemInfos("*", SearchOption.AllDirectories))
+            {
+                var inner = name + "/" + Path.GetRelativePath(root, entry.FullName).Replace('\\', '/');
+                verbose?.WriteLine("a " + inner);
+                if (entry is DirectoryInfo) seven.AddFolder(inner, entry.LastWriteTime);
+                else { using var data = File.OpenRead(entry.FullName); seven.AddFile(inner, data, entry.LastWriteTime); }
+            }
+        }
+        seven.Finish();
+        return;
+    }
     using var output = File.Create(archive);
     Stream Compressed() => compression switch
     {
         "bzip2" => new BZip2Stream(output, CompressionMode.Compress, false),
         "zstd" => new SharpCompress.Compressors.ZStandard.CompressionStream(output, Math.Clamp(level * 2, 1, 19), 1 << 16, true),
+        "xz" => new XzWriter(output, level),
         _ => output,
     };
     if (format == "raw")
