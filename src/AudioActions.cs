@@ -14,8 +14,35 @@ internal static class AudioActions
         /// <summary>The key bound to the action in these settings, or null when none is.</summary>
         public string? Get(Settings settings) => Action switch
         {
-            AudioAction.LimiterDialog => settings.AudioLimiterDialogShortcut,
-            AudioAction.EqualiserDialog => settings.AudioEqualiserDialogShortcut,
+            AudioAction.PlayPause => settings.AudioPlayPauseShortcut,
+            AudioAction.Stop => settings.AudioStopShortcut,
+            AudioAction.VolumeUp => settings.AudioVolumeUpShortcut,
+            AudioAction.VolumeDown => settings.AudioVolumeDownShortcut,
+            AudioAction.Mute => settings.AudioMuteShortcut,
+            AudioAction.SeekBackward => settings.AudioSeekBackwardShortcut,
+            AudioAction.SeekForward => settings.AudioSeekForwardShortcut,
+            AudioAction.SeekBackwardLong => settings.AudioSeekBackwardLongShortcut,
+            AudioAction.SeekForwardLong => settings.AudioSeekForwardLongShortcut,
+            AudioAction.RestartTrack => settings.AudioRestartTrackShortcut,
+            AudioAction.SpeedUp => settings.AudioSpeedUpShortcut,
+            AudioAction.SpeedDown => settings.AudioSpeedDownShortcut,
+            AudioAction.ToggleRepeat => settings.AudioToggleRepeatShortcut,
+            AudioAction.WhatIsPlaying => settings.AudioWhatIsPlayingShortcut,
+            AudioAction.SayElapsed => settings.AudioSayElapsedShortcut,
+            AudioAction.SayRemaining => settings.AudioSayRemainingShortcut,
+            AudioAction.SayTotal => settings.AudioSayTotalShortcut,
+            AudioAction.SpeedDialog => settings.AudioSpeedDialogShortcut,
+            AudioAction.DeviceDialog => settings.AudioDeviceDialogShortcut,
+            // These two were saved before the others had keys: never set means the default.
+            AudioAction.LimiterDialog => settings.AudioLimiterDialogShortcut ?? "Ctrl+Alt+Shift+K",
+            AudioAction.EqualiserDialog => settings.AudioEqualiserDialogShortcut ?? "Ctrl+Alt+Shift+Q",
+            AudioAction.PitchDialog => settings.AudioPitchDialogShortcut,
+            AudioAction.SilenceDialog => settings.AudioSilenceDialogShortcut,
+            AudioAction.NextTrack => settings.AudioNextTrackShortcut,
+            AudioAction.PreviousTrack => settings.AudioPreviousTrackShortcut,
+            AudioAction.ToggleShuffle => settings.AudioToggleShuffleShortcut,
+            AudioAction.UpNext => settings.AudioUpNextShortcut,
+            AudioAction.Lyrics => settings.AudioLyricsShortcut,
             _ => null,
         };
     }

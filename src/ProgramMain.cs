@@ -385,19 +385,119 @@ internal static class Program
 
     // ---------------------------------------------------------------- audio
 
+    private static AudioPlayer? _player;
+
+    /// <summary>The in-app player, made on first use on the window's thread.</summary>
+    private static AudioPlayer Player => _player ??= new AudioPlayer(() => _settings, settings => TrySave(settings), SayAudio, AudioFilesShown);
+
     /// <summary>What the player is doing, or null when nothing has been played.</summary>
-    public static AudioSnapshot? AudioState => null;
+    public static AudioSnapshot? AudioState => AppleMusicPlayer.IsActive
+        ? new AudioSnapshot
+        {
+            Playing = AppleMusicPlayer.IsPlaying,
+            Muted = AppleMusicPlayer.VolumePercent == 0,
+            Repeating = AppleMusicPlayer.Repeat != AppleMusicPlayer.RepeatMode.Off,
+            HasTrack = true,
+            Name = AppleMusicPlayer.CurrentName,
+            Path = AppleMusicPlayer.CurrentPath,
+        }
+        : _player?.Snapshot;
 
     /// <summary>The gain the player applies now, or null when nothing plays.</summary>
-    public static float? AudioGain => null;
+    public static float? AudioGain => _player is { Snapshot.HasTrack: true } player ? player.Gain : null;
 
-    public static void RunAudioAction(AudioAction action) => throw new NotImplementedException("Audio playback");
+    public static void RunAudioAction(AudioAction action)
+    {
+        if (action is AudioAction.SpeedDialog or AudioAction.PitchDialog or AudioAction.DeviceDialog
+            or AudioAction.LimiterDialog or AudioAction.EqualiserDialog or AudioAction.SilenceDialog)
+        {
+            ShowAudioDialog(action);
+            return;
+        }
+        string? said = AppleMusicPlayer.IsActive ? RunAppleAction(action) : Player.Run(action);
+        if (!string.IsNullOrEmpty(said)) SayAudio(said);
+    }
 
-    public static bool PlayAudioFile(string path) => throw new NotImplementedException("Audio playback");
+    /// <summary>The same actions, for the song Apple Music is playing.</summary>
+    private static string? RunAppleAction(AudioAction action)
+    {
+        int step = _settings.AudioVolumeStepPercent;
+        switch (action)
+        {
+            case AudioAction.PlayPause: return AppleMusicPlayer.TogglePlayPause();
+            case AudioAction.Stop: return AppleMusicPlayer.Stop();
+            case AudioAction.VolumeUp: return AppleMusicPlayer.SetVolumePercent(AppleMusicPlayer.VolumeToStepFrom + step);
+            case AudioAction.VolumeDown: return AppleMusicPlayer.SetVolumePercent(AppleMusicPlayer.VolumeToStepFrom - step);
+            case AudioAction.Mute: return AppleMusicPlayer.ToggleMute();
+            case AudioAction.SeekBackward: return AppleMusicPlayer.Seek(-_settings.AudioSeekSeconds);
+            case AudioAction.SeekForward: return AppleMusicPlayer.Seek(_settings.AudioSeekSeconds);
+            case AudioAction.SeekBackwardLong: return AppleMusicPlayer.Seek(-_settings.AudioLongSeekSeconds);
+            case AudioAction.SeekForwardLong: return AppleMusicPlayer.Seek(_settings.AudioLongSeekSeconds);
+            case AudioAction.RestartTrack: return AppleMusicPlayer.SeekToStart();
+            case AudioAction.NextTrack: return AppleMusicPlayer.SkipToNext();
+            case AudioAction.PreviousTrack: return AppleMusicPlayer.SkipToPrevious();
+            case AudioAction.ToggleShuffle: return AppleMusicPlayer.ToggleShuffle();
+            case AudioAction.ToggleRepeat: return AppleMusicPlayer.CycleRepeat();
+            case AudioAction.WhatIsPlaying: return AppleMusicPlayer.Describe();
+            case AudioAction.SayElapsed: return AppleMusicPlayer.DescribeElapsed();
+            case AudioAction.SayRemaining: return AppleMusicPlayer.DescribeRemaining();
+            case AudioAction.SayTotal: return AppleMusicPlayer.DescribeTotal();
+            case AudioAction.SpeedUp or AudioAction.SpeedDown:
+            {
+                var said = Player.Run(action);
+                AppleMusicPlayer.SetEffects(AudioPlayer.EffectsFrom(_settings));
+                return said;
+            }
+            default: return null;
+        }
+    }
 
-    public static void PrefetchAudioFile(string path) => throw new NotImplementedException("Audio playback");
+    /// <summary>Speed, pitch, device, limiter, equaliser or silences: the dialog, and its settings kept on OK.</summary>
+    private static void ShowAudioDialog(AudioAction action)
+    {
+        if (_form is not { IsDisposed: false } form) return;
+        if (MainForm.AudioDialogOpen) { SayAudio("Close the audio dialog that is open first"); return; }
+        using AudioDialog dialog = action switch
+        {
+            AudioAction.SpeedDialog => new AudioSpeedForm(_settings),
+            AudioAction.PitchDialog => new AudioPitchForm(_settings),
+            AudioAction.DeviceDialog => new AudioDeviceForm(_settings),
+            AudioAction.LimiterDialog => new AudioLimiterForm(_settings),
+            AudioAction.EqualiserDialog => new AudioEqualiserForm(_settings),
+            _ => new AudioSilenceForm(_settings),
+        };
+        BringForward();
+        if (dialog.ShowDialog(form) != DialogResult.OK) return;
+        bool device = dialog.Result.AudioOutputDeviceId != _settings.AudioOutputDeviceId;
+        bool saved = ApplySettings(Settings.WithChanges(_settings, dialog.Before, dialog.Result));
+        if (AppleMusicPlayer.IsActive) AppleMusicPlayer.SetEffects(AudioPlayer.EffectsFrom(_settings));
+        if (device) _player?.DeviceChanged();
+        SayAudio(dialog.Said + (saved ? "" : ". It could not be saved, so it holds for this session only"));
+    }
 
-    public static void CancelAudioPrepare() { }
+    private static List<string>? AudioFilesShown(string folder, bool stations)
+    {
+        if (_form is not { IsDisposed: false } form) return null;
+        try { return form.InvokeRequired ? form.Invoke(() => form.AudioFilesShown(folder, stations)) : form.AudioFilesShown(folder, stations); }
+        catch (Exception e) when (e is ObjectDisposedException or InvalidOperationException) { return null; }
+    }
+
+    /// <summary>Says what the player did, through the window when there is one.</summary>
+    private static void SayAudio(string sentence)
+    {
+        if (_form is { IsDisposed: false } form)
+        {
+            try { form.BeginInvoke(() => form.AnnounceOperation("audio.play", sentence)); return; }
+            catch (Exception e) when (e is ObjectDisposedException or InvalidOperationException) { }
+        }
+        if (_settings.SpeakEnabled) Speech.Speak(sentence);
+    }
+
+    public static bool PlayAudioFile(string path) => Player.Play(path);
+
+    public static void PrefetchAudioFile(string path) => Player.Prefetch(path);
+
+    public static void CancelAudioPrepare() => _player?.CancelPrepare();
 
     public static void PlayAppleMusic(string path) => throw new NotImplementedException("Apple Music");
 

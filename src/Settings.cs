@@ -38,6 +38,47 @@ public partial class Settings
     public string AudioOutputDeviceId { get; set; } = "";
     public int AudioPrefetchKilobytes { get; set; } = 512;
     public bool AudioSilenceReduction { get; set; }
+    /// <summary>How far below full scale counts as silence, in decibels (a negative number).</summary>
+    public int AudioSilenceThresholdDecibels { get; set; } = -48;
+    /// <summary>How long a silence lasts before it is shortened.</summary>
+    public int AudioSilenceMinimumMilliseconds { get; set; } = 400;
+    /// <summary>How much of each shortened silence is still played.</summary>
+    public int AudioSilenceLeaveMilliseconds { get; set; } = 150;
+    public int AudioSilenceFadeOutMilliseconds { get; set; } = 20;
+    public int AudioSilenceFadeInMilliseconds { get; set; } = 20;
+    /// <summary>Whether a pitch change also changes the speed, as a record played faster does.</summary>
+    public bool AudioPitchMovesTempo { get; set; }
+    /// <summary>How many percent one press of volume up or down moves.</summary>
+    public int AudioVolumeStepPercent { get; set; } = 10;
+    /// <summary>How many percent one press of faster or slower moves.</summary>
+    public int AudioSpeedStepPercent { get; set; } = 10;
+    // The player's keys, taken anywhere in Windows; empty means none.
+    public string AudioPlayPauseShortcut { get; set; } = "MediaPlayPause";
+    public string AudioStopShortcut { get; set; } = "MediaStop";
+    public string AudioVolumeUpShortcut { get; set; } = "Ctrl+Alt+PageUp";
+    public string AudioVolumeDownShortcut { get; set; } = "Ctrl+Alt+PageDown";
+    public string AudioMuteShortcut { get; set; } = "Ctrl+Alt+End";
+    public string AudioSeekBackwardShortcut { get; set; } = "Ctrl+Alt+Left";
+    public string AudioSeekForwardShortcut { get; set; } = "Ctrl+Alt+Right";
+    public string AudioSeekBackwardLongShortcut { get; set; } = "Ctrl+Alt+Shift+Left";
+    public string AudioSeekForwardLongShortcut { get; set; } = "Ctrl+Alt+Shift+Right";
+    public string AudioRestartTrackShortcut { get; set; } = "Ctrl+Alt+Home";
+    public string AudioSpeedUpShortcut { get; set; } = "Ctrl+Alt+Shift+Up";
+    public string AudioSpeedDownShortcut { get; set; } = "Ctrl+Alt+Shift+Down";
+    public string AudioToggleRepeatShortcut { get; set; } = "Ctrl+Alt+Shift+R";
+    public string AudioWhatIsPlayingShortcut { get; set; } = "Ctrl+Alt+Shift+W";
+    public string AudioSayElapsedShortcut { get; set; } = "Ctrl+Alt+Shift+E";
+    public string AudioSayRemainingShortcut { get; set; } = "Ctrl+Alt+Shift+M";
+    public string AudioSayTotalShortcut { get; set; } = "Ctrl+Alt+Shift+G";
+    public string AudioSpeedDialogShortcut { get; set; } = "Ctrl+Alt+Shift+S";
+    public string AudioDeviceDialogShortcut { get; set; } = "Ctrl+Alt+Shift+D";
+    public string AudioPitchDialogShortcut { get; set; } = "Ctrl+Alt+Shift+P";
+    public string AudioSilenceDialogShortcut { get; set; } = "Ctrl+Alt+Shift+O";
+    public string AudioNextTrackShortcut { get; set; } = "MediaNextTrack";
+    public string AudioPreviousTrackShortcut { get; set; } = "MediaPreviousTrack";
+    public string AudioToggleShuffleShortcut { get; set; } = "Ctrl+Alt+Shift+H";
+    public string AudioUpNextShortcut { get; set; } = "Ctrl+Alt+Shift+N";
+    public string AudioLyricsShortcut { get; set; } = "Ctrl+Alt+Shift+Y";
 
     public bool SmbServerEnabled { get; set; }
     public string SmbServerFolder { get; set; } = "";
@@ -155,6 +196,26 @@ public partial class Settings
         WindowWidth = Math.Max(WindowWidth, 520);
         WindowHeight = Math.Max(WindowHeight, 380);
         AudioPrefetchKilobytes = Math.Clamp(AudioPrefetchKilobytes, 0, 65536);
+        AudioSilenceThresholdDecibels = Math.Clamp(AudioSilenceThresholdDecibels, -90, -6);
+        AudioSilenceMinimumMilliseconds = Math.Clamp(AudioSilenceMinimumMilliseconds, 50, 10000);
+        AudioSilenceLeaveMilliseconds = Math.Clamp(AudioSilenceLeaveMilliseconds, 0, 5000);
+        AudioSilenceFadeOutMilliseconds = Math.Clamp(AudioSilenceFadeOutMilliseconds, 0, 1000);
+        AudioSilenceFadeInMilliseconds = Math.Clamp(AudioSilenceFadeInMilliseconds, 0, 1000);
+        // The player's numbers in SettingsData load as 0 from a file that lacks them: 0 is then the default.
+        AudioVolumePercent = AudioVolumePercent <= 0 ? 100 : Math.Min(AudioVolumePercent, 1000);
+        AudioSeekSeconds = AudioSeekSeconds <= 0 ? 5 : Math.Min(AudioSeekSeconds, 600);
+        AudioLongSeekSeconds = AudioLongSeekSeconds <= 0 ? 30 : Math.Min(AudioLongSeekSeconds, 3600);
+        AudioPlaybackRatePercent = AudioPlaybackRatePercent <= 0 ? 100 : Math.Clamp(AudioPlaybackRatePercent, 25, 400);
+        AudioPitchSemitones = Math.Clamp(AudioPitchSemitones, -12, 12);
+        AudioFadeInMilliseconds = Math.Clamp(AudioFadeInMilliseconds, 0, 10000);
+        AudioFadeOutMilliseconds = Math.Clamp(AudioFadeOutMilliseconds, 0, 10000);
+        AudioLimiterCeilingPercent = AudioLimiterCeilingPercent <= 0 ? 90 : Math.Clamp(AudioLimiterCeilingPercent, 10, 100);
+        AudioLimiterAttackMicroseconds = AudioLimiterAttackMicroseconds <= 0 ? 500 : Math.Min(AudioLimiterAttackMicroseconds, 100000);
+        AudioLimiterReleaseMilliseconds = AudioLimiterReleaseMilliseconds <= 0 ? 250 : Math.Min(AudioLimiterReleaseMilliseconds, 5000);
+        if (AudioEqualiserBands is { } bands)
+            AudioEqualiserBands = Enumerable.Range(0, Equaliser.Bands).Select(b => b < bands.Length ? Math.Clamp(bands[b], -24, 24) : 0).ToArray();
+        AudioVolumeStepPercent = AudioVolumeStepPercent <= 0 ? 10 : Math.Clamp(AudioVolumeStepPercent, 1, 100);
+        AudioSpeedStepPercent = AudioSpeedStepPercent <= 0 ? 10 : Math.Clamp(AudioSpeedStepPercent, 1, 100);
         SmbServerPort = Math.Clamp(SmbServerPort, 1, 65535);
         FtpServerPort = Math.Clamp(FtpServerPort, 1, 65535);
         SftpServerPort = Math.Clamp(SftpServerPort, 1, 65535);
