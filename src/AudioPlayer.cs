@@ -67,7 +67,7 @@ internal sealed class AudioPlayer
     private readonly Action<Settings> _save;
     private readonly Action<string> _say;
     private readonly Func<string, bool, List<string>?> _shown;
-    private readonly SynchronizationContext? _ui;
+    private SynchronizationContext? _ui;
 
     private WasapiPlayback? _playback;
     private RadioStream? _radio;
@@ -126,6 +126,8 @@ internal sealed class AudioPlayer
     public bool Play(string path)
     {
         if (!File.Exists(NameRules.ExactPath(path))) return false;
+        // The end of a track is dealt with on the thread that asked for it.
+        _ui = SynchronizationContext.Current ?? _ui;
         lock (_gate)
         {
             if (_path.Length > 0 && string.Equals(path, _path, StringComparison.OrdinalIgnoreCase))

@@ -16,7 +16,6 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
     private const int AllStreams = unchecked((int)0xFFFFFFFE);
     private const int MediaSource = unchecked((int)0xFFFFFFFF);
     private const int EndOfStream = 0x2;
-    private const int CurrentMediaTypeChanged = 0x20;
 
     private static readonly Guid MajorType = new("48eba18e-f8c9-4687-bf11-0a74c9f96a8f");
     private static readonly Guid Subtype = new("f7e34c9a-42e8-4714-b74b-cb29d72c35e5");
@@ -39,6 +38,10 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
 
     private readonly object _gate = new();
     private IMFSourceReader? _reader;
+    private string _path = "";
+    private IStream? _stream;
+    private string? _contentType;
+    private long _shift;             // frames a time stamp after a seek is behind the sound it comes with
     private bool _started;
     private float[] _held = [];      // decoded frames not yet handed out
     private int _heldFrames, _heldTaken;
@@ -46,7 +49,6 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
     private long _dropUntil = -1;    // after a seek: the frames before this one are thrown away
     private bool _ended;
     private long _frames;            // the length, in frames; exact once Settled
-    private double _stamp = -1;      // the time stamp of the last sample read, in frames
 
     public string Diagnostic { get; private set; } = "not opened";
     public int SampleRate { get; private set; }
@@ -66,46 +68,11 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
         try
         {
             _started = MFStartup(MF_VERSION, 0) == 0;
+            _path = path;
+            _stream = stream;
+            _contentType = contentType;
+            if (Connect() is not { } reader) return false;
             int hr;
-            IMFSourceReader reader;
-            if (stream is null)
-                hr = MFCreateSourceReaderFromURL(NameRules.ExactPath(path), 0, out reader);
-            else
-            {
-                hr = MFCreateMFByteStreamOnStream(stream, out nint byteStream);
-                if (hr != 0) { Diagnostic = $"Windows could not read the stream (0x{hr:X8})"; return false; }
-                try
-                {
-                    if (contentType is not null && Marshal.GetObjectForIUnknown(byteStream) is IMFAttributes attributes)
-                    {
-                        var key = ContentType;
-                        attributes.SetString(ref key, contentType);
-                    }
-                    hr = MFCreateSourceReaderFromByteStream(byteStream, 0, out reader);
-                }
-                finally { Marshal.Release(byteStream); }
-            }
-            if (hr != 0 || reader is null)
-            {
-                Diagnostic = $"Windows has no decoder for it that could open it (0x{hr:X8})";
-                return false;
-            }
-            _reader = reader;
-            reader.SetStreamSelection(AllStreams, 0);
-            hr = reader.SetStreamSelection(FirstAudioStream, 1);
-            if (hr != 0) { Diagnostic = "it has no sound in it"; return false; }
-
-            if (MFCreateMediaType(out var wanted) != 0) { Diagnostic = "Windows could not describe the sound"; return false; }
-            try
-            {
-                var major = MajorType; var audio = Audio; var sub = Subtype; var pcm = Float;
-                wanted.SetGUID(ref major, ref audio);
-                wanted.SetGUID(ref sub, ref pcm);
-                hr = reader.SetCurrentMediaType(FirstAudioStream, 0, wanted);
-                if (hr != 0) { Diagnostic = $"Windows could not decode its sound (0x{hr:X8})"; return false; }
-            }
-            finally { Marshal.ReleaseComObject(wanted); }
-
             hr = reader.GetCurrentMediaType(FirstAudioStream, out var type);
             if (hr != 0) { Diagnostic = $"Windows could not say how the sound is made (0x{hr:X8})"; return false; }
             try
@@ -138,6 +105,60 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
             Diagnostic = e.Message;
             return false;
         }
+    }
+
+    // A source reader on the file or the stream, giving floats from its first sound stream.
+    private IMFSourceReader? Connect()
+    {
+        int hr;
+        IMFSourceReader reader;
+        if (_stream is null)
+            hr = MFCreateSourceReaderFromURL(NameRules.ExactPath(_path), 0, out reader);
+        else
+        {
+            hr = MFCreateMFByteStreamOnStream(_stream, out nint byteStream);
+            if (hr != 0) { Diagnostic = $"Windows could not read the stream (0x{hr:X8})"; return null; }
+            try
+            {
+                if (_contentType is not null)
+                {
+                    // Released here rather than by the finalizer, which may run after MFShutdown.
+                    var wrapper = Marshal.GetObjectForIUnknown(byteStream);
+                    try
+                    {
+                        if (wrapper is IMFAttributes attributes)
+                        {
+                            var key = ContentType;
+                            attributes.SetString(ref key, _contentType);
+                        }
+                    }
+                    finally { Marshal.ReleaseComObject(wrapper); }
+                }
+                hr = MFCreateSourceReaderFromByteStream(byteStream, 0, out reader);
+            }
+            finally { Marshal.Release(byteStream); }
+        }
+        if (hr != 0 || reader is null)
+        {
+            Diagnostic = $"Windows has no decoder for it that could open it (0x{hr:X8})";
+            return null;
+        }
+        _reader = reader;
+        reader.SetStreamSelection(AllStreams, 0);
+        hr = reader.SetStreamSelection(FirstAudioStream, 1);
+        if (hr != 0) { Diagnostic = "it has no sound in it"; return null; }
+
+        if (MFCreateMediaType(out var wanted) != 0) { Diagnostic = "Windows could not describe the sound"; return null; }
+        try
+        {
+            var major = MajorType; var audio = Audio; var sub = Subtype; var pcm = Float;
+            wanted.SetGUID(ref major, ref audio);
+            wanted.SetGUID(ref sub, ref pcm);
+            hr = reader.SetCurrentMediaType(FirstAudioStream, 0, wanted);
+            if (hr != 0) { Diagnostic = $"Windows could not decode its sound (0x{hr:X8})"; return null; }
+        }
+        finally { Marshal.ReleaseComObject(wanted); }
+        return reader;
     }
 
     [DllImport("ole32.dll")] private static extern int PropVariantClear(nint variant);
@@ -180,7 +201,7 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
             Marshal.Release(samplePointer);
             try
             {
-                sample.ConvertToContiguousBuffer(out var buffer);
+                if (sample.ConvertToContiguousBuffer(out var buffer) != 0 || buffer is null) { _heldFrames = 0; continue; }
                 try
                 {
                     buffer.Lock(out nint data, out _, out uint length);
@@ -197,8 +218,7 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
                 finally { Marshal.ReleaseComObject(buffer); }
             }
             finally { Marshal.ReleaseComObject(sample); }
-            long start = (long)Math.Round(time / 1e7 * SampleRate);
-            _stamp = start;
+            long start = (long)Math.Round(time / 1e7 * SampleRate) + _shift;
             if (_dropUntil >= 0)
             {
                 // The first sample after a seek says where the reader really landed.
@@ -221,6 +241,17 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
             if (reader is null) return false;
             long target = (long)Math.Round(Math.Max(0, seconds) * SampleRate);
             if (_frames > 0) target = Math.Min(target, _frames);
+            if (target == 0)
+            {
+                // The start, from a reader made afresh: a seek there can lose a decoder's first frame.
+                Marshal.ReleaseComObject(reader);
+                _reader = null;
+                _heldFrames = _heldTaken = 0;
+                _ended = false;
+                _dropUntil = -1;
+                _frame = 0;
+                return Connect() is not null;
+            }
             // A little before the target, so a reader that lands after where it was asked still
             // starts before the frame wanted.
             long ask = Math.Max(0, target - SampleRate / 2);
@@ -251,20 +282,50 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
         if (Settled || _reader is null) return;
         var clock = System.Diagnostics.Stopwatch.StartNew();
         var scratch = new float[16384 * Channels];
+        const int Span = 4096, Probe = 256;
         lock (_gate)
         {
-            SeekTo(0);
+            if (_frame != 0 || _heldTaken != 0) SeekTo(0);
+            // A stretch from the middle, as the file read from its start gives it, for the seek to be checked against.
+            long middle = Math.Max(Span, _frames / 2);
+            var reference = new float[(2 * Span + Probe) * Channels];
             long counted = 0;
             int got;
             while ((got = Read(scratch, 16384)) > 0)
             {
+                long from = Math.Max(counted, middle - Span), to = Math.Min(counted + got, middle + Span + Probe);
+                if (to > from)
+                    Array.Copy(scratch, (from - counted) * Channels, reference, (from - middle + Span) * Channels, (to - from) * Channels);
                 counted += got;
                 if (clock.Elapsed > wait) { SeekTo(0); return; }
             }
             _frames = counted;
             Settled = true;
+            if (counted >= middle + Span + Probe) Calibrate(middle, reference, Span, Probe);
             SeekTo(0);
         }
+    }
+
+    // Seeks to the middle and finds where the sound that came really was: a decoder whose time
+    // stamps run behind its sound (as AAC's can, by its priming) has every later seek put right.
+    private void Calibrate(long middle, float[] reference, int span, int probe)
+    {
+        SeekTo((double)middle / SampleRate);
+        var landed = new float[probe * Channels];
+        if (Read(landed, probe) < probe) return;
+        long best = 0;
+        double least = double.MaxValue;
+        for (int shift = -span; shift <= span; shift++)
+        {
+            double worst = 0;
+            int at = (span + shift) * Channels;
+            for (int i = 0; i < landed.Length && worst < least; i++) worst = Math.Max(worst, Math.Abs(landed[i] - reference[at + i]));
+            if (worst < least) { least = worst; best = shift; }
+        }
+        // Only a clear match is taken; silence there proves nothing.
+        float loudest = 0;
+        foreach (var v in landed) loudest = Math.Max(loudest, Math.Abs(v));
+        if (loudest > 1e-3 && least < loudest / 100) _shift += best;
     }
 
     public bool Reopen(int sampleRate, int channels) => true; // the player converts

@@ -23,6 +23,8 @@ internal sealed class OggDecoder : ITrackDecoder
     private readonly object _gate = new();
     private Stream? _source;
     private VorbisReader? _vorbis;
+    private int _vorbisShift;       // how early NVorbis's seeks land, in frames
+    private long _vorbisBias;       // how far the position it reports is ahead of the frame it gives
 
     // Opus: the pages of the first stream, the decoder, and where reading is.
     private readonly List<Page> _pages = [];
@@ -56,7 +58,7 @@ internal sealed class OggDecoder : ITrackDecoder
         get
         {
             lock (_gate)
-                return _vorbis is { } v ? (double)v.SamplePosition / Math.Max(1, SampleRate) : (double)_frame / Math.Max(1, SampleRate);
+                return _vorbis is { } v ? (double)(v.SamplePosition - _vorbisBias) / Math.Max(1, SampleRate) : (double)_frame / Math.Max(1, SampleRate);
         }
     }
 
@@ -86,6 +88,8 @@ internal sealed class OggDecoder : ITrackDecoder
         {
             source.Position = 0;
             _vorbis = new VorbisReader(source, false);
+            // The identification header's short block size: NVorbis's seeks land half of one early.
+            if (first.Length > 28) _vorbisShift = (1 << (first[28] & 0x0F)) / 2;
             SampleRate = _vorbis.SampleRate;
             Channels = _vorbis.Channels;
             Diagnostic = "ready";
@@ -266,7 +270,14 @@ internal sealed class OggDecoder : ITrackDecoder
             if (_live) return false;
             if (_vorbis is { } v)
             {
-                try { v.SeekTo((long)Math.Round(Math.Max(0, seconds) * SampleRate), SeekOrigin.Begin); return true; }
+                try
+                {
+                    long frame = (long)Math.Round(Math.Max(0, seconds) * SampleRate);
+                    long ask = Math.Min(frame + _vorbisShift, v.TotalSamples);
+                    v.SeekTo(ask, SeekOrigin.Begin);
+                    _vorbisBias = ask - frame;
+                    return true;
+                }
                 catch { return false; }
             }
             if (_source is null) return false;

@@ -17,11 +17,13 @@ internal sealed class WasapiPlayback : IDisposable
     public delegate ITrackDecoder? DecoderOpener(int rate, int channels, out string why);
 
     private readonly object _lock = new();
-    private MMDevice? _device;
-    private WasapiPlayer? _player;
-    private WasapiRenderer? _renderer;
+    private volatile WasapiRenderer? _renderer;
     private ITrackDecoder? _decoder;
-    private bool _stopping;
+    private Thread? _thread;
+    private volatile bool _stop, _paused, _drained;
+    private readonly ManualResetEventSlim _wake = new();
+    private long _written;            // frames handed to the device
+    private volatile int _padding;    // of those, the ones it has not played yet
     private float _gain = 1f;
     private Func<AppleMusicPlayer.Effects?>? _effects;
 
@@ -55,20 +57,7 @@ internal sealed class WasapiPlayback : IDisposable
     internal event Action<bool>? Skipping;
 
     /// <summary>Where playback is, in seconds of the source.</summary>
-    public double Position
-    {
-        get
-        {
-            lock (_lock)
-            {
-                if (_renderer is not { } renderer || _player is not { } player) return 0;
-                long played;
-                try { played = player.GetPosition() / renderer.WaveFormat.BlockAlign; }
-                catch (Exception) { played = long.MaxValue; }
-                return renderer.SourceSecondsAt(played);
-            }
-        }
-    }
+    public double Position => _renderer is { } renderer ? renderer.SourceSecondsAt(Interlocked.Read(ref _written) - _padding) : 0;
 
     /// <summary>
     /// Opens the device (the default one when deviceId is null) and plays from the given second.
@@ -79,38 +68,97 @@ internal sealed class WasapiPlayback : IDisposable
     {
         lock (_lock)
         {
-            try
+            // The device is opened, fed and closed on a thread of its own, outside any apartment a
+            // caller's window lives in; Start waits for it to say whether it is playing.
+            bool? started = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() => Pump(path, useFactory, from, stream, deviceId, ok => { started = ok; ready.Set(); }))
             {
-                var device = OpenDevice(deviceId, out string why);
-                if (device is null) { Diagnostic = why; return false; }
-                _device = device;
-                var format = device.AudioClient.MixFormat;
-                var decoder = useFactory
-                    ? DecoderFactory?.Invoke(format.SampleRate, format.Channels, out why)
-                    : TrackDecoder.Open(path, stream, format.SampleRate, format.Channels, out why);
-                if (decoder is null) { Diagnostic = useFactory && DecoderFactory is null ? "there is nothing to play" : why; return false; }
-                _decoder = decoder;
-                if (from > 0) decoder.SeekTo(from);
-                var renderer = new WasapiRenderer(decoder, format) { Gain = _gain, Effects = _effects };
-                renderer.Skipping += skipping => Skipping?.Invoke(skipping);
-                _renderer = renderer;
-                var player = new WasapiPlayerBuilder().WithDevice(device).WithSharedMode().WithLatency(100).Build();
-                player.Init(renderer);
-                player.PlaybackStopped += (_, _) =>
+                IsBackground = true,
+                Name = "ExplorerNative sound output",
+            };
+            thread.SetApartmentState(ApartmentState.MTA);
+            _thread = thread;
+            thread.Start();
+            ready.Wait();
+            return started == true;
+        }
+    }
+
+    // Opens the device and the decoder, then keeps the device's buffer filled until stopped.
+    private void Pump(string path, bool useFactory, double from, IStream? stream, string? deviceId, Action<bool> started)
+    {
+        MMDevice? device = null;
+        AudioClient? client = null;
+        try
+        {
+            device = OpenDevice(deviceId, out string why);
+            if (device is null) { Diagnostic = why; started(false); return; }
+            client = device.AudioClient;
+            var format = client.MixFormat;
+            var decoder = useFactory
+                ? DecoderFactory?.Invoke(format.SampleRate, format.Channels, out why)
+                : TrackDecoder.Open(path, stream, format.SampleRate, format.Channels, out why);
+            if (decoder is null) { Diagnostic = useFactory && DecoderFactory is null ? "there is nothing to play" : why; started(false); return; }
+            _decoder = decoder;
+            if (from > 0) decoder.SeekTo(from);
+            var renderer = new WasapiRenderer(decoder, format) { Gain = _gain, Effects = _effects };
+            renderer.Skipping += skipping => Skipping?.Invoke(skipping);
+            // A fifth of a second of buffer, in 100-nanosecond units.
+            client.Initialize(AudioClientShareMode.Shared, AudioClientStreamFlags.None, 2_000_000, 0, format, Guid.Empty);
+            var render = client.AudioRenderClient;
+            int size = client.BufferSize, block = format.BlockAlign;
+            var bytes = new byte[size * block];
+            _renderer = renderer;
+            Diagnostic = $"playing on {device.FriendlyName} at {format.SampleRate} hertz";
+            bool running = false, finished = false;
+            started(true);
+            while (!_stop)
+            {
+                if (_paused)
                 {
-                    // Only the sound running out is a finish; a stop asked for is not.
-                    if (!_stopping && renderer.Ended) Finished?.Invoke();
-                };
-                _player = player;
-                player.Play();
-                Diagnostic = $"playing on {device.FriendlyName} at {format.SampleRate} hertz";
-                return true;
+                    if (running) { client.Stop(); running = false; }
+                    _wake.Wait(50);
+                    _wake.Reset();
+                    continue;
+                }
+                int padding = client.CurrentPadding;
+                _padding = padding;
+                int free = size - padding;
+                if (free > 0 && !_drained)
+                {
+                    int frames = renderer.Read(bytes, 0, free * block) / block;
+                    if (frames > 0)
+                    {
+                        var into = render.GetBuffer(frames);
+                        Marshal.Copy(bytes, 0, into, frames * block);
+                        render.ReleaseBuffer(frames, AudioClientBufferFlags.None);
+                        Interlocked.Add(ref _written, frames);
+                        finished = false;
+                    }
+                    if (renderer.Ended) _drained = true;
+                }
+                if (!running) { client.Start(); running = true; }
+                // The sound has run out once the device has played all it was given.
+                if (_drained && padding == 0 && !finished)
+                {
+                    finished = true;
+                    Finished?.Invoke();
+                }
+                _wake.Wait(10);
+                _wake.Reset();
             }
-            catch (Exception e)
-            {
-                Diagnostic = e is COMException com ? $"the sound device could not be used (0x{com.HResult:X8})" : e.Message;
-                return false;
-            }
+            if (running) client.Stop();
+        }
+        catch (Exception e)
+        {
+            Diagnostic = e is COMException com ? $"the sound device could not be used (0x{com.HResult:X8})" : e.Message;
+            started(false);
+        }
+        finally
+        {
+            try { client?.Dispose(); } catch (Exception) { }
+            try { device?.Dispose(); } catch (Exception) { }
         }
     }
 
@@ -157,41 +205,36 @@ internal sealed class WasapiPlayback : IDisposable
 
     public void Pause()
     {
-        lock (_lock) { _player?.Pause(); }
+        _paused = true;
+        _wake.Set();
     }
 
     public void Resume()
     {
-        lock (_lock)
-        {
-            if (_player is { } player && player.PlaybackState != PlaybackState.Playing) player.Play();
-        }
+        _paused = false;
+        _wake.Set();
     }
 
     public void SeekTo(double seconds)
     {
-        lock (_lock)
-        {
-            if (_renderer is not { } renderer || _player is not { } player) return;
-            renderer.Seek(seconds);
-            // A player that ran out and stopped is started again for the sound after the seek.
-            if (player.PlaybackState == PlaybackState.Stopped) player.Play();
-        }
+        if (_renderer is not { } renderer) return;
+        renderer.Seek(seconds);
+        // A player that ran out plays again from the new place.
+        _drained = false;
+        _wake.Set();
     }
 
     public void Dispose()
     {
+        _stop = true;
+        _wake.Set();
+        var thread = _thread;
+        if (thread is not null && thread != Thread.CurrentThread) thread.Join(2000);
         lock (_lock)
         {
-            _stopping = true;
-            try { _player?.Stop(); } catch (Exception) { }
-            try { _player?.Dispose(); } catch (Exception) { }
-            _player = null;
             try { _decoder?.Dispose(); } catch (Exception) { }
             _decoder = null;
             _renderer = null;
-            _device?.Dispose();
-            _device = null;
         }
     }
 }
