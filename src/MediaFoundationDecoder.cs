@@ -23,11 +23,11 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
     private static readonly Guid Float = new("00000003-0000-0010-8000-00AA00389B71");
     private static readonly Guid SamplesPerSecond = new("5faeeae7-0290-4c31-9e8a-c534f68d9dba");
     private static readonly Guid ChannelCount = new("37e48bf5-645e-4c5b-89de-ada9e29b696a");
+    private static readonly Guid BitsPerSample = new("f2deb57f-40fa-4764-aa33-ed4f2d1ff669");
     private static readonly Guid Duration_ = new("6c990d33-bb8e-477a-8598-0d5d96fcd88a"); // MF_PD_DURATION
     private static readonly Guid ContentType = new("fc358289-3cb6-460c-a424-b6681260375a"); // MF_BYTESTREAM_CONTENT_TYPE
 
     [DllImport("mfplat.dll")] private static extern int MFStartup(int version, int flags);
-    [DllImport("mfplat.dll")] private static extern int MFShutdown();
     [DllImport("mfplat.dll")] private static extern int MFCreateMediaType(out IMFMediaType type);
     [DllImport("mfplat.dll")]
     private static extern int MFCreateMFByteStreamOnStream([MarshalAs(UnmanagedType.Interface)] IStream stream, out nint byteStream);
@@ -36,13 +36,14 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
     [DllImport("mfreadwrite.dll")]
     private static extern int MFCreateSourceReaderFromByteStream(nint byteStream, nint attributes, out IMFSourceReader reader);
 
+    private static readonly Lazy<bool> Started = new(() => MFStartup(MF_VERSION, 0) == 0);
+
     private readonly object _gate = new();
     private IMFSourceReader? _reader;
     private string _path = "";
     private IStream? _stream;
     private string? _contentType;
     private long _shift;             // frames a time stamp after a seek is behind the sound it comes with
-    private bool _started;
     private float[] _held = [];      // decoded frames not yet handed out
     private int _heldFrames, _heldTaken;
     private long _frame;             // the next frame Read hands out
@@ -56,6 +57,9 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
     public double Duration => SampleRate > 0 ? (double)_frames / SampleRate : 0;
     public double Position { get { lock (_gate) return SampleRate > 0 ? (double)_frame / SampleRate : 0; } }
 
+    /// <summary>How many bits a sample the file itself holds, where it says; 0 when it does not (a lossy codec).</summary>
+    public int NativeBits { get; private set; }
+
     /// <summary>Whether the length was counted frame by frame rather than taken from the file's header.</summary>
     public bool Settled { get; private set; }
 
@@ -67,12 +71,20 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
     {
         try
         {
-            _started = MFStartup(MF_VERSION, 0) == 0;
+            // Started once for the whole run and never shut down: a shutdown while Windows' decoders
+            // still wind down their own threads can stall for good.
+            _ = Started.Value;
             _path = path;
             _stream = stream;
             _contentType = contentType;
             if (Connect() is not { } reader) return false;
             int hr;
+            if (reader.GetNativeMediaType(FirstAudioStream, 0, out var native) == 0 && native is not null)
+            {
+                var bits = BitsPerSample;
+                if (native.GetUINT32(ref bits, out uint b) == 0) NativeBits = (int)b;
+                Marshal.ReleaseComObject(native);
+            }
             hr = reader.GetCurrentMediaType(FirstAudioStream, out var type);
             if (hr != 0) { Diagnostic = $"Windows could not say how the sound is made (0x{hr:X8})"; return false; }
             try
@@ -107,8 +119,17 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
         }
     }
 
+    // One reader is made or read at a time: two at once can stall each other for good (as they
+    // do under Wine's Media Foundation). Each call is short, so readers in turn lose little.
+    private static readonly object Making = new();
+
     // A source reader on the file or the stream, giving floats from its first sound stream.
     private IMFSourceReader? Connect()
+    {
+        lock (Making) return ConnectOne();
+    }
+
+    private IMFSourceReader? ConnectOne()
     {
         int hr;
         IMFSourceReader reader;
@@ -190,7 +211,10 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
         if (reader is null || _ended) return false;
         while (true)
         {
-            int hr = reader.ReadSample(FirstAudioStream, 0, out _, out int flags, out long time, out nint samplePointer);
+            int hr, flags;
+            long time;
+            nint samplePointer;
+            lock (Making) hr = reader.ReadSample(FirstAudioStream, 0, out _, out flags, out time, out samplePointer);
             if (hr != 0) { Diagnostic = $"Windows stopped decoding (0x{hr:X8})"; _ended = true; return false; }
             if (samplePointer == 0)
             {
@@ -262,7 +286,8 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
                 Marshal.WriteInt16(variant, 0, 20); // VT_I8
                 Marshal.WriteInt64(variant, 8, (long)(ask * 1e7 / SampleRate));
                 var format = Guid.Empty;
-                if (reader.SetCurrentPosition(ref format, variant) != 0) return false;
+                lock (Making)
+                    if (reader.SetCurrentPosition(ref format, variant) != 0) return false;
             }
             finally { Marshal.FreeCoTaskMem(variant); }
             _heldFrames = _heldTaken = 0;
@@ -313,19 +338,25 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
         SeekTo((double)middle / SampleRate);
         var landed = new float[probe * Channels];
         if (Read(landed, probe) < probe) return;
+        var errors = new double[2 * span + 1];
         long best = 0;
         double least = double.MaxValue;
         for (int shift = -span; shift <= span; shift++)
         {
             double worst = 0;
             int at = (span + shift) * Channels;
-            for (int i = 0; i < landed.Length && worst < least; i++) worst = Math.Max(worst, Math.Abs(landed[i] - reference[at + i]));
+            for (int i = 0; i < landed.Length; i++) worst = Math.Max(worst, Math.Abs(landed[i] - reference[at + i]));
+            errors[shift + span] = worst;
             if (worst < least) { least = worst; best = shift; }
         }
-        // Only a clear match is taken; silence there proves nothing.
+        // Only a clear match is taken: silence, or a sound that repeats (a steady tone matches
+        // itself a period away), proves nothing.
         float loudest = 0;
         foreach (var v in landed) loudest = Math.Max(loudest, Math.Abs(v));
-        if (loudest > 1e-3 && least < loudest / 100) _shift += best;
+        if (loudest <= 1e-3 || least >= loudest / 100) return;
+        for (int shift = -span; shift <= span; shift++)
+            if (Math.Abs(shift - best) > 8 && errors[shift + span] < least * 4 + loudest / 200) return;
+        _shift += best;
     }
 
     public bool Reopen(int sampleRate, int channels) => true; // the player converts
@@ -335,7 +366,6 @@ internal sealed class MediaFoundationDecoder : ITrackDecoder
         lock (_gate)
         {
             if (_reader is not null) { try { Marshal.ReleaseComObject(_reader); } catch { } _reader = null; }
-            if (_started) { _started = false; try { MFShutdown(); } catch { } }
         }
     }
 
