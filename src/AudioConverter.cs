@@ -329,7 +329,7 @@ internal static class AudioConverter
         return left;
     }
 
-    /// <summary>A job for each file, with the ones whose target name is taken among Clashing.</summary>
+    /// <summary>A job for each file, with the ones whose target name is taken also among Clashing.</summary>
     public static ConvertPlan Plan(List<string> files, AudioFormatChoice choice, GoogleDrive? drive)
     {
         var plan = new ConvertPlan();
@@ -340,7 +340,7 @@ internal static class AudioConverter
             var exact = NameRules.ExactPath(target);
             // Two sources of the same name (song.mp3 and song.wav) want the same target: the second clashes.
             if (plan.Claimed.Contains(target) || File.Exists(exact) || Directory.Exists(exact)) plan.Clashing.Add(job);
-            else plan.Jobs.Add(job);
+            plan.Jobs.Add(job);
             plan.Claimed.Add(target);
         }
         return plan;
@@ -350,11 +350,13 @@ internal static class AudioConverter
     public static List<ConvertJob> Resolve(ConvertPlan plan, FileOperations.ConflictChoice answer, out int skipped,
         GoogleDrive? drive)
     {
-        var jobs = new List<ConvertJob>(plan.Jobs);
+        var jobs = new List<ConvertJob>();
         skipped = 0;
-        var claimed = new HashSet<string>(plan.Jobs.Select(j => j.Target), StringComparer.OrdinalIgnoreCase);
-        foreach (var job in plan.Clashing)
+        var clashing = new HashSet<ConvertJob>(plan.Clashing);
+        var claimed = new HashSet<string>(plan.Jobs.Where(j => !clashing.Contains(j)).Select(j => j.Target), StringComparer.OrdinalIgnoreCase);
+        foreach (var job in plan.Jobs)
         {
+            if (!clashing.Contains(job)) { jobs.Add(job); continue; }
             var exact = NameRules.ExactPath(job.Target);
             bool folder = Directory.Exists(exact);
             switch (answer)

@@ -94,7 +94,7 @@ public sealed class AudioEditingTests
         File.WriteAllBytes(Path.Combine(folder, "a.flac"), [1]);          // a's target is taken
         Directory.CreateDirectory(Path.Combine(folder, "c.flac"));          // c's target is a folder
         var plan = AudioConverter.Plan([a, b, bAiff, c], AudioFormats.ById("flac"), null);
-        CollectionAssert.AreEquivalent(new[] { b }, plan.Jobs.Select(j => j.Source).ToArray());
+        CollectionAssert.AreEqual(new[] { a, b, bAiff, c }, plan.Jobs.Select(j => j.Source).ToArray());
         CollectionAssert.AreEquivalent(new[] { a, bAiff, c }, plan.Clashing.Select(j => j.Source).ToArray());
 
         var skip = AudioConverter.Resolve(plan, FileOperations.ConflictChoice.Skip, out int skipped, null);
