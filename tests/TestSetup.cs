@@ -6,12 +6,19 @@ public static class TestSetup
 {
     public static readonly string SpeechLog = Path.Combine(Path.GetTempPath(), "explorer-native-tests-speech.log");
 
+    private static KeptSettings? _kept;
+
     [AssemblyInitialize]
     public static void Begin(TestContext _)
     {
         File.Delete(SpeechLog);
         Environment.SetEnvironmentVariable("EXPLORERNATIVE_SPEECHLOG", SpeechLog);
+        // The windows the tests open save settings as the program does; this account's own come back afterwards.
+        _kept = new KeptSettings();
     }
+
+    [AssemblyCleanup]
+    public static void End() => _kept?.Dispose();
 
     /// <summary>The sentences said since the given count of lines.</summary>
     public static List<string> SaidSince(int lines) =>
