@@ -181,10 +181,10 @@ namespace ExplorerNative
                     0xFFFFFFFDu => $"{drive} was not formatted",
                     _           => $"{drive} formatted",
                 };
-                ShowStatus(said);
                 RestoreListFocus();
-                // Show the drive as it is now.
+                // Show the drive as it is now; the answer goes after, so the new listing's status does not hide it.
                 if (IsDrivesView) _ = NavigateAsync(DrivesPath, drive + Path.DirectorySeparatorChar);
+                ShowStatus(said);
             }
             catch (Exception ex)
             {

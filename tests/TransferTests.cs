@@ -295,6 +295,22 @@ public sealed class TransferTests
         timer.Start();
     }
 
+    [STATestMethod]
+    public void FormatSaysHowItEnded()
+    {
+        using var form = Open("::drives");
+        var list = ShownList(form);
+        Assert.IsTrue(WaitFor(() => list.VirtualListSize >= 2));
+        int z = Rows(list).FindIndex(r => r.StartsWith("Z,"));
+        list.SelectedIndices.Clear();
+        list.SelectedIndices.Add(z);
+        list.FocusedItem = list.Items[z];
+        Commands.Find("format")!.Run([]);
+        // Wine's SHFormatDrive formats nothing and says so.
+        var status = Controls(form).OfType<StatusStrip>().Single();
+        Assert.AreEqual("Z: was not formatted", status.Items[0].Text);
+    }
+
     private static bool PromptOpen() => Application.OpenForms.OfType<PromptForm>().Any();
 
     [DllImport("user32.dll")] private static extern bool PostMessage(nint hwnd, int message, nint wParam, nint lParam);
