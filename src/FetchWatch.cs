@@ -15,5 +15,16 @@ internal sealed class FetchWatch : IDisposable
     /// <summary>The file being fetched now; empty between files.</summary>
     public string Current { get; internal set; } = "";
 
-    public void Dispose() => throw new NotImplementedException("Google Drive");
+    /// <summary>Bytes of the current file handed out so far, taken back if it starts again.</summary>
+    internal long ServedOfCurrent { get; set; }
+
+    /// <summary>Takes the watch off the drive that counts for it.</summary>
+    internal Action? Stop { get; set; }
+
+    public void Dispose()
+    {
+        var stop = Stop;
+        Stop = null;
+        stop?.Invoke();
+    }
 }

@@ -84,8 +84,10 @@ internal static class Program
         };
         if (FileServers.EnsureKeys(_settings)) TrySave(_settings);
         _servers.Apply(_settings, false);
+        StartDrive(form);
         form.Load += (_, _) =>
         {
+            _drive?.Begin();
             _hotkeys = new HotkeyWindow();
             RegisterHotkeys();
             new Thread(Listen) { IsBackground = true, Name = "Requests from other starts" }.Start();
@@ -239,6 +241,7 @@ internal static class Program
         bool saved = TrySave(settings);
         _settings = settings;
         _form?.ApplyNewSettings(settings);
+        ApplyDrive(settings);
         if (_servers is not null)
         {
             _servers.UseTailscale = settings.FileServersUseTailscale;
@@ -284,20 +287,98 @@ internal static class Program
         Environment.Exit(0);
     }
 
-    /// <summary>Whether to go ahead while Google Drive still has work it has not sent.</summary>
-    public static bool ConfirmUnsavedDrive(string happening, string question)
-    {
-        if (_form?.Drive is null) return true;
-        throw new NotImplementedException("Google Drive");
-    }
-
     private static void Shutdown()
     {
+        StopDrive();
         try { AppleMusicPlayer.Shutdown(); } catch (Exception e) { LogError(e); }
         _servers?.Dispose();
         _hotkeys?.DestroyHandle();
         if (_tray is not null) { _tray.Visible = false; _tray.Dispose(); }
         try { _mutex?.ReleaseMutex(); } catch (ApplicationException) { }
+    }
+
+    // ---------------------------------------------------------------- Google Drive
+
+    private static GoogleDrive? _drive;
+
+    /// <summary>
+    /// Makes Google Drive when it is switched on and hands it to the window. Its letter is the
+    /// one the settings name, or the first free one from G on, which is then kept.
+    /// </summary>
+    private static void StartDrive(MainForm form)
+    {
+        if (!_settings.GoogleDriveEnabled || _drive is not null) return;
+        string letter = GoogleDrive.NormalLetter(_settings.GoogleDriveLetter) ?? GoogleDrive.FreeLetter();
+        if (letter != _settings.GoogleDriveLetter)
+        {
+            _settings.GoogleDriveLetter = letter;
+            TrySave(_settings);
+        }
+        var drive = _drive = new GoogleDrive(_settings.GoogleDriveServer, letter)
+        {
+            Said = (id, sentence) => OnWindow(form, () => form.AnnounceOperation(id, sentence)),
+        };
+        drive.LetterShownChanged += shown => OnWindow(form, () =>
+        {
+            if (shown) form.RefreshIfShowingDrive(drive.Letter!);
+            else form.RefreshDrivesList();
+        });
+        form.Drive = drive;
+    }
+
+    /// <summary>Runs on the window's thread once the window is there; before that, not at all.</summary>
+    private static void OnWindow(MainForm form, Action action)
+    {
+        try { if (form.IsHandleCreated && !form.IsDisposed) form.BeginInvoke(action); }
+        catch (InvalidOperationException) { }
+    }
+
+    /// <summary>Follows changed settings: Drive starts, stops, moves letter or changes server.</summary>
+    private static void ApplyDrive(Settings settings)
+    {
+        if (_form is not { IsDisposed: false } form) return;
+        if (_drive is { } running)
+        {
+            bool serverChanged = !string.Equals(running.Server, settings.GoogleDriveServer, StringComparison.OrdinalIgnoreCase);
+            // A sign-in belongs to the server it was made with; signing out stops Drive until the next sign-in.
+            bool signedOut = running.SignedIn && !GoogleDrive.HasSavedSignIn;
+            if (serverChanged) GoogleDrive.ForgetSignIn();
+            if (!settings.GoogleDriveEnabled || serverChanged || signedOut)
+            {
+                StopDrive();
+                form.Drive = null;
+                form.RefreshDrivesList();
+                if (!settings.GoogleDriveEnabled || signedOut) return;
+            }
+            else if (GoogleDrive.NormalLetter(settings.GoogleDriveLetter) is { } to && to != running.Letter)
+            {
+                string from = running.Letter!;
+                running.MoveLetter(to);
+                form.DriveLetterMoved(from, to);
+                return;
+            }
+            else return;
+        }
+        StartDrive(form);
+        _drive?.Begin();
+    }
+
+    private static void StopDrive()
+    {
+        _drive?.Dispose();
+        _drive = null;
+    }
+
+    /// <summary>Whether to go ahead while Google Drive still has work it has not sent.</summary>
+    public static bool ConfirmUnsavedDrive(string happening, string question)
+    {
+        if (_form?.Drive is not { } drive) return true;
+        int unsent = drive.Unsent;
+        if (unsent <= 0) return true;
+        string what = unsent == 1 ? "a file" : $"{unsent:N0} files";
+        return MessageBox.Show(_form,
+            $"Google Drive is still sending {what}. If Explorer Native {happening} now, what has not gone up is lost. {question}",
+            "Google Drive", MessageBoxButtons.YesNo, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button2) == DialogResult.Yes;
     }
 
     // ---------------------------------------------------------------- the tray and keys

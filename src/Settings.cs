@@ -34,6 +34,12 @@ public partial class Settings
     public bool GoogleDriveEnabled { get; set; }
     public string GoogleDriveLetter { get; set; } = "";
     public List<DriveSyncPair> DriveSyncPairs { get; set; } = [];
+    /// <summary>
+    /// Where Google Drive is asked: Google's own API host, whose sign-in goes to Google's sign-in
+    /// hosts. Any other address (such as a stand-in at http://127.0.0.1:PORT) serves the API, the
+    /// uploads and the sign-in all from itself.
+    /// </summary>
+    public string GoogleDriveServer { get; set; } = GoogleAuth.GoogleApiHost;
 
     public string AudioOutputDeviceId { get; set; } = "";
     public int AudioPrefetchKilobytes { get; set; } = 512;
