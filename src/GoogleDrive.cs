@@ -521,7 +521,6 @@ public sealed class GoogleDrive : IDisposable
         }
         // Drive copies files only, so a folder is made again and what is in it copied into it.
         var made = await Client.Create(into, name, DriveClient.FolderType, null, token).ConfigureAwait(false);
-        report?.OnCopied?.Invoke(name, 0);
         int count = 1;
         foreach (var child in await Client.Children(item.Id, false, token).ConfigureAwait(false))
         {

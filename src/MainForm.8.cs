@@ -322,7 +322,7 @@ public sealed partial class MainForm : Form
             var progress = new TransferProgress(tally.BytesDone, tally.BytesTotal,
                 tally.FilesDone, tally.FilesTotal, tally.CurrentItem,
                 elapsed.TotalSeconds > 0.5 ? tally.BytesDone / elapsed.TotalSeconds : 0,
-                elapsed, false, 2097152L, false, false, null, null);
+                elapsed, false, 2097152L, false, true, null, null);
             try
             {
                 if (window.IsHandleCreated) window.BeginInvoke(() => window.Update(progress));
@@ -444,8 +444,8 @@ public sealed partial class MainForm : Form
         long inFlightDone = 0; string inFlightName = "";
         var report = new DriveCopyReport
         {
-            OnStarting = (name) => { inFlightName = name; inFlightDone = 0; },
-            OnCopied = (_, size) => inFlightDone += size,
+            OnStarting = (name) => { inFlightName = name; Interlocked.Exchange(ref inFlightDone, 0); },
+            OnCopied = (_, size) => { Interlocked.Add(ref inFlightDone, size); Interlocked.Add(ref bytesDone, size); Interlocked.Increment(ref filesDone); },
             OnFailed = (_, _) => { },
         };
 
@@ -463,7 +463,7 @@ public sealed partial class MainForm : Form
                 bytesDone, bytesTotal,
                 filesDone, known ? filesTotal : handled,
                 current, rate.Observe(bytesDone, clock.Elapsed), clock.Elapsed, false,
-                2097152L, false, false, null, null));
+                2097152L, false, true, null, null));
         }
 
         void Report(string item)
