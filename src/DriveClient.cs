@@ -155,6 +155,17 @@ internal sealed class DriveClient
         return found;
     }
 
+    /// <summary>A folder's items that are not trashed, each with its checksum (none for folders and documents).</summary>
+    public async Task<List<(DriveFound Item, string? Md5)>> ChildrenWithChecksums(string folderId, CancellationToken token)
+    {
+        var found = new List<(DriveFound, string?)>();
+        await Pages(InParents(folderId) + " and trashed = false", "folder,name", "", page =>
+        {
+            foreach (var file in page) found.Add((Found(file), Text(file, "md5Checksum")));
+        }, token).ConfigureAwait(false);
+        return found;
+    }
+
     /// <summary>The query clause for the items in a folder.</summary>
     public static string InParents(string folderId) => "'" + Quote(folderId) + "' in parents";
 

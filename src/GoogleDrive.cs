@@ -121,19 +121,15 @@ public sealed class GoogleDrive : IDisposable
         var token = _lifetime.Token;
         try
         {
-            if (!HasSavedSignIn)
+            if (!HasSavedSignIn && !await SignInAsync(token).ConfigureAwait(false)) return;
+            try { _rootId = await Client.RootId(token).ConfigureAwait(false); }
+            catch (GoogleSignInRequiredException)
             {
-                if (GoogleAuth.Credentials(CredentialsDirectory) is null)
-                {
-                    Say("drive.signin", "Google Drive is switched on, but no Google client is set up. Add its ID and secret in Preferences, Google Drive, then sign in");
-                    return;
-                }
-                Say("drive.signin", "Sign in to Google in your browser");
-                await GoogleAuth.SignInAsync(_server, CredentialsDirectory, token).ConfigureAwait(false);
-                Say("drive.signin", "Signed in to Google Drive");
+                // The sign-in saved before is no longer taken: the browser is asked again.
+                if (!await SignInAsync(token).ConfigureAwait(false)) return;
+                _rootId = await Client.RootId(token).ConfigureAwait(false);
             }
             SignedIn = true;
-            _rootId = await Client.RootId(token).ConfigureAwait(false);
             await RefreshQuota(token).ConfigureAwait(false);
             _mount = new DriveMount(this);
             if (_mount.Mount(Letter!) is { } problem) Say("drive.letter", problem);
@@ -153,6 +149,20 @@ public sealed class GoogleDrive : IDisposable
 
     /// <summary>Starts Drive's work without waiting for it.</summary>
     internal void Begin() => _ = StartAsync();
+
+    /// <summary>Signs in through the browser; false (having said why) when there is no Google client to sign in as.</summary>
+    private async Task<bool> SignInAsync(CancellationToken token)
+    {
+        if (GoogleAuth.Credentials(CredentialsDirectory) is null)
+        {
+            Say("drive.signin", "Google Drive is switched on, but no Google client is set up. Add its ID and secret in Preferences, Google Drive, then sign in");
+            return false;
+        }
+        Say("drive.signin", "Sign in to Google in your browser");
+        await GoogleAuth.SignInAsync(_server, CredentialsDirectory, token).ConfigureAwait(false);
+        Say("drive.signin", "Signed in to Google Drive");
+        return true;
+    }
 
     /// <summary>Takes Drive off its letter and stops all its work.</summary>
     public void Dispose()

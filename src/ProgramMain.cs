@@ -324,6 +324,11 @@ internal static class Program
             else form.RefreshDrivesList();
         });
         form.Drive = drive;
+        DriveMonitor.Current = new DriveMonitor(drive, _settings.DriveSyncPairs, pairs =>
+        {
+            _settings.DriveSyncPairs = pairs;
+            TrySave(_settings);
+        });
     }
 
     /// <summary>Runs on the window's thread once the window is there; before that, not at all.</summary>
@@ -350,21 +355,32 @@ internal static class Program
                 form.RefreshDrivesList();
                 if (!settings.GoogleDriveEnabled || signedOut) return;
             }
-            else if (GoogleDrive.NormalLetter(settings.GoogleDriveLetter) is { } to && to != running.Letter)
+            else
             {
-                string from = running.Letter!;
-                running.MoveLetter(to);
-                form.DriveLetterMoved(from, to);
+                // Pairs changed by an import are taken up by the running sync.
+                if (DriveMonitor.Current is { } monitor && PairsText(monitor.Pairs) != PairsText(settings.DriveSyncPairs))
+                    monitor.SetPairs(settings.DriveSyncPairs);
+                if (GoogleDrive.NormalLetter(settings.GoogleDriveLetter) is { } to && to != running.Letter)
+                {
+                    string from = running.Letter!;
+                    running.MoveLetter(to);
+                    form.DriveLetterMoved(from, to);
+                }
                 return;
             }
-            else return;
         }
         StartDrive(form);
         _drive?.Begin();
     }
 
+    private static string PairsText(IEnumerable<DriveSyncPair> pairs) => string.Join("\n", pairs.Select(p =>
+        string.Join("|", p.Id, p.LocalFolder, p.DriveFolderPath, p.Mode, p.Paused, p.CopyDeletes, p.WhenBothChanged,
+            p.IncludeSubfolders, p.SkipExtensions, p.DeleteAfterUpload, p.MaxFileMegabytes, string.Join(";", p.DriveOnlyFolders))));
+
     private static void StopDrive()
     {
+        DriveMonitor.Current?.Dispose();
+        DriveMonitor.Current = null;
         _drive?.Dispose();
         _drive = null;
     }

@@ -38,7 +38,7 @@ internal sealed class SyncHistoryForm : Form
         };
         list.SetLines(lines, followNewest: false);
         // Lines arrive newest first, so index 0 selects the newest entry.
-        list.SelectedIndex = 0;
+        if (lines.Count > 0) list.SelectedIndex = 0;
 
         Button close = new()
         {

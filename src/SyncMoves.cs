@@ -30,7 +30,7 @@ public static class SyncMoves
                 if (string.IsNullOrEmpty(before.RemoteId) || remote.ContainsKey(path)) continue;
                 // Only a file still here and unchanged since the last sync is moved.
                 if (!local.TryGetValue(path, out var there) || SyncPlanner.LocalChanged(there, before)) continue;
-                if (wants.TryGetValue(path, out var fate) && fate is SyncActionKind.Upload or SyncActionKind.DeleteLocal or SyncActionKind.Forget) continue;
+                if (wants.TryGetValue(path, out var fate) && fate is not (SyncActionKind.Upload or SyncActionKind.DeleteLocal or SyncActionKind.Forget)) continue;
                 // An id recorded against two paths is ambiguous, so neither of those paths is
                 // matched.
                 if (!departed.TryAdd(before.RemoteId, (path, before))) ambiguous.Add(before.RemoteId);
@@ -68,7 +68,7 @@ public static class SyncMoves
                 // The drive must still hold the same item at the old path.
                 if (!remote.TryGetValue(path, out var there) || there.Id != before.RemoteId) continue;
                 if (SyncPlanner.RemoteChanged(there, before)) continue;
-                if (wants.TryGetValue(path, out var fate) && fate is SyncActionKind.Download or SyncActionKind.DeleteRemote or SyncActionKind.Forget) continue;
+                if (wants.TryGetValue(path, out var fate) && fate is not (SyncActionKind.Download or SyncActionKind.DeleteRemote or SyncActionKind.Forget)) continue;
                 // Keyed by the size and time recorded here at the last sync.
                 var key = (before.LocalSize, before.LocalModifiedUtc);
                 if (!gone.TryGetValue(key, out var list)) gone[key] = list = [];

@@ -23,6 +23,9 @@ public sealed class GoogleDriveWindowTests
         return (form, drive);
     }
 
+    /// <summary>Lets the window finish what the last command started (a refresh, its speech) before it is closed.</summary>
+    private static void Settle() => StartTests.WaitFor(() => false, 2);
+
     /// <summary>Runs a command as a later start hands it over: the items given are selected first.</summary>
     private static void Run(MainForm form, string command, params string[] items) =>
         form.RunCommandFromOutside(Commands.Find(command)!, items);
@@ -39,8 +42,7 @@ public sealed class GoogleDriveWindowTests
         Run(form, "go", folder);
         Assert.IsTrue(StartTests.WaitFor(() => StartTests.Rows(list).SequenceEqual(["seen.txt"])), string.Join(",", StartTests.Rows(list)));
         Assert.IsNotNull(drive.KnownIdOf(folder + "\\seen.txt"), "Drive listed the folder as the window read it");
-        // The window settles (its selection and speech) before it is closed.
-        StartTests.WaitFor(() => false, 1);
+        Settle();
     }
 
     [STATestMethod]
@@ -60,22 +62,22 @@ public sealed class GoogleDriveWindowTests
         Assert.IsFalse(File.Exists(Path.Combine(disk, "bin-me.txt")));
         Run(form, "restore", Letter + "\\Trash\\bin-me.txt");
         Assert.IsTrue(StartTests.WaitFor(() => File.Exists(Path.Combine(disk, "bin-me.txt"))));
+        Settle();
     }
 
     [STATestMethod]
-    public void AFolderOnDriveIsSizedFromDrive()
+    public void AnEmptyingOfTheTrashLeftByAQuitIsCarriedOn()
     {
         var (form, drive) = Open();
         using var _ = form;
         using var __ = drive;
-        string folder = DriveStandIn.Shared.NewFolder(drive, "window-size");
-        Directory.CreateDirectory(Path.Combine(DriveStandIn.Shared.OnDisk(drive, folder), "box"));
-        File.WriteAllBytes(Path.Combine(DriveStandIn.Shared.OnDisk(drive, folder), "box", "k.bin"), new byte[2048]);
-        var list = StartTests.ShownList(form);
-        Run(form, "go", folder);
-        Assert.IsTrue(StartTests.WaitFor(() => StartTests.Rows(list).Contains("box")));
-        Run(form, "calculate-folder-size", folder + "\\box");
-        Assert.IsTrue(StartTests.WaitFor(() => list.Items[0].SubItems[1].Text.StartsWith("2 ")),
-            "the size shown is " + list.Items[0].SubItems[1].Text);
+        string folder = DriveStandIn.Shared.NewFolder(drive, "window-carry");
+        File.WriteAllText(Path.Combine(DriveStandIn.Shared.OnDisk(drive, folder), "old.txt"), "o");
+        Assert.IsTrue(drive.TrashPath(folder + "\\old.txt").GetAwaiter().GetResult());
+        // As a quit in the middle of emptying the trash leaves it for the next start.
+        CarryOnTransfers.Save([new CarryOnTransfers.Job(CarryOnTransfers.Kind.EmptyTrash, [], Letter, "")]);
+        form.CarryOnAfterRestart();
+        Assert.IsTrue(StartTests.WaitFor(() => Directory.GetFileSystemEntries(Path.Combine(DriveStandIn.Shared.Folder, "Trash")).Length == 0));
+        Settle();
     }
 }
