@@ -938,7 +938,7 @@ internal sealed class DriveMonitor : IDisposable
         {
             Directory.CreateDirectory(StateFolder);
             string path = StatePath(pairId), temp = path + ".tmp";
-            File.WriteAllText(temp, json.ToJsonString(), Encoding.UTF8);
+            File.WriteAllText(temp, json.ToJsonString(), new UTF8Encoding(false));
             File.Move(temp, path, overwrite: true);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)

@@ -14,7 +14,7 @@ internal sealed class DriveMonitorForm : Form
     private readonly ComboBox _mode = new() { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "How it syncs" };
     private readonly ComboBox _conflict = new() { DropDownStyle = ComboBoxStyle.DropDownList, AccessibleName = "When a file changed on both sides" };
     private readonly CheckBox _deletes = new() { Text = "Copy &deletions to the other side", AutoSize = true };
-    private readonly CheckBox _paused = new() { Text = "&Paused", AutoSize = true };
+    private readonly CheckBox _paused = new() { Text = "Pa&used", AutoSize = true };
     private readonly LineList _status = new() { AccessibleName = "What it did last", IntegralHeight = false };
     private readonly System.Windows.Forms.Timer _refresh = new() { Interval = 2000 };
     private bool _showing;
@@ -54,17 +54,22 @@ internal sealed class DriveMonitorForm : Form
         var syncNow = new Button { Text = "Sync &now", Location = new Point(208, 340), Size = new Size(104, 28) };
 
         int x = 330, w = 418;
+        // Each field's label comes just before it in the tab order, so its Alt key lands on the field.
+        var fields = new List<Control>();
         Control Field(string caption, Control field, int y)
         {
-            Controls.Add(new Label { Text = caption, AutoSize = true, Location = new Point(x, y) });
+            var label = new Label { Text = caption, AutoSize = true, Location = new Point(x, y) };
+            Controls.Add(label);
             field.SetBounds(x, y + 18, w, 24);
             Controls.Add(field);
+            fields.Add(label);
+            fields.Add(field);
             return field;
         }
         Field("Na&me:", _name, 12);
         Field("Folder on this &PC:", _local, 58);
         Field("Folder on &Google Drive, such as My Drive/Backup:", _drive, 104);
-        Field("How it &syncs:", _mode, 150);
+        Field("How it s&yncs:", _mode, 150);
         Field("When a file changed on &both sides:", _conflict, 196);
         _deletes.Location = new Point(x, 246);
         _paused.Location = new Point(x, 272);
@@ -78,9 +83,9 @@ internal sealed class DriveMonitorForm : Form
         CancelButton = cancel;
 
         Controls.AddRange([listLabel, _list, add, remove, syncNow, _deletes, _paused, history, statusLabel, _status, ok, cancel]);
-        TabIndexes([listLabel, _list, add, remove, syncNow, _name, _local, _drive, _mode, _conflict, _deletes, _paused, history, _status, ok, cancel]);
+        TabIndexes([listLabel, _list, add, remove, syncNow, .. fields, _deletes, _paused, history, statusLabel, _status, ok, cancel]);
 
-        _list.SelectedIndexChanged += (_, _) => ShowSelected();
+        _list.SelectedIndexChanged += (_, _) => { if (!_showing) ShowSelected(); };
         _name.TextChanged += (_, _) => Edit(p => p.Name = _name.Text.Trim());
         _local.TextChanged += (_, _) => Edit(p => p.LocalFolder = _local.Text.Trim());
         _drive.TextChanged += (_, _) => Edit(p => p.DriveFolderPath = _drive.Text.Trim());
@@ -180,7 +185,9 @@ internal sealed class DriveMonitorForm : Form
         change(pair);
         int at = _list.SelectedIndex;
         _showing = true;
+        // Replacing the row's text drops the pick, so it is put back without showing the fields again.
         _list.Items[at] = Describe(pair);
+        _list.SelectedIndex = at;
         _showing = false;
     }
 
@@ -230,14 +237,12 @@ internal sealed class DriveMonitorForm : Form
             BeginUpdate();
             Items.Clear();
             foreach (var line in lines) Items.Add(line);
-            if (picked is not null && lines.Contains(picked) && !(followNewest && atEnd))
-            {
-                SelectedIndex = lines.ToList().LastIndexOf(picked);
-                TopIndex = Math.Min(top, Math.Max(0, Items.Count - 1));
-            }
-            else if (followNewest && Items.Count > 0 && (Focused ? atEnd : true))
-                TopIndex = Items.Count - 1;
+            bool keep = picked is not null && lines.Contains(picked) && !(followNewest && atEnd);
+            if (keep) SelectedIndex = lines.ToList().LastIndexOf(picked!);
             EndUpdate();
+            // Where the list shows is set once it draws again.
+            if (keep) TopIndex = Math.Min(top, Math.Max(0, Items.Count - 1));
+            else if (followNewest && Items.Count > 0) TopIndex = Items.Count - 1;
         }
     }
 }

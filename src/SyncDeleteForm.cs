@@ -25,7 +25,7 @@ internal sealed class SyncDeleteForm : Form
         bool copies = pairs.Any(p => p.CopyDeletes);
         var question = new Label
         {
-            Text = (pairs.Count == 1 ? $"{names} is synced" : $"These are synced: {names}.")
+            Text = (pairs.Count == 1 ? $"{names} is synced." : $"These are synced: {names}.")
                 + $" Deleting it {here} stops the syncing." + (copies
                     ? $" Delete its copy {there} as well?"
                     : $" Its copy {there} is kept."),

@@ -49,6 +49,11 @@ internal sealed class DriveStandIn
     /// </summary>
     public static DriveStandIn Start(params string[] limits)
     {
+        // Stand-ins a run that never finished left behind are ended first.
+        lock (Markers)
+            if (Markers.Count == 0)
+                foreach (var stale in Directory.GetDirectories(@"Z:\tmp", "en-drive-*"))
+                    try { File.Delete(Path.Combine(stale, "alive")); } catch (IOException) { }
         string root = Path.Combine(@"Z:\tmp", "en-drive-" + Guid.NewGuid().ToString("N")[..10]);
         string folder = Path.Combine(root, "mydrive");
         Directory.CreateDirectory(folder);
