@@ -10,9 +10,6 @@ public sealed class GoogleDriveTests
 {
     private static DriveStandIn StandIn => DriveStandIn.Shared;
 
-    [AssemblyCleanup]
-    public static void StopStandIns() => DriveStandIn.StopAll();
-
     private static string Local(string name)
     {
         var folder = Directory.CreateTempSubdirectory("drive-" + name).FullName;

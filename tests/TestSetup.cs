@@ -18,7 +18,11 @@ public static class TestSetup
     }
 
     [AssemblyCleanup]
-    public static void End() => _kept?.Dispose();
+    public static void End()
+    {
+        DriveStandIn.StopAll();
+        _kept?.Dispose();
+    }
 
     /// <summary>The sentences said since the given count of lines.</summary>
     public static List<string> SaidSince(int lines) =>
