@@ -85,7 +85,7 @@ public static class SyncBackoff
     /// does not match.
     /// </summary>
     private static readonly Regex Status = new(
-        @"(?:^|failed |answered |status )(429|500|502|503|504)\b");
+        @"(?:^|failed |answered |status )(429|500|502|503|504)\b", RegexOptions.Compiled);
 
     /// <summary>How long to wait after a daily cap before trying again.</summary>
     public static readonly TimeSpan DailyLimitWait = TimeSpan.FromHours(1);
