@@ -57,6 +57,19 @@ public sealed class PreferencesTests
     }
 
     [STATestMethod]
+    public void ExportWritesTheSettingsWhereAsked()
+    {
+        var file = Path.Combine(NewFolder("export"), "mine.json");
+        using var form = StartTests.Open(NewFolder("exporting"), s => s.FontSize = 13);
+        StartTests.ShownList(form);
+        Dialogs.WhenWindow("Export settings", picker => Dialogs.OpenFile(picker, file));
+        Dialogs.CarryOnHere();
+        Commands.Find("export-settings")!.Run([]);
+        Assert.IsTrue(StartTests.WaitFor(() => File.Exists(file)), "nothing was exported");
+        Assert.IsTrue(StartTests.WaitFor(() => Settings.FromExportJson(File.ReadAllText(file), out _)?.FontSize == 13));
+    }
+
+    [STATestMethod]
     public void ImportFromPreferencesReplacesTheSettingsOnceAsked()
     {
         using var kept = new KeptSettings();
