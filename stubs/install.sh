@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
-# Builds the stand-ins for the Windows programs Wine lacks (robocopy.exe that can copy several
-# files at once, tar.exe) and puts them where the program looks for them: the Wine prefix's
-# system32. Run with WINEPREFIX set, after the prefix exists or to create it.
+# Gets the Wine prefix ready for the program: builds the stand-ins for the Windows programs Wine
+# lacks (robocopy.exe that can copy several files at once, tar.exe) and puts them where the
+# program looks for them, the prefix's system32; gives the forms' Segoe UI a font that exists; and
+# makes the HOME with an ALSA null device that wine runs with (.audiohome). Run with WINEPREFIX set.
 set -euo pipefail
 cd "$(dirname "$0")/.."
 : "${WINEPREFIX:?set WINEPREFIX to the Wine prefix the program runs in}"
@@ -17,3 +18,7 @@ for stub in robocopy tar; do
   # Wine would otherwise run its own robocopy from system32 in place of the file put there.
   wine reg add 'HKCU\Software\Wine\DllOverrides' /v "$stub.exe" /d native /f >/dev/null
 done
+# Wine has no Segoe UI, and its fallback for it is missing too.
+wine reg add 'HKCU\Software\Wine\Fonts\Replacements' /v 'Microsoft Sans Serif' /d 'Liberation Sans' /f >/dev/null
+# No sound card here: wine is run with HOME=$PWD/.audiohome, whose ALSA device plays into nothing.
+mkdir -p .audiohome && printf 'pcm.!default { type null }\n' > .audiohome/.asoundrc
