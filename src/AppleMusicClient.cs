@@ -14,8 +14,10 @@ namespace ExplorerNative;
 // sign-in page of ours can get one because Apple marks it HttpOnly.
 internal sealed class AppleMusicClient
 {
-    private const string AmpApi = "https://amp-api.music.apple.com";
-    private const string Home = "https://music.apple.com";
+    // Apple's own hosts, unless the settings AppleMusicWebService and AppleMusicWebPlayer name
+    // others: the start sets these from them.
+    internal static string AmpApi { get; set; } = "https://amp-api.music.apple.com";
+    internal static string Home { get; set; } = "https://music.apple.com";
 
     // The first reply says how many songs there are in all, so the rest of the pages are
     // asked for together rather than one after another.
@@ -455,7 +457,7 @@ internal sealed class AppleMusicClient
         await StartAsync(token).ConfigureAwait(false);
         if (station.IsLive) throw new AppleMusicException("Live radio can't be played yet. Stations based on songs and artists can.");
         // This one is POST and wants a body even when it's empty. It's at the amp-api host.
-        using var req = Request(HttpMethod.Post, "https://amp-api.music.apple.com/v1/me/stations/next-tracks/" + Uri.EscapeDataString(station.Id) + "?limit=10");
+        using var req = Request(HttpMethod.Post, AmpApi + "/v1/me/stations/next-tracks/" + Uri.EscapeDataString(station.Id) + "?limit=10");
         // The body is an empty JSON object sent with a JSON content type.
         req.Content = new StringContent("{}", Encoding.UTF8, "application/json");
         using var doc = await SendAsync(req, token).ConfigureAwait(false);
@@ -530,7 +532,7 @@ internal sealed class AppleMusicClient
     public async Task SetFavoriteAsync(string catalogId, bool favorite, CancellationToken token)
     {
         await StartAsync(token).ConfigureAwait(false);
-        var path = "https://amp-api.music.apple.com/v1/me/ratings/songs/" + Uri.EscapeDataString(catalogId);
+        var path = AmpApi + "/v1/me/ratings/songs/" + Uri.EscapeDataString(catalogId);
         using var req = Request(favorite ? HttpMethod.Put : HttpMethod.Delete, path);
         // Setting sends a rating of 1. Clearing is a DELETE with no body.
         if (favorite) req.Content = new StringContent("{\"type\":\"rating\",\"attributes\":{\"value\":1}}", Encoding.UTF8, "application/json");
@@ -559,7 +561,7 @@ internal sealed class AppleMusicClient
         var (id, type) = song.IsLibrary
             ? (song.Id, "library-songs")
             : ((song.CatalogId.Length > 0 ? song.CatalogId : song.Id), "songs");
-        using var req = Request(HttpMethod.Post, "https://amp-api.music.apple.com/v1/me/library/playlists/" + Uri.EscapeDataString(playlistId) + "/tracks");
+        using var req = Request(HttpMethod.Post, AmpApi + "/v1/me/library/playlists/" + Uri.EscapeDataString(playlistId) + "/tracks");
         req.Content = new StringContent(JsonSerializer.Serialize(new { data = new[] { new { id, type } } }), Encoding.UTF8, "application/json");
         using var resp = await SendAsync(req, token).ConfigureAwait(false);
     }
@@ -609,7 +611,7 @@ internal sealed class AppleMusicClient
     {
         await StartAsync(token).ConfigureAwait(false);
         // The song is named in the query string, and no body is sent.
-        using var req = Request(HttpMethod.Post, "https://amp-api.music.apple.com/v1/me/library?ids[songs]=" + Uri.EscapeDataString(catalogId));
+        using var req = Request(HttpMethod.Post, AmpApi + "/v1/me/library?ids[songs]=" + Uri.EscapeDataString(catalogId));
         using var resp = await SendAsync(req, token).ConfigureAwait(false);
     }
 
@@ -632,7 +634,7 @@ internal sealed class AppleMusicClient
     public async Task RemoveFromLibraryAsync(string libraryId, CancellationToken token)
     {
         await StartAsync(token).ConfigureAwait(false);
-        using var req = Request(HttpMethod.Delete, "https://amp-api.music.apple.com/v1/me/library/songs/" + Uri.EscapeDataString(libraryId));
+        using var req = Request(HttpMethod.Delete, AmpApi + "/v1/me/library/songs/" + Uri.EscapeDataString(libraryId));
         using var resp = await SendAsync(req, token).ConfigureAwait(false);
     }
 
@@ -645,7 +647,7 @@ internal sealed class AppleMusicClient
         var (id, type) = song.IsLibrary
             ? (song.Id, "library-songs")
             : ((song.CatalogId.Length > 0 ? song.CatalogId : song.Id), "songs");
-        using var req = Request(HttpMethod.Post, "https://amp-api.music.apple.com/v1/me/library/playlists");
+        using var req = Request(HttpMethod.Post, AmpApi + "/v1/me/library/playlists");
         req.Content = new StringContent(JsonSerializer.Serialize(new
         {
             attributes = new { name },

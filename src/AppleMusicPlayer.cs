@@ -1640,8 +1640,9 @@ internal static class AppleMusicPlayer
                     {
                         // _autoGen is set only when the list, a skip or Up next started the song.
                         // A song the user chose directly fails and is spoken, instead of being
-                        // skipped silently.
-                        if (generation == _autoGen)
+                        // skipped silently. One that began playing is not the one that failed:
+                        // the error is for the song queued after it, below.
+                        if (generation == _autoGen && Volatile.Read(ref _startedGen) != generation)
                         {
                             // A song the list went on to: skipped, and said.
                             _skips++;

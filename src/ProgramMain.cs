@@ -84,6 +84,8 @@ internal static class Program
             if (swept && _form is { IsDisposed: false, IsHandleCreated: true } shown) shown.BeginInvoke(shown.RefreshDrivesList);
         });
 
+        // Signed in before the window lists its first folders, so the drives list has Apple Music.
+        StartAppleMusic();
         var form = _form = new MainForm(_settings);
         AppleMusicPlayer.BindUiThread();
         AppleMusicPlayer.Say = form.AnnounceOperation;
@@ -265,6 +267,7 @@ internal static class Program
             _servers.Apply(settings, true);
         }
         AiHttp.Server = settings.AiServer;
+        ApplyAppleMusic(settings);
         RegisterHotkeys();
         return saved;
     }
@@ -457,8 +460,10 @@ internal static class Program
             case AudioAction.RestartTrack: return AppleMusicPlayer.SeekToStart();
             case AudioAction.NextTrack: return AppleMusicPlayer.SkipToNext();
             case AudioAction.PreviousTrack: return AppleMusicPlayer.SkipToPrevious();
-            case AudioAction.ToggleShuffle: return AppleMusicPlayer.ToggleShuffle();
-            case AudioAction.ToggleRepeat: return AppleMusicPlayer.CycleRepeat();
+            case AudioAction.ToggleShuffle: return KeepAppleModes(AppleMusicPlayer.ToggleShuffle());
+            case AudioAction.ToggleRepeat: return KeepAppleModes(AppleMusicPlayer.CycleRepeat());
+            case AudioAction.UpNext: ShowUpNext(); return null;
+            case AudioAction.Lyrics: ShowLyrics(); return null;
             case AudioAction.WhatIsPlaying: return AppleMusicPlayer.Describe();
             case AudioAction.SayElapsed: return AppleMusicPlayer.DescribeElapsed();
             case AudioAction.SayRemaining: return AppleMusicPlayer.DescribeRemaining();
@@ -514,23 +519,154 @@ internal static class Program
         if (_settings.SpeakEnabled) Speech.Speak(sentence);
     }
 
-    public static bool PlayAudioFile(string path) => Player.Play(path);
+    public static bool PlayAudioFile(string path)
+    {
+        bool taken = Player.Play(path);
+        // The in-app player takes over from Apple Music, or the keys would go on to that.
+        if (taken && AppleMusicPlayer.IsActive) AppleMusicPlayer.Stop();
+        return taken;
+    }
 
     public static void PrefetchAudioFile(string path) => Player.Prefetch(path);
 
     public static void CancelAudioPrepare() => _player?.CancelPrepare();
 
-    public static void PlayAppleMusic(string path) => throw new NotImplementedException("Apple Music");
+    // ---------------------------------------------------------------- Apple Music
 
-    public static void PlayAppleMusicNext(string path) => throw new NotImplementedException("Apple Music");
+    /// <summary>
+    /// Joins Apple Music to the start: Home's now-playing row asks the player, a list whose rest
+    /// arrives late grows the queue, the saved shuffle and repeat come back, and the saved
+    /// sign-in is taken up.
+    /// </summary>
+    internal static void StartAppleMusic()
+    {
+        AppleMusic.NowPlaying = () => (AppleMusicPlayer.CurrentPath, AppleMusicPlayer.IsActive && !AppleMusicPlayer.IsPlaying);
+        AppleMusic.WholeListArrived = AppleMusicPlayer.ListGrew;
+        AppleMusicPlayer.SetModes(_settings.AppleMusicShuffle,
+            Enum.TryParse(_settings.AppleMusicRepeat, true, out AppleMusicPlayer.RepeatMode repeat) ? repeat : AppleMusicPlayer.RepeatMode.Off);
+        ApplyAppleMusic(_settings);
+    }
 
-    public static void PlayAppleMusicList(List<string> songs, string? startingAt, bool shuffle, string announce) =>
-        throw new NotImplementedException("Apple Music");
+    /// <summary>
+    /// Points the client at the settings' addresses and signs in with their token. Another service
+    /// or another token is another sign-in: what was playing ends, and the player signs in anew.
+    /// </summary>
+    private static void ApplyAppleMusic(Settings settings)
+    {
+        var defaults = new Settings();
+        string api = Address(settings.AppleMusicWebService, defaults.AppleMusicWebService);
+        string home = Address(settings.AppleMusicWebPlayer, defaults.AppleMusicWebPlayer);
+        bool changed = false;
+        if (api != AppleMusicClient.AmpApi || home != AppleMusicClient.Home)
+        {
+            AppleMusicClient.AmpApi = api;
+            AppleMusicClient.Home = home;
+            changed = AppleMusic.Configure("");
+        }
+        if (AppleMusic.Configure(settings.AppleMusicToken ?? "") | changed) AppleMusicPlayer.SignInChanged();
 
-    public static void PlayAppleMusicListNext(List<string> songs, string? startingAt, string said, string saidIfIdle) =>
-        throw new NotImplementedException("Apple Music");
+        static string Address(string? given, string real) => given?.Trim().TrimEnd('/') is { Length: > 0 } address ? address : real;
+    }
 
-    public static void CycleAppleRepeat() => throw new NotImplementedException("Apple Music");
+    /// <summary>Whatever the in-app player has stops: Apple Music plays in its place.</summary>
+    private static void StopPlayerForApple()
+    {
+        if (_player is { Snapshot.HasTrack: true } player) player.Run(AudioAction.Stop);
+    }
+
+    /// <summary>The volume a first Apple Music song starts at; one already playing keeps its own.</summary>
+    private static int AppleVolume() => AppleMusicPlayer.IsActive ? -1 : _settings.AudioVolumePercent;
+
+    /// <summary>Plays one Apple Music song from its row; the rest of its folder follows.</summary>
+    public static void PlayAppleMusic(string path)
+    {
+        StopPlayerForApple();
+        if (AppleMusicPlayer.PlayRow(path, AppleVolume()))
+            SayAudio("Playing " + (AppleMusic.SpokenName(path) ?? Path.GetFileName(path)));
+    }
+
+    /// <summary>Puts a song right after the one playing, or plays it when nothing is.</summary>
+    public static void PlayAppleMusicNext(string path)
+    {
+        if (AppleMusicPlayer.PlayAfterCurrent(path) is { } said) SayAudio(said);
+        else PlayAppleMusic(path);
+    }
+
+    /// <summary>Plays an album's, a playlist's or an artist's songs as one list, in order or shuffled.</summary>
+    public static void PlayAppleMusicList(List<string> songs, string? startingAt, bool shuffle, string announce)
+    {
+        StopPlayerForApple();
+        if (AppleMusicPlayer.PlayList(songs, startingAt, shuffle, AppleVolume())) SayAudio(announce);
+    }
+
+    /// <summary>
+    /// Puts a list's songs after the one playing; with nothing playing they play now, and the
+    /// second sentence is said instead.
+    /// </summary>
+    public static void PlayAppleMusicListNext(List<string> songs, string? startingAt, string said, string saidIfIdle)
+    {
+        if (AppleMusicPlayer.IsActive && AppleMusicPlayer.PlayListAfterCurrent(songs)) SayAudio(said);
+        else PlayAppleMusicList(songs, startingAt, false, saidIfIdle);
+    }
+
+    /// <summary>Repeat off, all, this song: said, and kept for the next start.</summary>
+    public static void CycleAppleRepeat() => SayAudio(KeepAppleModes(AppleMusicPlayer.CycleRepeat()));
+
+    /// <summary>Keeps the player's shuffle and repeat in the settings, and hands back what was said.</summary>
+    private static string KeepAppleModes(string said)
+    {
+        string repeat = AppleMusicPlayer.Repeat.ToString();
+        if (_settings.AppleMusicShuffle != AppleMusicPlayer.Shuffle || _settings.AppleMusicRepeat != repeat)
+        {
+            _settings.AppleMusicShuffle = AppleMusicPlayer.Shuffle;
+            _settings.AppleMusicRepeat = repeat;
+            TrySave(_settings);
+        }
+        return said;
+    }
+
+    /// <summary>Up next: the songs still to play after the one playing, to play, move or take out.</summary>
+    private static void ShowUpNext()
+    {
+        if (_form is not { IsDisposed: false } form) return;
+        if (Application.OpenForms.OfType<UpNextForm>().FirstOrDefault() is { } open) { open.Activate(); return; }
+        using var dialog = new UpNextForm(SayApple);
+        BringForward();
+        dialog.ShowDialog(form);
+    }
+
+    /// <summary>The lyrics of the song playing, line by line, or why there are none.</summary>
+    private static async void ShowLyrics()
+    {
+        if (_form is not { IsDisposed: false } form) return;
+        if (Application.OpenForms.OfType<LyricsForm>().FirstOrDefault() is { } open) { open.Activate(); return; }
+        string path = AppleMusicPlayer.CurrentPath, name = AppleMusicPlayer.CurrentName;
+        if (path.Length == 0) { SayAudio("Nothing is playing"); return; }
+        List<string>? lines;
+        try
+        {
+            using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            lines = await AppleMusic.LyricsAsync(path, deadline.Token);
+        }
+        catch (AppleMusicException e) { SayApple("applemusic.failed", e.Message); return; }
+        catch (OperationCanceledException) { SayApple("applemusic.failed", "Apple Music took too long to answer."); return; }
+        if (lines is null) { SayApple("applemusic.lyrics", "Apple Music has no lyrics for " + name + "."); return; }
+        if (form.IsDisposed) return;
+        using var dialog = new LyricsForm(name, lines, SayApple);
+        BringForward();
+        dialog.ShowDialog(form);
+    }
+
+    /// <summary>Says an Apple Music sentence under its own id, through the window.</summary>
+    private static void SayApple(string id, string sentence)
+    {
+        if (_form is { IsDisposed: false } form)
+        {
+            try { form.BeginInvoke(() => form.AnnounceOperation(id, sentence)); return; }
+            catch (Exception e) when (e is ObjectDisposedException or InvalidOperationException) { }
+        }
+        if (_settings.SpeakEnabled) Speech.Speak(sentence);
+    }
 
     // ---------------------------------------------------------------- logs
 

@@ -145,6 +145,18 @@ public partial class Settings
         _ => AiOpenRouterModel,
     } ?? "";
 
+    /// <summary>The Apple Music sign-in: the media-user-token of music.apple.com's cookies; empty when
+    /// not signed in.</summary>
+    public string AppleMusicToken { get; set; } = "";
+    /// <summary>Where Apple Music's web service is asked: Apple's own, or the stand-in in stubs/applemusic.</summary>
+    public string AppleMusicWebService { get; set; } = "https://amp-api.music.apple.com";
+    /// <summary>Apple Music's web player, whose script gives the developer token.</summary>
+    public string AppleMusicWebPlayer { get; set; } = "https://music.apple.com";
+    /// <summary>Whether Apple Music plays the rest of a list shuffled.</summary>
+    public bool AppleMusicShuffle { get; set; }
+    /// <summary>Apple Music's repeat: Off, All or One.</summary>
+    public string AppleMusicRepeat { get; set; } = "Off";
+
     /// <summary>The folder this account's settings and caches live in.</summary>
     public static string AppDataDir { get; } = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ExplorerNative");
