@@ -34,8 +34,15 @@ internal sealed class SmbFileServer : IDisposable
 
     private SMBServer? _server;
     private SmbFolderStore? _store;
-    private volatile bool _stopping;
-    private long _lastConnection;
+
+    // SMBLibrary listens again after each connection it takes, unguarded, on a pool thread: a
+    // listener closed by Stop in that moment throws there, which would end the whole program. That
+    // one exception is let go; the server is stopping anyway.
+    static SmbFileServer()
+    {
+        ExceptionHandling.SetUnhandledExceptionHandler(e => e is ObjectDisposedException
+            && e.StackTrace?.Contains("SMBLibrary.Server.SMBServer.ConnectRequestCallback") == true);
+    }
 
     // SMBLibrary's public Start always takes port 445, which Windows keeps for its own file
     // sharing; this overload takes a port of its own, and is found by what it takes.
@@ -53,11 +60,6 @@ internal sealed class SmbFileServer : IDisposable
         var signIn = new IndependentNTLMAuthenticationProvider(name =>
             string.Equals(name, _user, StringComparison.OrdinalIgnoreCase) ? _password : null!);
         var server = new SMBServer(shares, new GSSProvider(signIn));
-        server.ConnectionRequested += (_, e) =>
-        {
-            if (_stopping) e.Accept = false;
-            Interlocked.Exchange(ref _lastConnection, Environment.TickCount64);
-        };
         try
         {
             // SMB 2 and 3 only: SMB 1 is the old dialect Windows itself no longer turns on.
@@ -77,12 +79,7 @@ internal sealed class SmbFileServer : IDisposable
 
     public void Dispose()
     {
-        // Nothing is listening until Start has run, so there is nothing to stop then. The library
-        // listens again after each connection it takes, unguarded, and a listener closed in that
-        // moment ends the process: new connections are turned away first, and the stop waits until
-        // the last one taken is through.
-        _stopping = true;
-        while (_server is not null && Environment.TickCount64 - Interlocked.Read(ref _lastConnection) < 250) Thread.Sleep(50);
+        // Nothing is listening until Start has run, so there is nothing to stop then.
         try { _server?.Stop(); } catch { }
         _server = null;
         _store?.CloseAll();

@@ -89,6 +89,20 @@ public sealed class FileServerTests
     }
 
     [TestMethod]
+    public async Task AnSmbServerStoppedJustAfterAClientKnocksLeavesTheProgramRunning()
+    {
+        // SMBLibrary listens again on a pool thread after each knock; a stop in that moment ended the process.
+        for (int i = 0; i < 100; i++)
+        {
+            using var servers = new FileServers();
+            var settings = Smb(FreePort(), readOnly: false);
+            await servers.Apply(settings, false);
+            Reaches(settings.SmbServerPort);
+            Reaches(settings.SmbServerPort);
+        }
+    }
+
+    [TestMethod]
     public async Task AChangedSettingRestartsThatServerAndLeavesTheOtherRunning()
     {
         int first = FreePort();

@@ -377,8 +377,7 @@ class Handler(BaseHTTPRequestHandler):
         self.wfile.write(data)
 
     def body(self):
-        length = int(self.headers.get("Content-Length") or 0)
-        raw = self.rfile.read(length) if length else b""
+        raw = self.raw
         try:
             return json.loads(raw) if raw else {}
         except ValueError:
@@ -392,6 +391,8 @@ class Handler(BaseHTTPRequestHandler):
         return token.strip()
 
     def answer(self, method):
+        length = int(self.headers.get("Content-Length") or 0)
+        self.raw = self.rfile.read(length) if length else b""  # read whole, so a kept-alive connection stays in step
         url = urlsplit(self.path)
         query = parse_qs(url.query)
         path = url.path
