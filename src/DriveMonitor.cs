@@ -691,40 +691,26 @@ internal sealed class DriveMonitor : IDisposable
         using var md5 = IncrementalHash.CreateHash(HashAlgorithmName.MD5);
         var session = await client.StartUpload(replace, parent, SyncMoves.Leaf(target), modified, length, token).ConfigureAwait(false);
         await using var stream = new FileStream(local, FileMode.Open, FileAccess.Read, FileShare.Read, 1 << 16, true);
-        var buffer = new byte[(int)Math.Clamp(length, 1, Math.Max(256 * 1024, DriveUpload.PieceBytes))];
-        long sent = 0, hashed = 0;
+        long held = 0, hashed = 0;
         var live = run.Live;
         live.Begin(rel, true, length, Environment.TickCount64);
-        DriveFound? done = null;
+        DriveFound done;
         try
         {
-            int stalls = 0;
-            while (done is null)
+            done = await DriveUpload.SendPieces(client, session, stream, length, null, (at, piece, count) =>
             {
-                stream.Position = sent;
-                int count = 0;
-                while (count < buffer.Length)
-                {
-                    int read = await stream.ReadAsync(buffer.AsMemory(count), token).ConfigureAwait(false);
-                    if (read <= 0) break;
-                    count += read;
-                }
                 // The checksum covers each byte once, whatever is sent again.
-                if (sent + count > hashed)
+                if (at + count > hashed)
                 {
-                    int from = (int)(hashed - sent);
-                    md5.AppendData(buffer, from, count - from);
-                    hashed = sent + count;
+                    int from = (int)(hashed - at);
+                    md5.AppendData(piece, from, count - from);
+                    hashed = at + count;
                 }
-                bool last = sent + count >= length;
-                var (received, finished) = await client.PutPiece(session, sent, buffer.AsMemory(0, count), last ? length : null, token).ConfigureAwait(false);
-                done = finished;
-                if (done is null && received <= sent && ++stalls > 5) throw new IOException("Google Drive stopped taking the file");
-                if (received > sent) live.Add(rel, true, received - sent, Environment.TickCount64);
-                sent = received;
-                if (done is null && last && received >= length)
-                    (_, done) = await client.Probe(session, length, token).ConfigureAwait(false);
-            }
+            }, received =>
+            {
+                live.Add(rel, true, received - held, Environment.TickCount64);
+                held = received;
+            }, token).ConfigureAwait(false);
         }
         finally
         {

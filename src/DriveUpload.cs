@@ -325,6 +325,19 @@ internal sealed class DriveUpload
         long length = stream.Length;
         DateTime modified = File.GetLastWriteTimeUtc(local);
         var session = await _drive.Client.StartUpload(replaceId, parentId, name, modified, length, token).ConfigureAwait(false);
+        await SendPieces(_drive.Client, session, stream, length,
+            () => Pause is { } pause ? pause.WaitAsync(token) : Task.CompletedTask, null, progress, token).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Sends a stream through an upload session a piece at a time and gives back the file Drive
+    /// made. A piece cut off on the way is not sent again whole: Drive is asked how much it kept,
+    /// and the stream goes on from there. Each piece read is shown to <paramref name="read"/> with
+    /// where it starts, before it goes; <paramref name="progress"/> hears how much Drive holds.
+    /// </summary>
+    internal static async Task<DriveFound> SendPieces(DriveClient client, Uri session, Stream stream, long length,
+        Func<Task>? waitTurn, Action<long, byte[], int>? read, Action<long> progress, CancellationToken token)
+    {
         // A file that fits in one piece goes in one request, with a buffer no bigger than itself.
         var buffer = new byte[(int)Math.Clamp(length, 1, Math.Max(256 * 1024, PieceBytes))];
         long sent = 0;
@@ -332,18 +345,20 @@ internal sealed class DriveUpload
         while (true)
         {
             token.ThrowIfCancellationRequested();
-            if (Pause is { } pause) await pause.WaitAsync(token).ConfigureAwait(false);
+            if (waitTurn is not null) await waitTurn().ConfigureAwait(false);
             stream.Position = sent;
             int count = 0;
             while (count < buffer.Length)
             {
-                int read = await stream.ReadAsync(buffer.AsMemory(count), token).ConfigureAwait(false);
-                if (read <= 0) break;
-                count += read;
+                int got = await stream.ReadAsync(buffer.AsMemory(count), token).ConfigureAwait(false);
+                if (got <= 0) break;
+                count += got;
             }
+            read?.Invoke(sent, buffer, count);
             bool last = sent + count >= length;
-            var (received, done) = await _drive.Client.PutPiece(session, sent, buffer.AsMemory(0, count), last ? length : null, token).ConfigureAwait(false);
-            if (done is not null) return;
+            var (received, done) = await client.PutPiece(session, sent, buffer.AsMemory(0, count), last ? length : null, token).ConfigureAwait(false);
+            if (received > sent) progress(received);
+            if (done is not null) return done;
             if (received <= sent)
             {
                 // Nothing more arrived: after a few of these the connection is given up on.
@@ -352,12 +367,11 @@ internal sealed class DriveUpload
             }
             else stalls = 0;
             sent = received;
-            progress(sent);
             if (last && received >= length)
             {
                 // Everything is there but the answer was lost: Drive is asked for the file.
-                var (_, finished) = await _drive.Client.Probe(session, length, token).ConfigureAwait(false);
-                if (finished is not null) return;
+                var (_, finished) = await client.Probe(session, length, token).ConfigureAwait(false);
+                if (finished is not null) return finished;
             }
         }
     }
