@@ -154,20 +154,7 @@ internal sealed class SftpServer : IDisposable
         // The key is read before the port is taken, so a key that can't be read leaves nothing open.
         _hostKey = LoadHostKey(_hostKeyPkcs8);
         _hostKeyBlob = PublicBlob(_hostKey);
-        TcpListener listener;
-        try
-        {
-            // Both kinds of client on one socket where the PC has IPv6; IPv4 alone where not.
-            listener = Socket.OSSupportsIPv6 ? Listen(IPAddress.IPv6Any) : Listen(IPAddress.Any);
-        }
-        catch (SocketException e) when (e.SocketErrorCode is SocketError.AddressFamilyNotSupported or SocketError.ProtocolNotSupported)
-        {
-            listener = Listen(IPAddress.Any);
-        }
-        catch (SocketException e) when (e.SocketErrorCode is SocketError.AddressAlreadyInUse or SocketError.AccessDenied)
-        {
-            throw new IOException($"Port {_port} is already in use by another program. Choose another port.", e);
-        }
+        var listener = ServedFolder.TakePort(_port, Listen);
         _listener = listener;
         Port = ((IPEndPoint)listener.LocalEndpoint).Port;
         new Thread(() => AcceptLoop(listener)) { IsBackground = true, Name = "SFTP server" }.Start();
