@@ -64,7 +64,8 @@ try
         Create(archive, format ?? "pax", compression, level, names, verbose ? stderr : null);
         return 0;
     }
-    var wanted = names.Select(n => n.Name.Replace('\\', '/').TrimEnd('/')).ToList();
+    // Names are matched as bsdtar does, a leading "./" on either side left out.
+    var wanted = names.Select(n => Clean(n.Name)).ToList();
     bool Wanted(string key) => wanted.Count == 0 || wanted.Any(w =>
         string.Equals(Clean(key), w, StringComparison.OrdinalIgnoreCase) || Clean(key).StartsWith(w + "/", StringComparison.OrdinalIgnoreCase));
     var output = Console.OpenStandardOutput();
@@ -117,12 +118,15 @@ catch (Fail e)
     stderr.WriteLine("tar: " + e.Message);
     return 1;
 }
-catch (Exception e) when (e is System.Security.Cryptography.CryptographicException || e.Message.Contains("password", StringComparison.OrdinalIgnoreCase))
+// With a wrong password, what is decrypted is garbage that the decompressor fails on, in any of these ways.
+catch (Exception e) when (e is System.Security.Cryptography.CryptographicException || e.Message.Contains("password", StringComparison.OrdinalIgnoreCase)
+    || e is SharpCompressException and not (ArchiveException or ExtractionException) or IndexOutOfRangeException or NullReferenceException && args.Contains("--passphrase"))
 {
     stderr.WriteLine("tar: Incorrect passphrase");
     return 1;
 }
-catch (Exception e) when (e is IOException or InvalidDataException or InvalidFormatException or ArchiveException or NotSupportedException or UnauthorizedAccessException or IncompleteArchiveException)
+catch (Exception e) when (e is IOException or InvalidDataException or InvalidFormatException or ArchiveException or NotSupportedException or UnauthorizedAccessException or IncompleteArchiveException
+    or SharpCompressException or InvalidOperationException or IndexOutOfRangeException or NullReferenceException)
 {
     stderr.WriteLine("tar: " + e.Message);
     stderr.WriteLine("tar: Error exit delayed from previous errors.");
