@@ -388,7 +388,9 @@ internal sealed class FileServers : IDisposable
         // The lock covers only the lookup. Reconciles are already serialized by the task chain, so
         // the entry cannot change under this method. The lock is for IsRunning, StatusOf and
         // Dispose on other threads.
-        lock (_gate) exists = _running.TryGetValue(kind, out running);
+        // _tailnet holds an entry for a server whose ports were given to Tailscale.
+        bool forwarded;
+        lock (_gate) { exists = _running.TryGetValue(kind, out running); forwarded = _tailnet.ContainsKey(kind); }
 
         if (exists)
         {
@@ -400,11 +402,11 @@ internal sealed class FileServers : IDisposable
                 lock (_gate) { _running.Remove(kind); _tailnet.Remove(kind); }
                 exists = false;
                 // Ports the server no longer uses are taken back from Tailscale.
-                if (UseTailscale)
+                if (forwarded)
                 {
                     // Only ports the new config no longer uses are taken back from Tailscale.
                     // Ports it keeps are forwarded again once the new server has started.
-                    var now = config.Enabled ? PortsOf(config) : [];
+                    var now = config.Enabled && UseTailscale ? PortsOf(config) : [];
                     foreach (var port in PortsOf(running.Config)) if (Array.IndexOf(now, port) < 0) try { StopForward(port); } catch { }
                 }
                 if (!config.Enabled)
@@ -424,8 +426,18 @@ internal sealed class FileServers : IDisposable
             return pre;
         }
         // Here the server is still in _running, which means its config matched and it is switched
-        // on.
-        if (exists) return false; // Already running, and nothing about it has changed.
+        // on. Only the Tailscale switch may have changed: its forwards follow it at once.
+        if (exists)
+        {
+            if (forwarded == UseTailscale) return false; // Already running, and nothing about it has changed.
+            if (UseTailscale) Forward(config);
+            else
+            {
+                lock (_gate) _tailnet.Remove(kind);
+                foreach (var port in PortsOf(config)) try { StopForward(port); } catch { }
+            }
+            return true;
+        }
 
 
         var problem = WhyNot(config, all);
@@ -488,37 +500,41 @@ internal sealed class FileServers : IDisposable
         if (disposed) { try { server.Dispose(); } catch { } return false; }
 
         // Once the server is running, its ports are forwarded through Tailscale when asked to.
-        if (UseTailscale)
-        {
-            // All of a server's ports have to be taken for it to be reachable: null when Tailscale is
-            // not there, false when any port was refused.
-            bool? through = true;
-            try
-            {
-                foreach (var port in PortsOf(config))
-                {
-                    var forwarded = StartForward(port);
-                    // Null means Tailscale is not there, so the other ports are not tried. False
-                    // is remembered but the loop goes on, so the remaining ports are still
-                    // forwarded.
-                    if (forwarded is null) { through = null; break; }
-                    if (forwarded is false) through = false;
-                }
-            }
-            catch { through = false; }
-            string? name = null;
-            if (through is true)
-                try { name = TailnetName(); } catch { }
-            lock (_gate)
-            {
-                _tailnet[kind] = through;
-                // A failed name lookup keeps the name from an earlier server.
-                if (name is not null) _tailnetName = name;
-            }
-        }
+        if (UseTailscale) Forward(config);
 
         if (announce) Say("server.started", Sentence(config));
         return true;
+    }
+
+    /// <summary>Forwards a running server's ports through Tailscale, and records how that went.</summary>
+    private void Forward(Config config)
+    {
+        var kind = config.Kind;
+        // All of a server's ports have to be taken for it to be reachable: null when Tailscale is
+        // not there, false when any port was refused.
+        bool? through = true;
+        try
+        {
+            foreach (var port in PortsOf(config))
+            {
+                var forwarded = StartForward(port);
+                // Null means Tailscale is not there, so the other ports are not tried. False
+                // is remembered but the loop goes on, so the remaining ports are still
+                // forwarded.
+                if (forwarded is null) { through = null; break; }
+                if (forwarded is false) through = false;
+            }
+        }
+        catch { through = false; }
+        string? name = null;
+        if (through is true)
+            try { name = TailnetName(); } catch { }
+        lock (_gate)
+        {
+            _tailnet[kind] = through;
+            // A failed name lookup keeps the name from an earlier server.
+            if (name is not null) _tailnetName = name;
+        }
     }
 
     /// <summary>Forgets that a server waits for its folder. Called under _gate.</summary>

@@ -361,12 +361,13 @@ public sealed partial class MainForm : Form
         return string.IsNullOrEmpty(name) ? path : name;
     }
 
-    private void LoadDrivesInto(Pane pane, CancellationToken token, string? preferPath = null,
+    /// <returns>The drives' details being filled in.</returns>
+    private Task LoadDrivesInto(Pane pane, CancellationToken token, string? preferPath = null,
         bool quiet = false)
     {
         DriveInfo[] drives;
         try { drives = DriveInfo.GetDrives(); }
-        catch (Exception ex) { Announce("Could not list drives: " + ex.Message, true); return; }
+        catch (Exception ex) { Announce("Could not list drives: " + ex.Message, true); return Task.CompletedTask; }
 
         var wasDrives = pane.LastLoadedPath == DrivesPath;
         var previousFocus = wasDrives ? FocusedPathOf(pane) : null;
@@ -387,7 +388,7 @@ public sealed partial class MainForm : Form
             && string.Equals(previousFocus, FocusedPathOf(pane), StringComparison.OrdinalIgnoreCase);
         FocusListAndRow(pane, !(quiet && sameView));
 
-        foreach (var d in drives) FillDriveDetailsAsync(pane, d, token);
+        return Task.WhenAll(drives.Select(d => FillDriveDetailsAsync(pane, d, token)));
     }
 
     internal static string DriveRowName(string root, string detail) =>

@@ -168,7 +168,7 @@ namespace ExplorerNative
         /// <summary>
         /// Opens the Windows Format dialog for the focused drive and says how it ended.
         /// </summary>
-        private void FormatFocusedDrive()
+        private async void FormatFocusedDrive()
         {
             try
             {
@@ -183,8 +183,8 @@ namespace ExplorerNative
                 };
                 RestoreListFocus();
                 // Show the drive as it is now; the answer goes after, so the new listing's status does not hide it.
-                if (IsDrivesView) _ = NavigateAsync(DrivesPath, drive + Path.DirectorySeparatorChar);
-                ShowStatus(said);
+                if (IsDrivesView) await NavigateAsync(DrivesPath, drive + Path.DirectorySeparatorChar);
+                if (!IsDisposed) ShowStatus(said);
             }
             catch (Exception ex)
             {

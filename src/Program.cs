@@ -247,7 +247,7 @@ namespace ExplorerNative
                 if(pane==Active)_pathLabel.Text="Drives";
                 UpdateTitle();
                 DisarmWatcher(pane);
-                LoadDrivesInto(pane,cts,preferPath??(cameFrom==DrivesPath?FocusedPathOf(pane):SafePathRoot(cameFrom)),quiet);
+                var details=LoadDrivesInto(pane,cts,preferPath??(cameFrom==DrivesPath?FocusedPathOf(pane):SafePathRoot(cameFrom)),quiet);
                 // A failure matters here too: the type-ahead latch must not
                 // survive a navigation that found nothing.
                 if(pane.NavigationId==mine)
@@ -255,6 +255,8 @@ namespace ExplorerNative
                     pane.StaleRows=false;
                     pane.TypeAhead.Release(Environment.TickCount64);
                 }
+                // The navigation ends once the rows' details are in, so what a caller shows next is not replaced by them.
+                await details;
                 return pane.NavigationId==mine;
             }
 
@@ -483,19 +485,12 @@ namespace ExplorerNative
                     IncludeSubdirectories=false,
                     InternalBufferSize=0x10000,
                 };
-                watcher.Created+=(_,_)=>{if(pane.WatchGeneration==generation)pane.Debounce.Note(Environment.TickCount64);WakeWatch();};
-                watcher.Deleted+=(_,_)=>{if(pane.WatchGeneration==generation)pane.Debounce.Note(Environment.TickCount64);WakeWatch();};
-                watcher.Renamed+=(_,_)=>{if(pane.WatchGeneration==generation)pane.Debounce.Note(Environment.TickCount64);WakeWatch();};
-                watcher.Changed+=(_,_)=>{if(pane.WatchGeneration==generation)pane.Debounce.Note(Environment.TickCount64);WakeWatch();};
-                watcher.Error+=((_,_)=>
-                {
-                    if(pane.WatchGeneration==generation)
-                    {
-                        pane.WatchDead=true;
-                        Volatile.Write(ref pane.WatchDiedAt,Environment.TickCount64);
-                    }
-                    WakeWatch();
-                });
+                var handlers=new WatchHandlers{pane=pane,generation=generation,form=this};
+                watcher.Created+=handlers.OnReload;
+                watcher.Deleted+=handlers.OnReload;
+                watcher.Renamed+=handlers.OnReload;
+                watcher.Changed+=handlers.OnChanged;
+                watcher.Error+=handlers.OnError;
                 watcher.EnableRaisingEvents=true;
 
                 if(removable)

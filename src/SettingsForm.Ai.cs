@@ -31,6 +31,13 @@ internal sealed partial class SettingsForm
             using var setup = new AiSetupForm(wizard: true, null, Result);
             if (setup.ShowDialog(this) != DialogResult.OK || setup.Key.Length == 0) return;
             KeepAiChoice(Result, setup.Provider, setup.Key, setup.Model, setup.MakeActive);
+            // The page's own fields show what was just kept (a field is its row's second control).
+            foreach (var field in page.Controls.Cast<Control>().Select(c => c is FlowLayoutPanel row ? row.Controls[1] : c))
+            {
+                var value = typeof(Settings).GetProperty(field.Name)?.GetValue(Result);
+                if (field is CheckBox box && value is bool on) box.Checked = on;
+                else if (field is TextBox text && value is string words) text.Text = words;
+            }
             ShowState();
         };
         ShowState();

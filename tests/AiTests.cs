@@ -165,9 +165,34 @@ public sealed class AiTests
     public void SettingUpAProviderRefusesTheWrongKindChecksTheKeyAndKeepsTheChoice()
     {
         var settings = new Settings { AiActiveProvider = "Claude", AiClaudeKey = ClaudeKey };
-        using var setup = new AiSetupForm(wizard: true, null, settings);
-        setup.Show();
-        WaitFor(() => false, 1);
+        using var prefs = new SettingsForm(settings, "AI image describer");
+        prefs.Show();
+        Exception? failed = null;
+        // Preferences' "Set up a provider…" opens the setup and waits in it, while this goes through its steps.
+        Dialogs.When<AiSetupForm>(setup => { try { GoThrough(setup); } catch (Exception e) { failed = e; setup.Close(); } });
+        var setUp = Controls(prefs).OfType<Button>().Single(b => b.AccessibleName == "Set up a provider");
+        Assert.IsTrue(WaitFor(() => setUp.CanSelect), "Preferences did not open on its AI page");
+        Click(setUp);
+        if (failed is not null) throw failed;
+
+        // The page shows the choice just kept, and OK keeps it.
+        string Shown(string name) => Controls(prefs).Single(c => c.Name == name).Text;
+        Assert.AreEqual("OpenRouter", Shown(nameof(Settings.AiActiveProvider)));
+        Assert.AreEqual("sk-or-standin-good", Shown(nameof(Settings.AiOpenRouterKey)));
+        Assert.AreEqual("openai/gpt-4o-mini", Shown(nameof(Settings.AiOpenRouterModel)));
+        Assert.IsTrue(Controls(prefs).OfType<CheckBox>().Single(b => b.Name == nameof(Settings.AiDescribeOnEnter)).Checked);
+        Click(Controls(prefs).OfType<Button>().Single(b => b.Text == "OK"));
+        Assert.AreEqual(DialogResult.OK, prefs.DialogResult);
+        settings = prefs.Result;
+        Assert.AreEqual(AiProvider.OpenRouter, settings.AiActive());
+        Assert.AreEqual("sk-or-standin-good", settings.AiOpenRouterKey);
+        Assert.AreEqual("openai/gpt-4o-mini", settings.AiOpenRouterModel);
+        Assert.IsTrue(settings.AiDescribeOnEnter);
+        Assert.AreEqual(ClaudeKey, settings.AiClaudeKey);
+    }
+
+    private static void GoThrough(AiSetupForm setup)
+    {
         var all = Controls(setup).ToList();
         Button next = all.OfType<Button>().Single(b => b.AccessibleName == "Next");
         all.OfType<RadioButton>().Single(r => r.AccessibleName == "OpenRouter").Checked = true;
@@ -196,13 +221,6 @@ public sealed class AiTests
         models.SelectedIndex = labels.FindIndex(l => l.StartsWith("OpenAI: GPT-4o-mini"));
         Click(next);
         Assert.AreEqual(DialogResult.OK, setup.DialogResult);
-
-        SettingsForm.KeepAiChoice(settings, setup.Provider, setup.Key, setup.Model, setup.MakeActive);
-        Assert.AreEqual(AiProvider.OpenRouter, settings.AiActive());
-        Assert.AreEqual("sk-or-standin-good", settings.AiOpenRouterKey);
-        Assert.AreEqual("openai/gpt-4o-mini", settings.AiOpenRouterModel);
-        Assert.IsTrue(settings.AiDescribeOnEnter);
-        Assert.AreEqual(ClaudeKey, settings.AiClaudeKey);
     }
 
     [TestMethod]

@@ -147,6 +147,24 @@ public sealed class CoreWindowTests
     }
 
     [STATestMethod]
+    public void AFileBeingWrittenIsUpdatedInPlaceAndANewFileReloadsTheFolder()
+    {
+        var root = MakeTree();
+        using var form = Open(root);
+        var list = ShownList(form);
+        Assert.IsTrue(WaitFor(() => list.VirtualListSize == 5));
+        int said = TestSetup.SaidSoFar();
+        File.AppendAllText(Path.Combine(root, "file1.txt"), new string('1', 9000));
+        var expected = SizeFormatter.Format(9001, SizeUnitStyle.FullWords);
+        Assert.IsTrue(WaitFor(() => list.Items[2].SubItems[1].Text == expected), $"{list.Items[2].SubItems[1].Text} is not {expected}");
+        File.WriteAllText(Path.Combine(root, "file3.txt"), "3");
+        Assert.IsTrue(WaitFor(() => list.VirtualListSize == 6), "the new file was not listed");
+        // Only the new file said that the folder changed.
+        WaitFor(() => false, 1);
+        Assert.AreEqual(1, TestSetup.SaidSince(said).Count(s => s.EndsWith(" changed")), string.Join(" | ", TestSetup.SaidSince(said)));
+    }
+
+    [STATestMethod]
     public void FavouritesAreAddedGoneToAndRemoved()
     {
         var root = MakeTree();

@@ -169,10 +169,20 @@ public sealed class FileServerTests
         try
         {
             var settings = Smb(FreePort(), readOnly: false);
-            using var servers = new FileServers { UseTailscale = true };
+            using var servers = new FileServers();
             await servers.Apply(settings, false);
+            Assert.IsFalse(File.Exists(Path.Combine(_work, "forward.json")));
 
+            // The switch takes effect on the running server, both ways.
+            servers.UseTailscale = true;
+            await servers.Apply(settings, false);
             StringAssert.Contains(servers.StatusOf(FileServers.Kind.Smb), $"reach it at this-pc.example.ts.net, port {settings.SmbServerPort}");
+            Assert.IsTrue(File.Exists(Path.Combine(_work, "forward.json")));
+            servers.UseTailscale = false;
+            await servers.Apply(settings, false);
+            Assert.IsFalse(File.Exists(Path.Combine(_work, "forward.json")));
+            servers.UseTailscale = true;
+            await servers.Apply(settings, false);
             Assert.IsTrue(File.Exists(Path.Combine(_work, "forward.json")));
 
             var off = settings.Clone();

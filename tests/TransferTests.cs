@@ -306,7 +306,8 @@ public sealed class TransferTests
         list.SelectedIndices.Add(z);
         list.FocusedItem = list.Items[z];
         Commands.Find("format")!.Run([]);
-        // Wine's SHFormatDrive formats nothing and says so.
+        // Wine's SHFormatDrive formats nothing and says so, and the answer stays once the drives are listed again.
+        WaitFor(() => false, 2);
         var status = Controls(form).OfType<StatusStrip>().Single();
         Assert.AreEqual("Z: was not formatted", status.Items[0].Text);
     }
