@@ -48,7 +48,8 @@ internal static class AudioActions
     }
 
     // The mnemonics differ from each other and from the menu's fixed items (Shuffle, Up next,
-    // Lyrics, Song properties, Audio preferences).
+    // Lyrics, Song properties, Audio preferences). Every letter of "Time left" and "Track length"
+    // is taken by another item, so those two have none, and are reached by their keys.
     private static readonly Dictionary<AudioAction, Info> s_all = new Info[]
     {
         new(AudioAction.PlayPause, "&Pause", "&Play"),
@@ -66,8 +67,8 @@ internal static class AudioActions
         Same(AudioAction.ToggleRepeat, "&Repeat"),
         Same(AudioAction.WhatIsPlaying, "Wh&at is playing"),
         Same(AudioAction.SayElapsed, "Time pla&yed"),
-        Same(AudioAction.SayRemaining, "Time &left"),
-        Same(AudioAction.SayTotal, "Track lengt&h"),
+        Same(AudioAction.SayRemaining, "Time left"),
+        Same(AudioAction.SayTotal, "Track length"),
         Same(AudioAction.SpeedDialog, "Sp&eed…"),
         Same(AudioAction.DeviceDialog, "Output de&vice…"),
         Same(AudioAction.LimiterDialog, "Pea&k limiter…"),

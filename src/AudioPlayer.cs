@@ -249,7 +249,7 @@ internal sealed class AudioPlayer
                     _playing = false;
                     _path = "";
                     StopPlayback(0);
-                    _say($"Could not play {_name}: {why}." + AudioFiles.AdviceFor(Path.GetExtension(path)));
+                    _say($"Could not play {_name}: {why}." + (radio is null ? AudioFiles.AdviceFor(Path.GetExtension(path)) : ""));
                     return;
                 }
                 playback.FadeTo(1, fadeIn);

@@ -558,6 +558,9 @@ class Handler(BaseHTTPRequestHandler):
                                                  "message": e.message}]}}, headers)
 
     def body(self):
+        return self.raw
+
+    def read_body(self):
         length = int(self.headers.get("Content-Length") or 0)
         data = b""
         while len(data) < length:
@@ -578,6 +581,7 @@ class Handler(BaseHTTPRequestHandler):
         url = urllib.parse.urlsplit(self.path)
         self.query = {k: v[0] for k, v in urllib.parse.parse_qs(url.query).items()}
         path = url.path
+        self.raw = self.read_body()  # read whole before any answer, so a kept-alive connection stays in step
         try:
             if path == "/o/oauth2/v2/auth":
                 return self.auth()
