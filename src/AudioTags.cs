@@ -112,16 +112,31 @@ internal static class AudioTags
             using var file = Open(path);
             var tag = file.Tag;
             var p = file.Properties;
+            var (bitrate, duration) = (p.AudioBitrate, p.Duration);
+            // LAME and ffmpeg start a constant-bitrate MP3 with an "Info" frame, which holds no sound.
+            // TagLib# reads only "Xing" as that header, so it takes the frame for sound and its bitrate,
+            // which needn't be the stream's, for the whole stream's: the next frame measures the stream.
+            file.Mode = TagLib.File.AccessMode.Read;
+            if (p.Codecs.FirstOrDefault() is TagLib.Mpeg.AudioHeader first
+                && TagLib.Mpeg.AudioHeader.Find(out var next, file, file.InvariantStartPosition + first.AudioFrameLength, 1))
+            {
+                file.Seek(file.InvariantStartPosition + TagLib.Mpeg.XingHeader.XingHeaderOffset(first.Version, first.ChannelMode));
+                if (file.ReadBlock(4).StartsWith("Info"))
+                {
+                    next.SetStreamLength(file.InvariantEndPosition - file.InvariantStartPosition - first.AudioFrameLength);
+                    (bitrate, duration) = (next.AudioBitrate, next.Duration);
+                }
+            }
             foreach (var name in names)
             {
                 string? value = name switch
                 {
                     // Windows gives the bitrate in bits a second, the length in 100-nanosecond units.
-                    "System.Audio.EncodingBitrate" => p.AudioBitrate > 0 ? (p.AudioBitrate * 1000L).ToString(CultureInfo.InvariantCulture) : null,
+                    "System.Audio.EncodingBitrate" => bitrate > 0 ? (bitrate * 1000L).ToString(CultureInfo.InvariantCulture) : null,
                     "System.Audio.SampleRate" => p.AudioSampleRate > 0 ? p.AudioSampleRate.ToString(CultureInfo.InvariantCulture) : null,
                     "System.Audio.ChannelCount" => p.AudioChannels > 0 ? p.AudioChannels.ToString(CultureInfo.InvariantCulture) : null,
                     "System.Audio.SampleSize" => p.BitsPerSample > 0 ? p.BitsPerSample.ToString(CultureInfo.InvariantCulture) : null,
-                    "System.Media.Duration" => p.Duration > TimeSpan.Zero ? p.Duration.Ticks.ToString(CultureInfo.InvariantCulture) : null,
+                    "System.Media.Duration" => duration > TimeSpan.Zero ? duration.Ticks.ToString(CultureInfo.InvariantCulture) : null,
                     "System.Audio.Format" => Nullable(p.Description ?? ""),
                     "System.Title" => Nullable(tag.Title ?? ""),
                     "System.Music.Artist" => Nullable(List(tag.Performers)),

@@ -164,10 +164,11 @@ public sealed class AudioEditingTests
         Assert.IsNotNull(AudioTags.WriteFields(files[0], new Dictionary<TagField, string> { [TagField.Track] = "0" }));
         Assert.AreEqual("2001", AudioTags.ReadFields(files[0])![TagField.Year]);
         Assert.IsNull(AudioTags.ReadFields(Path.Combine(folder, "missing.mp3")));
-        var named = AudioTags.ReadNamed(AudioPlaybackTests.Data("tone.mp3"), ["System.Audio.EncodingBitrate", "System.Nothing"]);
-        Assert.AreEqual(1, named.Count);
-        // Windows' name gives bits a second.
-        Assert.IsTrue(long.Parse(named["System.Audio.EncodingBitrate"]) is >= 16000 and <= 128000);
+        var named = AudioTags.ReadNamed(AudioPlaybackTests.Data("tone.mp3"), ["System.Audio.EncodingBitrate", "System.Media.Duration", "System.Nothing"]);
+        Assert.AreEqual(2, named.Count);
+        // Windows' name gives bits a second. tone.mp3 (ffmpeg's) is 1.07 seconds at 32 kbps after an "Info" frame at 56.
+        Assert.AreEqual("32000", named["System.Audio.EncodingBitrate"]);
+        Assert.AreEqual(1.07, TimeSpan.FromTicks(long.Parse(named["System.Media.Duration"])).TotalSeconds, 0.05);
     }
 
     private static void Key(Form form, Keys keys)
