@@ -290,10 +290,10 @@ internal sealed class DriveClient
                 return request;
             }, true, token, retries: 0).ConfigureAwait(false);
         }
-        catch (UnknownIfLandedException)
+        catch (Exception e) when (e is UnknownIfLandedException or DriveStatusException { Transient: true })
         {
-            // A piece cut off on the way is not lost: Drive says how much it kept, and the upload
-            // goes on from there.
+            // A piece cut off on the way, or refused for now, is not lost: Drive says how much it
+            // kept, and the upload goes on from there.
             return await Probe(session, total, token).ConfigureAwait(false);
         }
         using (answer) return await Settled(answer, token).ConfigureAwait(false);

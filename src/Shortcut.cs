@@ -43,7 +43,8 @@ public readonly record struct Shortcut(uint Modifiers, uint Key)
         if ((Modifiers & Shift) != 0) parts.Add("Shift");
         if ((Modifiers & Win) != 0) parts.Add("Win");
         var k = (Keys)Key;
-        parts.Add(k is >= Keys.D0 and <= Keys.D9 ? ((char)Key).ToString() : k.ToString());
+        // PageDown shares its value with Next, the name Enum.ToString gives it.
+        parts.Add(k is >= Keys.D0 and <= Keys.D9 ? ((char)Key).ToString() : k == Keys.PageDown ? nameof(Keys.PageDown) : k.ToString());
         return string.Join("+", parts);
     }
 }

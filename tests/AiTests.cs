@@ -98,6 +98,8 @@ public sealed class AiTests
     {
         string folder = FolderWith("flag.png", RedAndBlue(ImageFormat.Png));
         string path = Path.Combine(folder, "flag.png");
+        // Setting up a provider looks its price up; these settings are set directly, so it is done here.
+        Assert.IsNotNull(AiDescriber.PriceAsync(AiProvider.Claude, "claude-haiku-4-5-20251001", CancellationToken.None).GetAwaiter().GetResult());
         using var form = Open(folder, s =>
         {
             s.AiActiveProvider = "Claude";

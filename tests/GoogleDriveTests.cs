@@ -373,6 +373,13 @@ public sealed class GoogleDriveTests
         Assert.AreEqual(429, refused.Status);
         Assert.AreEqual("rateLimitExceeded", refused.Reason);
         Assert.IsTrue(refused.Transient);
+
+        // A piece sent into the limit is not the end of its file: it goes on from what Drive holds.
+        var bytes = RandomNumberGenerator.GetBytes(1000);
+        var session = client.StartUpload(null, null, "limited.bin", null, bytes.Length, CancellationToken.None).GetAwaiter().GetResult();
+        try { impatient.Quota(CancellationToken.None).GetAwaiter().GetResult(); } catch (DriveClient.DriveStatusException) { }
+        DriveUpload.SendPieces(client, session, new MemoryStream(bytes), bytes.Length, null, null, _ => { }, CancellationToken.None).GetAwaiter().GetResult();
+        CollectionAssert.AreEqual(bytes, File.ReadAllBytes(Path.Combine(limited.Folder, "limited.bin")));
     }
 
     [TestMethod]

@@ -25,8 +25,17 @@ public static class TestSetup
     }
 
     /// <summary>The sentences said since the given count of lines.</summary>
-    public static List<string> SaidSince(int lines) =>
-        File.Exists(SpeechLog) ? File.ReadAllLines(SpeechLog).Skip(lines).ToList() : [];
+    public static List<string> SaidSince(int lines) => Said().Skip(lines).ToList();
 
-    public static int SaidSoFar() => File.Exists(SpeechLog) ? File.ReadAllLines(SpeechLog).Length : 0;
+    public static int SaidSoFar() => Said().Count;
+
+    /// <summary>The log's lines, read while the program may be writing to it.</summary>
+    private static List<string> Said()
+    {
+        if (!File.Exists(SpeechLog)) return [];
+        using var reader = new StreamReader(new FileStream(SpeechLog, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
+        var lines = new List<string>();
+        while (reader.ReadLine() is { } line) lines.Add(line);
+        return lines;
+    }
 }
