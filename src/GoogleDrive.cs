@@ -309,9 +309,10 @@ public sealed class GoogleDrive : IDisposable
     /// <summary>Lists the folder from Drive and keeps what it holds; false when the folder is not there.</summary>
     private Task<bool> ListAsync(string key, Action<IReadOnlyList<DrivePlaced>>? page, CancellationToken token)
     {
-        // A folder being listed already is not listed twice at once, unless pages are wanted.
+        // A folder being listed already is not listed twice at once, unless pages are wanted;
+        // a listing that has ended stands in for no new one, though its removal may not have run yet.
         if (page is not null) return ListCore(key, page, token);
-        var task = _listing.GetOrAdd(key, k => ListCore(k, null, token));
+        var task = _listing.AddOrUpdate(key, k => ListCore(k, null, token), (k, known) => known.IsCompleted ? ListCore(k, null, token) : known);
         task.ContinueWith(_ => _listing.TryRemove(new KeyValuePair<string, Task<bool>>(key, task)), TaskScheduler.Default);
         return task;
     }
