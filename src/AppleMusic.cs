@@ -154,6 +154,7 @@ internal static class AppleMusic
             // results when it ends.
             _account++;
             Items.Clear();
+            Filling.Clear();
             Listings.Clear();
             Displayed.Clear();
             Fetched.Clear();
