@@ -1032,10 +1032,10 @@ internal static class AppleMusicPlayer
     {
         string json = JsonSerializer.Serialize(new
         {
-            e.Speed, e.Pitch, e.PitchMovesTempo, e.Equaliser, e.Bands,
-            e.Limiter, e.LimiterWholeRange, e.LimiterCeiling, e.LimiterAttackSeconds, e.LimiterReleaseSeconds,
-            e.Silence, e.SilenceThresholdDecibels, e.SilenceMinimumMilliseconds, e.SilenceLeaveMilliseconds,
-            e.SilenceFadeOutMilliseconds, e.SilenceFadeInMilliseconds, e.FadeInMilliseconds, e.FadeOutMilliseconds,
+            speed = e.Speed, pitch = e.Pitch, pitchTempo = e.PitchMovesTempo, eqOn = e.Equaliser, eq = e.Bands,
+            limOn = e.Limiter, limWhole = e.LimiterWholeRange, limCeil = e.LimiterCeiling, limAttack = e.LimiterAttackSeconds, limRelease = e.LimiterReleaseSeconds,
+            silOn = e.Silence, silThresh = e.SilenceThresholdDecibels, silMin = e.SilenceMinimumMilliseconds, silLeave = e.SilenceLeaveMilliseconds,
+            silOut = e.SilenceFadeOutMilliseconds, silIn = e.SilenceFadeInMilliseconds, fadeIn = e.FadeInMilliseconds, fadeOut = e.FadeOutMilliseconds,
         });
         lock (Gate)
         {

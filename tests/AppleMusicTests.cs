@@ -219,6 +219,10 @@ public sealed class AppleMusicTests
             Assert.AreEqual("30 seconds played", AppleMusicPlayer.DescribeElapsed());
             Program.RunAudioAction(AudioAction.PlayPause);
             Assert.IsTrue(WaitFor(() => Program.AudioState is { Playing: true } && AppleMusicPlayer.Times.Position >= 31, 10), "it did not go on from where it was");
+            Program.Current.AudioPlaybackRatePercent = 390;
+            Program.RunAudioAction(AudioAction.SpeedUp);
+            double from = AppleMusicPlayer.Times.Position;
+            Assert.IsTrue(WaitFor(() => AppleMusicPlayer.Times.Position >= from + 6, 3), "the page did not take the speed");
             Program.RunAudioAction(AudioAction.VolumeDown);
             Assert.AreEqual(90, AppleMusicPlayer.VolumePercent);
             Program.RunAudioAction(AudioAction.Mute);
@@ -238,7 +242,12 @@ public sealed class AppleMusicTests
             Assert.AreEqual("One", Program.Current.AppleMusicRepeat);
             Assert.AreEqual("One", Settings.Load().AppleMusicRepeat);
         }
-        finally { Stop(); }
+        finally
+        {
+            Program.Current.AudioPlaybackRatePercent = 100;
+            AppleMusicPlayer.SetEffects(AudioPlayer.EffectsFrom(Program.Current));
+            Stop();
+        }
         Assert.IsFalse(AppleMusicPlayer.IsActive);
     }
 

@@ -327,7 +327,7 @@ internal sealed class PlayerPage
         try
         {
             using var doc = JsonDocument.Parse(json);
-            return doc.RootElement.TryGetProperty("Speed", out var speed) && speed.TryGetDouble(out double rate) && rate > 0
+            return doc.RootElement.TryGetProperty("speed", out var speed) && speed.TryGetDouble(out double rate) && rate > 0
                 ? Math.Clamp(rate, 0.0625, 16) : 1;
         }
         catch (JsonException) { return 1; }
