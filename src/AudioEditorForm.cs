@@ -454,7 +454,7 @@ internal sealed class AudioEditorForm : Form
             var gain = PlayerGain();
             // The player's gain is set only when the main gain has changed, rather than on every
             // tick.
-            if (Math.Abs(gain - _lastGain) > 0.0001f)
+            if (float.IsNaN(_lastGain) || Math.Abs(gain - _lastGain) > 0.0001f)
             {
                 _playback.Gain = gain;
                 _lastGain = gain;
