@@ -301,7 +301,7 @@ public sealed partial class MainForm : Form
                 // A rooted but not fully qualified path such as "\x" is resolved against the
                 // current folder's drive.
                 if (Path.IsPathRooted(candidate))
-                    return Path.GetFullPath(Path.Combine(form.Active.CurrentPath, candidate));
+                    return Path.GetFullPath(candidate, form.Active.CurrentPath);
                 var baseDir = form.Active.CurrentPath;
                 var root = Path.GetPathRoot(baseDir) ?? "";
                 // Trailing separators are trimmed, but never below the root, so "C:\" stays
