@@ -199,7 +199,7 @@ internal sealed class AudioPlayer
         {
             if (Uri.TryCreate(entry, UriKind.Absolute, out var uri))
                 return uri.IsFile ? uri.LocalPath : null;
-            return Path.GetFullPath(Path.Combine(folder, entry.Replace('/', '\\')));
+            return Path.GetFullPath(entry.Replace('/', '\\'), folder);
         }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return null; }
     }
