@@ -311,7 +311,7 @@ internal static class AiDescriber
 
             double scale = Math.Min(1.0, (double)LongestSide / Math.Max(image.Width, image.Height));
             int width = Math.Max(1, (int)Math.Round(image.Width * scale)), height = Math.Max(1, (int)Math.Round(image.Height * scale));
-            bool see = Image.IsAlphaPixelFormat(image.PixelFormat) || (image.Flags & (int)ImageFlags.HasAlpha) != 0;
+            bool seeThrough = Image.IsAlphaPixelFormat(image.PixelFormat) || (image.Flags & (int)ImageFlags.HasAlpha) != 0;
             using var small = new Bitmap(width, height, PixelFormat.Format32bppArgb);
             using (Graphics g = Graphics.FromImage(small))
             {
@@ -319,11 +319,11 @@ internal static class AiDescriber
                 g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 g.CompositingQuality = CompositingQuality.HighQuality;
                 // A JPEG has no see-through parts, so they become white as on a page.
-                if (!see) g.Clear(Color.White);
+                if (!seeThrough) g.Clear(Color.White);
                 g.DrawImage(image, new Rectangle(0, 0, width, height));
             }
             small.RotateFlip(turn);
-            if (see)
+            if (seeThrough)
             {
                 byte[] png = Encode(small, ImageFormat.Png, null);
                 if (png.Length <= MostBytes) return new AiPicture(png, "image/png", small.Width, small.Height);

@@ -249,7 +249,7 @@ sealed class AiDescriberForm : Form
         right.Controls.Add(_list);
 
         var ask = new Panel { Dock = DockStyle.Bottom, Height = 132, Padding = new Padding(18, 6, 18, 10), TabIndex = 1 };
-        var ask2 = new Label
+        var askLabel = new Label
         {
             Text = "Talk to " + _speaker + ":",
             AutoSize = false, Dock = DockStyle.Top, Height = 24, UseMnemonic = false,
@@ -279,7 +279,7 @@ sealed class AiDescriberForm : Form
         ask.Controls.Add(_cost);
         ask.Controls.Add(spacer);
         ask.Controls.Add(_input);
-        ask.Controls.Add(ask2);
+        ask.Controls.Add(askLabel);
 
         Controls.Add(right);
         Controls.Add(left);
@@ -300,7 +300,7 @@ sealed class AiDescriberForm : Form
             _list.BackColor = pictureBack;
             _list.ForeColor = ink;
             ask.BackColor = scriptBack;
-            ask2.ForeColor = accent;
+            askLabel.ForeColor = accent;
             _input.BackColor = pictureBack;
             _input.ForeColor = ink;
             _cost.BackColor = scriptBack;
@@ -419,7 +419,7 @@ sealed class AiDescriberForm : Form
         {
             // A question that failed is asked again as it stands. A retried question is treated as
             // coming from the person once turns exist, so it speaks over what is being said.
-            if (_retry != null) { string q = _retry; AskAsync(q, _turns.Count > 0, true); return; }
+            if (_retry != null) { AskAsync(_retry, _turns.Count > 0, true); return; }
             Say("ai.failed", "Type a question about the picture first, then press Enter.", true);
             return;
         }

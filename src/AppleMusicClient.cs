@@ -318,15 +318,15 @@ internal sealed class AppleMusicClient
     {
         using var doc = await GetAsync(path, token).ConfigureAwait(false);
         var items = new List<AppleMusicItem>();
-        var data = doc.RootElement;
+        var root = doc.RootElement;
         // `got` counts raw entries, including ones Parse drops, so it reflects the service's page
         // size for offset stepping.
         var got = 0;
-        if (data.TryGetProperty("data", out var arr)) foreach (var d in arr.EnumerateArray()) { got++; Add(items, d); }
+        if (root.TryGetProperty("data", out var arr)) foreach (var d in arr.EnumerateArray()) { got++; Add(items, d); }
 
-        string? next = data.TryGetProperty("next", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null;
+        string? next = root.TryGetProperty("next", out var n) && n.ValueKind == JsonValueKind.String ? n.GetString() : null;
         // -1 stands for an unknown total and sends ListStartAsync to link following.
-        var total = data.TryGetProperty("meta", out var meta) && meta.TryGetProperty("total", out var t) && t.TryGetInt32(out var count) ? count : -1;
+        var total = root.TryGetProperty("meta", out var meta) && meta.TryGetProperty("total", out var t) && t.TryGetInt32(out var count) ? count : -1;
         return (items, next, total, got);
     }
 

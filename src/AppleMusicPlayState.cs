@@ -47,8 +47,8 @@ internal static class AppleMusicPlayState
         length = LengthOf(path, length);
         // Without a known length the position is left out, since "1 minute of 0 seconds" would
         // mislead.
-        var left = length > 0 ? ", " + AudioPlayer.SpokenTime(at) + " of " + AudioPlayer.SpokenTime(length) : "";
-        return (playing ? "" : "Paused, ") + name + left;
+        var position = length > 0 ? ", " + AudioPlayer.SpokenTime(at) + " of " + AudioPlayer.SpokenTime(length) : "";
+        return (playing ? "" : "Paused, ") + name + position;
     }
 
     // How long the track in progress is, in seconds: the reported length where there is

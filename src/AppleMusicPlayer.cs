@@ -1769,7 +1769,7 @@ internal static class AppleMusicPlayer
         if (c.Contains("AUTHORIZ", System.StringComparison.Ordinal) || c.Contains("UNAUTHENTICATED", System.StringComparison.Ordinal) || c.Contains("TOKEN", System.StringComparison.Ordinal))
             return "Apple Music didn't accept your sign-in. Load a new cookies.txt in Preferences, Apple Music.";
         if (c.Contains("CONTENT_UNAVAILABLE", System.StringComparison.Ordinal) || c.Contains("CONTENT_RESTRICTED", System.StringComparison.Ordinal) || c.Contains("NOT_FOUND", System.StringComparison.Ordinal))
-            return "That song isn't available to play on Apple Music.";
+            return Unavailable;
         if (c.Contains("NETWORK", System.StringComparison.Ordinal) || c.Contains("FAILED TO FETCH", System.StringComparison.Ordinal))
             return "Apple Music couldn't be reached. Check the internet connection.";
         if (c.Contains("KEY", System.StringComparison.Ordinal) || c.Contains("DRM", System.StringComparison.Ordinal) || c.Contains("LICENSE", System.StringComparison.Ordinal) || c.Contains("MEDIA_", System.StringComparison.Ordinal))

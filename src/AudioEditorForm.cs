@@ -4,7 +4,7 @@ using System.Globalization;
 
 namespace ExplorerNative;
 
-// A screenreader-accessible audio editor (#288). One list of text lines - always readable, never
+// A screenreader-accessible audio editor. One list of text lines - always readable, never
 // focus-trapped by an animated control. The arrow keys move a playhead, marks mark a section, and
 // every change is made on an edit list, so nothing changes on disk until the edits are saved.
 //
@@ -118,7 +118,7 @@ internal sealed class AudioEditorForm : Form
         }
     }
 
-    // One pass over the file: the rate, the length, how precise the decoder keeps it (#292) and
+    // One pass over the file: the rate, the length, how precise the decoder keeps it and
     // the original's bitrate.
     private static (int rate, long frames, int bits, int? kbps, AudioTagSet tags, string why) Probe(string path)
     {
@@ -198,7 +198,7 @@ internal sealed class AudioEditorForm : Form
 
         // The line the focused list has selected is not rewritten, so a screenreader does not
         // announce it again; all rewrites every line
-        var moved = !all && _info.Focused ? _info.SelectedIndex : -1;
+        var focusedLine = !all && _info.Focused ? _info.SelectedIndex : -1;
 
         _refreshing = true;
         _info.BeginUpdate();
@@ -208,7 +208,7 @@ internal sealed class AudioEditorForm : Form
             for (var i = 0; i < lines.Length; i++)
             {
                 if (i >= _info.Items.Count) _info.Items.Add(lines[i]);
-                else if (i != moved && !Equals(_info.Items[i], lines[i])) _info.Items[i] = lines[i];
+                else if (i != focusedLine && !Equals(_info.Items[i], lines[i])) _info.Items[i] = lines[i];
             }
             // The Min keeps the index in range if the list was ever longer than the four lines.
             _info.SelectedIndex = Math.Min(selected, _info.Items.Count - 1);
@@ -255,7 +255,7 @@ internal sealed class AudioEditorForm : Form
             return true;
         }
         // A second command waits, because a queue of them would act on positions nobody
-        // reviews first (#326)
+        // reviews first
         if (_busy && IsEditorKey(keyData))
         {
             Say(_measuring != null
@@ -398,7 +398,7 @@ internal sealed class AudioEditorForm : Form
             _timer.Start();
             Refresh_();
 
-            // The player starts off this thread; seeks and pauses wait until it has (#338)
+            // The player starts off this thread; seeks and pauses wait until it has
             var device = _settings.AudioOutputDeviceId;
             var starting = Task.Run(() => playback.Start(_path, true, from, null,
                 string.IsNullOrEmpty(device) ? null : device));
@@ -654,7 +654,7 @@ internal sealed class AudioEditorForm : Form
                 "Normalised " + what + ": " + Decibels(offset));
         }
         catch (OperationCanceledException)
-        { // Escape meant to stop the measuring, not only to close (#344)
+        { // Escape meant to stop the measuring, not only to close
             _busy = false;
             _measuring = null;
         }
@@ -762,19 +762,19 @@ internal sealed class AudioEditorForm : Form
         return request?.Choice;
     }
 
-    // Control+S: a copy beside the original (#326)
+    // Control+S: a copy beside the original
     private async void SaveAsNew()
     {
         await BusyWhile(SaveAsNewCore);
     }
 
-    // Control+Shift+S: the original replaced (#326)
+    // Control+Shift+S: the original replaced
     private async void ReplaceOriginal()
     {
         await BusyWhile(ReplaceOriginalCore);
     }
 
-    // _saving, besides _busy, tells a closing app that a save is still writing (#341)
+    // _saving, besides _busy, tells a closing app that a save is still writing
     private async Task BusyWhile(Func<Task> save)
     {
         // _saving is set with _busy. Render restores _busy to its earlier value, but
@@ -834,7 +834,7 @@ internal sealed class AudioEditorForm : Form
             }
 
             // Encode to a temp beside the destination and move it in on success: a cancelled
-            // encoder's partial file must not be left in the folder as half an edited file (#341)
+            // encoder's partial file must not be left in the folder as half an edited file
             var temp = await Render(edits, choice, AudioConverter.TempPathBeside(target));
             if (temp == null) return;
 
@@ -898,7 +898,7 @@ internal sealed class AudioEditorForm : Form
             catch { }
 
             // The recycle and the move run off this thread; the task is kept so the app can wait
-            // for it before it exits (#342)
+            // for it before it exits
             var path = _path;
             var replacing = Task.Run(() => ReplaceWith(temp, path));
             // Recorded before the await, so WaitForReplaces sees this task even if the form closes
@@ -956,7 +956,7 @@ internal sealed class AudioEditorForm : Form
 
     // Encode the edits into a temp file. The edited decode and the encode run on a task while a
     // progress window shows; the busy flag stops a save and an edit from overlapping, since both
-    // read the original file. The written stream ends at the edits' last sample (#227). Returns
+    // read the original file. The written stream ends at the edits' last sample. Returns
     // the temp path, or null when nothing was written (a cancel or a failure is reported here).
     private async Task<string> Render(EditList edits, AudioFormatChoice choice, string temp)
     {
@@ -1059,7 +1059,7 @@ internal sealed class AudioEditorForm : Form
             ?? s_open.First(editor => editor._history is { Unsaved: true });
 
         if (refused)
-        { // a save is running: no button discards work that is about to land (#342, #222, #239)
+        { // a save is running: no button discards work that is about to land
             MessageBox.Show(owner, message, "Audio editor", MessageBoxButtons.OK, MessageBoxIcon.Information);
             target.Activate();
             return false;
@@ -1083,7 +1083,7 @@ internal sealed class AudioEditorForm : Form
     }
 
     // Move a finished encode over the original, which is recycled first. Runs off the form's
-    // thread: the recycle can block for a long time on a large Recycle Bin (#342). Returns why
+    // thread: the recycle can block for a long time on a large Recycle Bin. Returns why
     // the recycle was refused, or the exception that stopped the move after its retries.
     private static (string Refused, Exception MoveFailed) ReplaceWith(string temp, string path)
     {
@@ -1113,7 +1113,7 @@ internal sealed class AudioEditorForm : Form
     {
         if (e.CloseReason == CloseReason.UserClosing)
         {
-            // Cancel any measurement first, so closing is not held up by a long read (#344)
+            // Cancel any measurement first, so closing is not held up by a long read
             var measuring = _measuring;
             if (measuring != null) { try { measuring.Cancel(); } catch { } _measuring = null; _busy = false; }
 

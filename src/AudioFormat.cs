@@ -161,17 +161,17 @@ internal static class AudioFormats
     /// <returns>its format, or null for an extension there is no entry of</returns>
     public static AudioFormatChoice? SameFormatAs(string? extension, int? sourceKbps, bool sourceLossless = false) => extension?.ToLowerInvariant() switch
     {
-        ".mp3" => SpeedFor(AudioFormatKind.Mp3, sourceKbps),
+        ".mp3" => QualityFor(AudioFormatKind.Mp3, sourceKbps),
         ".flac" => ById("flac"),
         ".wav" => ById("wav-keep"),
-        ".m4a" => sourceLossless || sourceKbps > MostAacKbps ? null : SpeedFor(AudioFormatKind.M4a, sourceKbps),
-        ".opus" => SpeedFor(AudioFormatKind.Opus, sourceKbps),
+        ".m4a" => sourceLossless || sourceKbps > MostAacKbps ? null : QualityFor(AudioFormatKind.M4a, sourceKbps),
+        ".opus" => QualityFor(AudioFormatKind.Opus, sourceKbps),
         _ => null,
     };
 
     /// <summary>the format's entry at a speed, the next faster one when it has none at that speed and the fastest when its own is above it</summary>
     /// <returns>the entry</returns>
-    private static AudioFormatChoice SpeedFor(AudioFormatKind kind, int? kbps)
+    private static AudioFormatChoice QualityFor(AudioFormatKind kind, int? kbps)
     {
         var qualities = QualitiesOf(kind).ToList();
         // With no known rate the third entry is taken, so MP3 gets 256, M4A 256 and Opus 128; Min

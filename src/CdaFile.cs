@@ -11,8 +11,7 @@ internal sealed class CdaFile
     /// <summary>The track a .cda file names, or null when it is not one.</summary>
     public static CdaTrack? Read(string path)
     {
-        var bytes = File.ReadAllBytes(NameRules.ExactPath(path));
-        return Parse(bytes);
+        return Parse(File.ReadAllBytes(NameRules.ExactPath(path)));
     }
 
     /// <summary>
