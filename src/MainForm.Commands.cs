@@ -269,7 +269,7 @@ public sealed partial class MainForm : Form
         {
             // At 4096 cached rows the whole cache is emptied, which caps memory on very large
             // folders.
-            if (pane.CachedCount >= 4096) ClearItemCache(pane);
+            if (pane.CachedCount >= MaxCachedItems) ClearItemCache(pane);
             // Only a slot that was empty adds to the count, so rebuilding a row does not inflate
             // it.
             if (pane.ItemCache[index] == null) pane.CachedCount++;

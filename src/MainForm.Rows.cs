@@ -97,7 +97,7 @@ public sealed partial class MainForm : Form
         // The volume letters are read from the broadcast header's device-type field; type 6 is a
         // handle notification and type 2 is a volume, as the branches below use them.
         int devType = Marshal.ReadInt32(data, 4);
-        if (devType == 6)
+        if (devType == DBT_DEVTYP_HANDLE)
         {
             var hdr = Marshal.PtrToStructure<DEV_BROADCAST_HANDLE>(data);
             foreach (var pane in _panes)
@@ -109,7 +109,7 @@ public sealed partial class MainForm : Form
                     // The volume is about to be locked or removed. The watcher and the removal
                     // handle are released so the lock can succeed, and the root is stamped in
                     // _releasedRoots with the current tick.
-                    case 0x8001:
+                    case DBT_DEVICEQUERYREMOVE:
                         _releasedRoots[rw.Root] = Environment.TickCount64;
                         // Bumping WatchGeneration makes events still queued from the dying watcher
                         // look stale. Clearing ArmingPath and WatchDead means NeedsWatcher can
@@ -130,7 +130,7 @@ public sealed partial class MainForm : Form
                     // The lock or removal failed and the volume stayed. The watcher is re-armed on
                     // the current folder, and a quiet reload catches anything missed while it was
                     // released.
-                    case 0x8002:
+                    case DBT_DEVICEQUERYREMOVEFAILED:
                         rw.Dispose();
                         pane.Removal = null;
                         _releasedRoots.Remove(rw.Root);
@@ -144,8 +144,8 @@ public sealed partial class MainForm : Form
                         continue;
                     // The device is gone or going away for good. Only the handle is dropped; the
                     // pane's own availability checks handle navigation.
-                    case 0x8003:
-                    case 0x8004:
+                    case DBT_DEVICEREMOVEPENDING:
+                    case DBT_DEVICEREMOVECOMPLETE:
                         rw.Dispose();
                         pane.Removal = null;
                         continue;
@@ -153,7 +153,7 @@ public sealed partial class MainForm : Form
             }
             return;
         }
-        if (devType == 2 && (what == DBT_DEVICEREMOVECOMPLETE || what == DBT_DEVICEARRIVAL))
+        if (devType == DBT_DEVTYP_VOLUME && (what == DBT_DEVICEREMOVECOMPLETE || what == DBT_DEVICEARRIVAL))
         {
             var mask = Marshal.PtrToStructure<DEV_BROADCAST_VOLUME>(data).dbcv_unitmask;
             // Bit 0 of the unit mask is A:, bit 25 is Z:. For example, mask 0x8 clears "D:\" from
@@ -310,10 +310,10 @@ public sealed partial class MainForm : Form
         if (string.IsNullOrEmpty(path)) return;
         if (pane.Archive != null) return;
         if (AppleMusic.Is(path)) return;
-        var g = Drive;
+        var drive = Drive;
         // A drive-backed path whose letter is hidden cannot be probed through the file system, so
         // it counts as present.
-        if (g != null && g.Owns(path) && !g.LetterShown) { _consecutiveProbeFailures = 0; return; }
+        if (drive != null && drive.Owns(path) && !drive.LetterShown) { _consecutiveProbeFailures = 0; return; }
         var navigation = pane.NavigationId;
         _availabilityCheckRunning = true;
         try
@@ -333,7 +333,7 @@ public sealed partial class MainForm : Form
             if (NavigationChanged()) return;
             // Two failed probes in a row are needed before leaving the folder. This rides out a
             // single slow or transient failure.
-            if (++_consecutiveProbeFailures < 2) return;
+            if (++_consecutiveProbeFailures < FailedProbesBeforeGivingUp) return;
             _consecutiveProbeFailures = 0;
             var ancestor = await NearestExistingAncestorAsync(path);
             if (NavigationChanged()) return;
@@ -595,7 +595,7 @@ public sealed partial class MainForm : Form
         // LVNI_SELECTED (0x2), starting from -1, walks the selected items in order until -1 is
         // returned. The guard stops the loop on a runaway reply.
         while ((next = (int)SendMessage(pane.List.Handle, LVM_GETNEXTITEM, new IntPtr(next),
-                   new IntPtr(0x2))) >= 0)
+                   new IntPtr(LVNI_SELECTED))) >= 0)
         {
             if (next > index && next < pane.Entries.Count) index = next;
             if (++guard > 100000) break;
@@ -609,7 +609,7 @@ public sealed partial class MainForm : Form
         if (!pane.List.IsHandleCreated) return paths;
         int next = -1;
         while ((next = (int)SendMessage(pane.List.Handle, LVM_GETNEXTITEM, new IntPtr(next),
-                   new IntPtr(0x2))) >= 0)
+                   new IntPtr(LVNI_SELECTED))) >= 0)
         {
             if (next < pane.Entries.Count) paths.Add(pane.Entries[next].Path);
         }
@@ -639,18 +639,18 @@ public sealed partial class MainForm : Form
             foreach (int i in oldSelected)
                 if (!newSelected.Contains(i) && i < entries.Count)
                 {
-                    var item = new LVITEM { mask = 0x8, state = 0, stateMask = 0x2 };
+                    var item = new LVITEM { mask = LVIF_STATE, state = 0, stateMask = LVIS_SELECTED };
                     SendMessage(list.Handle, LVM_SETITEMSTATE, new IntPtr(i), ref item);
                 }
             foreach (int i in newSelected)
                 if (!oldSelected.Contains(i))
                 {
-                    var item = new LVITEM { mask = 0x8, state = 0x2, stateMask = 0x2 };
+                    var item = new LVITEM { mask = LVIF_STATE, state = LVIS_SELECTED, stateMask = LVIS_SELECTED };
                     SendMessage(list.Handle, LVM_SETITEMSTATE, new IntPtr(i), ref item);
                 }
             if (focus != oldFocus)
             {
-                var item = new LVITEM { mask = 0x8, state = 0x1, stateMask = 0x1 };
+                var item = new LVITEM { mask = LVIF_STATE, state = LVIS_FOCUSED, stateMask = LVIS_FOCUSED };
                 SendMessage(list.Handle, LVM_SETITEMSTATE, new IntPtr(focus), ref item);
                 try { list.EnsureVisible(focus); } catch (ArgumentOutOfRangeException) { }
             }
@@ -680,7 +680,7 @@ public sealed partial class MainForm : Form
         {
             int focus = FocusedIndex(list);
             int firstSel = (int)SendMessage(list.Handle, LVM_GETNEXTITEM, new IntPtr(-1),
-                new IntPtr(0x2));
+                new IntPtr(LVNI_SELECTED));
             // When the marked path is gone, the anchor becomes the first selected row if focus is
             // at or after it; otherwise it becomes the focus.
             target = firstSel >= 0 && focus >= firstSel ? firstSel : focus;
@@ -700,7 +700,7 @@ public sealed partial class MainForm : Form
             _suppressStatus++;
             try
             {
-                var item = new LVITEM { mask = 0x8, state = 0x2, stateMask = 0x2 }; // LVIS_SELECTED
+                var item = new LVITEM { mask = LVIF_STATE, state = LVIS_SELECTED, stateMask = LVIS_SELECTED }; // LVIS_SELECTED
                 SendMessage(pane.List.Handle, LVM_SETITEMSTATE, new IntPtr(-1), ref item);
             }
             finally { _suppressStatus--; }
@@ -713,7 +713,7 @@ public sealed partial class MainForm : Form
             foreach (var path in selected)
                 if (pane.IndexByPath.TryGetValue(path, out int idx) && idx != focus)
                 {
-                    var item = new LVITEM { mask = 0x8, state = 0x2, stateMask = 0x2 };
+                    var item = new LVITEM { mask = LVIF_STATE, state = LVIS_SELECTED, stateMask = LVIS_SELECTED };
                     SendMessage(pane.List.Handle, LVM_SETITEMSTATE, new IntPtr(idx), ref item);
                 }
         }

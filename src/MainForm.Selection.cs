@@ -339,7 +339,7 @@ namespace ExplorerNative
             if (Notifications.ChannelsFor("nav.details", _settings) != NotificationChannel.Speech) return;
             if (_detailsTimer == null)
             {
-                _detailsTimer = new Timer { Interval = 1000 };
+                _detailsTimer = new Timer { Interval = DetailsSettleMilliseconds };
                 _detailsTimer.Tick += async (_, _) =>
                 {
                     _detailsTimer.Stop();
@@ -439,7 +439,7 @@ namespace ExplorerNative
 
         /// <summary>The item the keyboard is on, asked of the list directly.</summary>
         private static int FocusedIndex(ListView list) =>
-            list.IsHandleCreated ? (int)SendMessage(list.Handle, LVM_GETNEXTITEM, new IntPtr(-1), new IntPtr(1)) : -1;
+            list.IsHandleCreated ? (int)SendMessage(list.Handle, LVM_GETNEXTITEM, new IntPtr(-1), new IntPtr(LVNI_FOCUSED)) : -1;
 
         private static int CurrentIndex(Pane pane) =>
             FocusedIndex(pane.List) is var f && f >= 0 ? f :
@@ -455,7 +455,7 @@ namespace ExplorerNative
             {
                 if (list.IsHandleCreated)
                 {
-                    var item = new LVITEM { mask = 8, state = 2, stateMask = 2 }; // LVIS_SELECTED
+                    var item = new LVITEM { mask = LVIF_STATE, state = LVIS_SELECTED, stateMask = LVIS_SELECTED }; // LVIS_SELECTED
                     SendMessage(list.Handle, LVM_SETITEMSTATE, new IntPtr(-1), ref item);
                 }
                 else for (int i = 0; i < count; i++) list.SelectedIndices.Add(i);
@@ -475,9 +475,9 @@ namespace ExplorerNative
             {
                 if (list.IsHandleCreated)
                 {
-                    var unselect = new LVITEM { mask = 8, state = 0, stateMask = 3 }; // LVIS_FOCUSED | LVIS_SELECTED
+                    var unselect = new LVITEM { mask = LVIF_STATE, state = 0, stateMask = LVIS_FOCUSED | LVIS_SELECTED }; // LVIS_FOCUSED | LVIS_SELECTED
                     SendMessage(list.Handle, LVM_SETITEMSTATE, new IntPtr(-1), ref unselect);
-                    var select = new LVITEM { mask = 8, state = 3, stateMask = 3 };
+                    var select = new LVITEM { mask = LVIF_STATE, state = LVIS_FOCUSED | LVIS_SELECTED, stateMask = LVIS_FOCUSED | LVIS_SELECTED };
                     SendMessage(list.Handle, LVM_SETITEMSTATE, new IntPtr(index), ref select);
                     try
                     {
@@ -514,9 +514,9 @@ namespace ExplorerNative
             _suppressStatus++;
             try
             {
-                var unfocus = new LVITEM { mask = 8, state = 0, stateMask = 1 };
+                var unfocus = new LVITEM { mask = LVIF_STATE, state = 0, stateMask = LVIS_FOCUSED };
                 SendMessage(list.Handle, LVM_SETITEMSTATE, new IntPtr(-1), ref unfocus);
-                var focus = new LVITEM { mask = 8, state = 1, stateMask = 1 };
+                var focus = new LVITEM { mask = LVIF_STATE, state = LVIS_FOCUSED, stateMask = LVIS_FOCUSED };
                 SendMessage(list.Handle, LVM_SETITEMSTATE, new IntPtr(index), ref focus);
                 try { list.EnsureVisible(index); }
                 catch (ArgumentOutOfRangeException) { }
@@ -535,7 +535,7 @@ namespace ExplorerNative
                 : string.IsNullOrEmpty(pane.CurrentPath) ? "Files and folders" : DescribePath(pane.CurrentPath);
             if (pane.List.AccessibleName == name) { pane.PendingName = null; return; }
             // While a context menu is open or has just closed, the name is set straight away.
-            bool menuOpen = _menuOpen || Environment.TickCount64 - _menuClosedAt < 3000;
+            bool menuOpen = _menuOpen || Environment.TickCount64 - _menuClosedAt < MenuNameWindowMs;
             if (pane.List.Focused && !menuOpen) pane.PendingName = name;
             else { pane.PendingName = null; pane.List.AccessibleName = name; }
         }

@@ -596,7 +596,7 @@ public sealed partial class MainForm : Form
             var task = Task.Run(() => work(progress, cts.Token));
             // Work done within a second never shows the window; a form disposed while waiting
             // shows nothing.
-            if (await Task.WhenAny(task, Task.Delay(1000)) != task && !IsDisposed)
+            if (await Task.WhenAny(task, Task.Delay(ArchiveWindowDelayMs)) != task && !IsDisposed)
             {
                 window.Show();
                 shown = true;

@@ -183,7 +183,7 @@ namespace ExplorerNative
         private readonly bool[] _tabLoadStarted = new bool[2];
 
         /// <summary>For each tab, the drive it is waiting for, if any.</summary>
-        private readonly (string Index, string Target, string Waiting, string Focus)?[] _waitingForDrive =
+        private readonly (string Wanted, string Row, string Shown, string Focus)?[] _waitingForDrive =
             new (string, string, string, string)?[2];
 
         private readonly List<(ToolStripMenuItem Item, AudioAction Action)> _audioShortcutItems = new();
@@ -708,7 +708,7 @@ namespace ExplorerNative
             var here = FavouriteHere();
             var isFavourite = here is not null && Favourites.IndexOf(favourites, here) >= 0;
             // At most 9 favourites, one for each Ctrl+Shift+1 to 9.
-            var canAdd = here is not null && !isFavourite && favourites.Count < 9;
+            var canAdd = here is not null && !isFavourite && favourites.Count < Favourites.Most;
             _favouriteAdd.Visible = canAdd;
             _favouriteRemove.Visible = isFavourite;
             // The top separator only shows when there are favourites and an add or remove item
