@@ -220,9 +220,9 @@ public sealed partial class MainForm : Form
 		string song = focused;
 		// Files extracted into the archive cache are temporary copies, so tag editing is not
 		// offered for them. The same applies to any file TagEditing refuses.
-		bool safeCache = song.StartsWith(ArchiveBrowser.CacheRoot + Path.DirectorySeparatorChar,
+		bool inArchiveCache = song.StartsWith(ArchiveBrowser.CacheRoot + Path.DirectorySeparatorChar,
 			StringComparison.OrdinalIgnoreCase);
-		Func<IWin32Window, Task<bool>> offerTags = safeCache || TagEditing.RefusalFor(song, IsOnDrive, null) is not null
+		Func<IWin32Window, Task<bool>> offerTags = inArchiveCache || TagEditing.RefusalFor(song, IsOnDrive, null) is not null
 			? null
 			: owner => EditTagsAsync(new[] { song }, owner);
 		using var dialog = new SongPropertiesForm(focused, offerTags);

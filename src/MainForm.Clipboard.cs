@@ -66,11 +66,11 @@ public sealed partial class MainForm : Form
     /// The source paths of the selection, in list order.
     private string[] SelectedPaths()
     {
-        var field = Active.List;
-        var paths = new List<string>(field.SelectedIndices.Count);
+        var list = Active.List;
+        var paths = new List<string>(list.SelectedIndices.Count);
         // Indices outside the entries are skipped, as the list can briefly disagree with Entries
         // during a refresh.
-        foreach (int index in field.SelectedIndices)
+        foreach (int index in list.SelectedIndices)
             if (index >= 0 && index < Active.Entries.Count)
                 paths.Add(Active.Entries[index].Path);
         return paths.ToArray();
@@ -397,7 +397,6 @@ public sealed partial class MainForm : Form
             return false;
         }
 
-        string doneMsg = "drive.upload.done";
         // With no folders and zero files, the run only met existing files it left alone.
         string sent = done > 0 || work.Folders.Count > 0
             ? work.Folders.Count > 0
@@ -408,7 +407,7 @@ public sealed partial class MainForm : Form
                     ? "Uploaded to Google Drive"
                     : $"Uploaded {done:N0} files to Google Drive"
             : "Nothing was uploaded. The files were already there and left alone";
-        AnnounceOperation(doneMsg, sent);
+        AnnounceOperation("drive.upload.done", sent);
         AnnounceConflicts(upload.Collisions);
         return true;
     }

@@ -21,7 +21,7 @@ public sealed partial class MainForm : Form
     private Task<(int Files, long Bytes)> AccurateDriveSize(GoogleDrive drive, string[] paths) =>
         new Measurement
         {
-            counting = drive,
+            drive = drive,
             // Nothing here shows the folders as they are counted, and the count is not cancelled.
             transfer = new TransferState { paths = paths, cts = new CancellationTokenSource(), countingHandler = static _ => { } },
         }.Measure();

@@ -527,14 +527,14 @@ public sealed partial class MainForm
             if (Drive is not null && Drive.Owns(Active.CurrentPath))
             {
                 var driveFolder = Active.CurrentPath;
-                var details = await Drive.CreateFileIn(driveFolder, await UniqueDriveName(driveFolder, name, false));
-                if (details is null)
+                var placedName = await Drive.CreateFileIn(driveFolder, await UniqueDriveName(driveFolder, name, false));
+                if (placedName is null)
                 {
                     Announce("Could not create the file in Google Drive", true);
                     RestoreListFocus();
                     return;
                 }
-                path = Path.Combine(driveFolder, details);
+                path = Path.Combine(driveFolder, placedName);
             }
             else
             {

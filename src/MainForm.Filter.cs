@@ -328,7 +328,7 @@ namespace ExplorerNative
             public readonly TypeAheadBuffer TypeAhead = new();
             public string LastLoadedPath = "";
             public readonly ConcurrentDictionary<string, byte> SizeDirty = new(StringComparer.OrdinalIgnoreCase);
-            public readonly Dictionary<string, (long Size, long DiskSize)> SizeWalks = new(StringComparer.OrdinalIgnoreCase);
+            public readonly Dictionary<string, (long WalkedAt, long WalkMs)> SizeWalks = new(StringComparer.OrdinalIgnoreCase);
             public string SizeWalksFor = "";
             public readonly WatchDebounce Debounce = new();
         }

@@ -116,15 +116,15 @@ public sealed partial class MainForm : Form
         public void Invalidate(string full)
         {
             if (string.IsNullOrEmpty(full) || !current()) return;
-            string full2 = NameRules.PlainPath(full);
+            string plainPath = NameRules.PlainPath(full);
             // The cached size is dropped even when sizes are not automatic, so a later manual
             // request never reads a stale value.
-            form._folderSizes.Forget(full2);
+            form._folderSizes.Forget(plainPath);
             if (form._settings.FolderSizes != FolderSizeMode.Automatic) return;
             string rel;
             // A path on another drive or otherwise unrelatable makes GetRelativePath throw; such a
             // change is ignored.
-            try { rel = Path.GetRelativePath(path, full2); } catch { return; }
+            try { rel = Path.GetRelativePath(path, plainPath); } catch { return; }
             int slash = rel.IndexOf('\\');
             // Only changes below an immediate child folder count: a change to a file directly in
             // this folder (no slash) or outside it ("..") marks nothing, since sizes are kept per
@@ -159,7 +159,7 @@ public sealed partial class MainForm : Form
         /// clamped to 8 seconds..5 minutes; e.g. a 2000 ms walk waits 20000 ms, a 300 ms walk still
         /// waits 8000 ms. Folders never walked are always due.
         /// </summary>
-        public bool IsDue(string folder) => !pane.SizeWalks.TryGetValue(folder, out var walk) || now - walk.Item1 >= Math.Clamp(walk.Item2 * 10L, 8000L, 300000L);
+        public bool IsDue(string folder) => !pane.SizeWalks.TryGetValue(folder, out var walk) || now - walk.WalkedAt >= Math.Clamp(walk.WalkMs * 10L, 8000L, 300000L);
     }
     private sealed class DriveRowUpdate
     {
@@ -379,11 +379,11 @@ public sealed partial class MainForm : Form
     }
     private sealed class Measurement
     {
-        public GoogleDrive counting = null!;
+        public GoogleDrive drive = null!;
         public TransferState transfer = null!;
 
         public Task<(int Files, long Bytes)> Measure() =>
-            counting.MeasureOnDrive(transfer.paths, transfer.countingHandler ??= transfer.OnCounting, transfer.cts.Token);
+            drive.MeasureOnDrive(transfer.paths, transfer.countingHandler ??= transfer.OnCounting, transfer.cts.Token);
     }
     private sealed class DriveNames
     {

@@ -76,7 +76,7 @@ namespace ExplorerNative
             // can't be worked out, the current folder is used instead.
             folder ??= selectAfter == null ? Active.CurrentPath : (SafeParent(selectAfter) ?? Active.CurrentPath);
 
-            bool otherTab = false;
+            bool activeShowsFolder = false;
             foreach (Pane other in _panes)
             {
                 // Paths are compared case-insensitively, so a tab showing the same folder in
@@ -87,9 +87,8 @@ namespace ExplorerNative
                 }
                 if (ReferenceEquals(other, Active))
                 {
-                    // Despite its name, this flag records that the active tab itself shows the
-                    // changed folder.
-                    otherTab = true;
+                    // This flag records that the active tab itself shows the changed folder.
+                    activeShowsFolder = true;
                 }
                 else
                 {
@@ -99,7 +98,7 @@ namespace ExplorerNative
             }
 
             Pane pane = Active;
-            if (!otherTab)
+            if (!activeShowsFolder)
             {
                 // folder isn't this pane's own directory, but if this pane is searching inside
                 // it, the search is what needs the refresh.
@@ -409,11 +408,10 @@ namespace ExplorerNative
         // extension while extensions are hidden.
         private string DisplayNameOf(Entry entry)
         {
-            string? shown = entry.DisplayOverride
+            return entry.DisplayOverride
                 ?? (!_settings.ShowExtensions && !entry.IsDir && entry.Name.LastIndexOf('.') > 0
                     ? Path.GetFileNameWithoutExtension(entry.Name)
                     : entry.Name);
-            return shown;
         }
 
         protected override bool ProcessCmdKey(ref Message msg, Keys keyData)
@@ -488,12 +486,11 @@ namespace ExplorerNative
             // in them.
             bool inArchive = Active.Archive != null || AppleMusic.Is(Active.CurrentPath);
             bool inDrive = Drive != null && Drive.Owns(Active.CurrentPath);
-            bool openable = focused != null
+            bool extract = focused != null
                 && !inArchive && !inDrive
                 && !(Drive != null && Drive.Owns(focused))
                 && !IsDirectoryInView(focused)
                 && ArchiveFormats.FromName(focused) is { CanExtract: true };
-            bool extract = openable;
             ShowArchiveHidden();
             if (inDrive) { _compressItem.Visible = false; }
 

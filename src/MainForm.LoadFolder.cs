@@ -54,11 +54,11 @@ public sealed partial class MainForm : Form
         catch (IOException ex)
         {
             // Network shares and removable media fail this way when the share goes away
-            var nearest2 = await NearestExistingAncestorAsync(path);
+            var nearest = await NearestExistingAncestorAsync(path);
             if (IsDisposed || token.IsCancellationRequested || pane.NavigationId != navigation)
                 return false;
-            Announce($"{FolderDisplayName(path)} is unreadable ({ex.Message}), going to {DescribePath(nearest2)}", true);
-            await NavigateAsync(nearest2, null, pane, false, false);
+            Announce($"{FolderDisplayName(path)} is unreadable ({ex.Message}), going to {DescribePath(nearest)}", true);
+            await NavigateAsync(nearest, null, pane, false, false);
             return true;
         }
         catch (UnauthorizedAccessException)

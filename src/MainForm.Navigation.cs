@@ -776,12 +776,10 @@ public sealed partial class MainForm : Form
         if (hits.Count == 0) { AnnounceOperation("search.none", "Nothing matching " + term + " in " + FolderDisplayName(root)); return; }
         if (result.Truncated)
         {
-            string resultId = "search.truncated";
-            AnnounceOperation(resultId, hits.Count + " results for " + term + ", and there are more");
+            AnnounceOperation("search.truncated", hits.Count + " results for " + term + ", and there are more");
             return;
         }
-        string success = "search.results";
-        AnnounceOperation(success, hits.Count + " result" + (hits.Count == 1 ? "" : "s") + " for " + term);
+        AnnounceOperation("search.results", hits.Count + " result" + (hits.Count == 1 ? "" : "s") + " for " + term);
     }
 
     private string PathLabelFor(Pane pane)

@@ -39,7 +39,7 @@ public sealed partial class MainForm : Form
                 // have gone while the size was worked out.
                 if (IsDisposed || token.IsCancellationRequested) return;
                 // Google counts its own storage, so the size is exact and has no trailing "+".
-                if (sized is FolderSizeResult sk) SetSizeOverride(pane, folder, SizeFormatter.Format(sk.Bytes, _settings.SizeUnits));
+                if (sized is FolderSizeResult driveSize) SetSizeOverride(pane, folder, SizeFormatter.Format(driveSize.Bytes, _settings.SizeUnits));
                 continue;
             }
             FolderSizeResult r = await _folderSizes.CalculateAsync(folder, token);

@@ -401,7 +401,7 @@ public sealed partial class MainForm : Form
                 return;
             }
         }
-        nint windowHandle = Handle;
+        nint owner = Handle;
         List<string> fromFolders = paths.Select(SafeParent).Where(f => f is not null).Distinct(StringComparer.OrdinalIgnoreCase).Cast<string>().ToList();
         AnnounceOperation("delete.started", paths.Length == 1 ? "Deleting" : $"Deleting {paths.Length} items");
         _deleting = true;
@@ -423,7 +423,6 @@ public sealed partial class MainForm : Form
                 outcome = await Task.Run(() =>
             {
                 int done = 0;
-                nint owner = windowHandle;
                 List<string> errors = [];
                 List<string> recyclable = [];
                 foreach (string path in paths)

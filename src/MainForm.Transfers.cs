@@ -196,18 +196,18 @@ public sealed partial class MainForm
         string[]? clashedSources = null;
         if (policy != PasteConflictPolicy.FillGaps)
         {
-            var floor = await Task.Run(() => CollidingNames(paths, destination));
+            var colliding = await Task.Run(() => CollidingNames(paths, destination));
             // The stop flag is checked again after the background scan, because the user can stop
             // this transfer while the scan runs.
             if (_carryStopped.Contains(carryId)) { return false; }
             // Clashed sources are only recorded when the destination could really be compared. If
             // the Drive listing failed, Clashed stays null instead of claiming that nothing
             // clashed.
-            if (floor.Exact)
+            if (colliding.Exact)
             {
                 // The case-insensitive set matches the comparison used elsewhere for Windows
                 // names, so "Song.mp3" and "song.mp3" count as the same clash.
-                var named = new HashSet<string>(floor.List, StringComparer.OrdinalIgnoreCase);
+                var named = new HashSet<string>(colliding.List, StringComparer.OrdinalIgnoreCase);
                 clashedSources = paths.Where(p => named.Contains(
                     Path.GetFileName(p.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)))).ToArray();
             }
@@ -219,9 +219,9 @@ public sealed partial class MainForm
             // queued.
             _carryable[carryId] = j with { Paths = paths, Policy = policy.ToString(), Clashed = clashedSources };
         }
-        if (Drive is { } drive2 && drive2.Owns(destination))
+        if (Drive is { } drive && drive.Owns(destination))
         {
-            var allInDrive = paths.All(p => drive2.Owns(p));
+            var allInDrive = paths.All(p => drive.Owns(p));
             if (allInDrive && move)
             {
                 return await MoveWithinDrive(paths, destination, policy);
@@ -233,8 +233,8 @@ public sealed partial class MainForm
             return await UploadToDrive(paths, destination, move, policy);
         }
         var cancellation = new CancellationTokenSource();
-        var copyingForm = move ? "Moving" : "Copying";
-        using var progressWindow = new ProgressForm(TransferTitle(copyingForm, destination), _settings, cancellation, false);
+        var verb = move ? "Moving" : "Copying";
+        using var progressWindow = new ProgressForm(TransferTitle(verb, destination), _settings, cancellation, false);
         var fromDrive = Drive != null && paths.Any(p => Drive.Owns(p));
         var fetches = fromDrive ? Drive!.WatchFetches(paths) : null;
         try
@@ -263,7 +263,7 @@ public sealed partial class MainForm
                 }
                 progressWindow.Update(progressUpdate);
             });
-            AnnounceOperation(move ? "move.start" : "copy.start", copyingForm);
+            AnnounceOperation(move ? "move.start" : "copy.start", verb);
             BeginTransferTo(destination);
             RunningTransfers++;
             try

@@ -597,36 +597,36 @@ public sealed partial class MainForm : WinForms.Form
         }));
         menu.Items.Add(file);
 
-        var edit2 = new WinForms.ToolStripMenuItem("&Edit");
-        edit2.DropDownItems.Add(AppleHidden(Item("&Copy", WinForms.Keys.Control | WinForms.Keys.C,
+        var editMenu = new WinForms.ToolStripMenuItem("&Edit");
+        editMenu.DropDownItems.Add(AppleHidden(Item("&Copy", WinForms.Keys.Control | WinForms.Keys.C,
             () => CopyToClipboard(cut: false))));
         var cut = Item("Cu&t", WinForms.Keys.Control | WinForms.Keys.X,
             () => CopyToClipboard(true));
         var paste = Item("&Paste", WinForms.Keys.Control | WinForms.Keys.V, PasteClipboard);
-        edit2.DropDownItems.Add(cut);
-        edit2.DropDownItems.Add(paste);
+        editMenu.DropDownItems.Add(cut);
+        editMenu.DropDownItems.Add(paste);
         _archiveHidden.Add(cut); _archiveHidden.Add(paste);
         _drivesHidden.Add(cut);  _drivesHidden.Add(paste);
-        edit2.DropDownItems.Add(new WinForms.ToolStripSeparator());
-        edit2.DropDownItems.Add(AppleHidden(Item("Copy pat&h",
+        editMenu.DropDownItems.Add(new WinForms.ToolStripSeparator());
+        editMenu.DropDownItems.Add(AppleHidden(Item("Copy pat&h",
             WinForms.Keys.Alt | WinForms.Keys.C, CopyPath)));
-        edit2.DropDownItems.Add(DriveLinkItem(
+        editMenu.DropDownItems.Add(DriveLinkItem(
             "Copy Drive &link",
             WinForms.Keys.Alt | WinForms.Keys.L,
             false));
-        edit2.DropDownItems.Add(DriveLinkItem(
+        editMenu.DropDownItems.Add(DriveLinkItem(
             "Copy p&ublic Drive link",
             WinForms.Keys.Alt | WinForms.Keys.Shift | WinForms.Keys.L,
             true));
-        edit2.DropDownItems.Add(Item("Select &all", WinForms.Keys.Control | WinForms.Keys.A,
+        editMenu.DropDownItems.Add(Item("Select &all", WinForms.Keys.Control | WinForms.Keys.A,
             SelectAll));
-        edit2.DropDownItems.Add(new WinForms.ToolStripSeparator());
-        edit2.DropDownItems.Add(Item(
+        editMenu.DropDownItems.Add(new WinForms.ToolStripSeparator());
+        editMenu.DropDownItems.Add(Item(
             "Pre&ferences",
             WinForms.Keys.Control | WinForms.Keys.P,
             OpenPreferences));
-        edit2.DropDownOpening += (_, _) => { ShowDriveLinkItems(); ShowArchiveHidden(); };
-        menu.Items.Add(edit2);
+        editMenu.DropDownOpening += (_, _) => { ShowDriveLinkItems(); ShowArchiveHidden(); };
+        menu.Items.Add(editMenu);
 
         var go = new WinForms.ToolStripMenuItem("&Go");
         go.DropDownItems.Add(Item("&Up one level", WinForms.Keys.Alt | WinForms.Keys.Up, GoUp));

@@ -226,10 +226,10 @@ namespace ExplorerNative
                 finally{if(pane.NavigationId==mine){pane.StaleRows=false;pane.TypeAhead.Release(Environment.TickCount64);}}
             }
 
-            if(path!=DrivesPath&&pane.Archive is{} handled
-                    &&ArchiveBrowser.InnerPathOf(handled.ArchivePath,path) is{} inner)
+            if(path!=DrivesPath&&pane.Archive is{} archive
+                    &&ArchiveBrowser.InnerPathOf(archive.ArchivePath,path) is{} inner)
             {
-                try{return await ShowArchiveFolderAsync(pane,handled,inner,preferPath,cameFrom,mine,quiet,keepFocus);}
+                try{return await ShowArchiveFolderAsync(pane,archive,inner,preferPath,cameFrom,mine,quiet,keepFocus);}
                 catch(Exception error)
                 {
                     Announce("Could not open folder: "+error.Message,true);
@@ -272,16 +272,16 @@ namespace ExplorerNative
                 if(IsDisposed||pane.NavigationId!=mine) return false;
                 if(reachable!=FolderProbe.Present)
                 {
-                    string missingParent=await NearestExistingAncestorAsync(full);
+                    string nearestExisting=await NearestExistingAncestorAsync(full);
                     if(IsDisposed||pane.NavigationId!=mine) return false;
                     if(reachable==FolderProbe.NotResponding)
-                        AnnounceOperation("nav.offline",FolderDisplayName(full)+" is not responding, going to "+DescribePath(missingParent));
+                        AnnounceOperation("nav.offline",FolderDisplayName(full)+" is not responding, going to "+DescribePath(nearestExisting));
                     else
-                        AnnounceOperation("nav.gone",FolderDisplayName(full)+" is not available, going to "+DescribePath(missingParent));
+                        AnnounceOperation("nav.gone",FolderDisplayName(full)+" is not available, going to "+DescribePath(nearestExisting));
                     // When the nearest existing ancestor is the path itself there is nowhere
                     // better to go, and recursing would loop.
-                    if(missingParent!=full)
-                        await NavigateAsync(missingParent,missingParent==DrivesPath?Path.GetPathRoot(full):null,pane);
+                    if(nearestExisting!=full)
+                        await NavigateAsync(nearestExisting,nearestExisting==DrivesPath?Path.GetPathRoot(full):null,pane);
                     return false;
                 }
                 var token=BeginPaneWork(pane);
@@ -433,7 +433,7 @@ namespace ExplorerNative
             {
                 // A root released less than 30 000 ms ago is skipped; after that the entry is
                 // dropped and arming proceeds.
-                if(Environment.TickCount64-released<30000)return;
+                if(Environment.TickCount64-released<ReleasedRootMs)return;
                 _releasedRoots.Remove(root);
             }
             // The generation is captured now; DisarmWatcher bumps it, so event handlers and the
@@ -549,9 +549,9 @@ namespace ExplorerNative
             if(string.IsNullOrEmpty(listed)||listed==DrivesPath||AppleMusic.Is(listed))return;
             long now=Environment.TickCount64;
             var drive=Drive;
-            bool removable=drive?.Owns(listed)==true;
+            bool driveOwned=drive?.Owns(listed)==true;
             List<string> folders;
-            if(removable)
+            if(driveOwned)
             {
                 // Drive-owned folders are rechecked in full at most every 16 s; other folders are
                 // rechecked at most every 8 s and only the dirty ones.
@@ -591,7 +591,7 @@ namespace ExplorerNative
             pane.SizeBusy=true;
             // Uses the pane's listing token, so navigating away cancels the remeasure together
             // with the listing.
-            RemeasureAsync(pane,folders,removable?drive:null,listed,pane.EnumCts?.Token??CancellationToken.None);
+            RemeasureAsync(pane,folders,driveOwned?drive:null,listed,pane.EnumCts?.Token??CancellationToken.None);
         }
 
         async Task RemeasureAsync(Pane pane,List<string> folders,GoogleDrive? drive,
@@ -680,7 +680,7 @@ namespace ExplorerNative
             // A pending refresh with no quiet window still running is checked after 50 ms.
             if(dueIn<0&&Active.NeedsRefresh)dueIn=50;
             // A retry waits at least one second so a failing refresh does not spin.
-            if(retry)dueIn=Math.Max(dueIn,1000);
+            if(retry)dueIn=Math.Max(dueIn,WatchRetryMs);
             if(!Visible||dueIn<0){_watchTimer?.Stop();return;}
             if(_watchTimer==null)
             {
