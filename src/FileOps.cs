@@ -25,11 +25,11 @@ public static class AudioFiles
         if(string.IsNullOrEmpty(extension)) return false;
         try
         {
-            using var by = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
+            using var handlerKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
                 @"SOFTWARE\Microsoft\Windows Media Foundation\ByteStreamHandlers\"
                 + extension.ToLowerInvariant());
             // Only the key's presence matters. Its values are never read.
-            return by != null;
+            return handlerKey != null;
         }
         catch { return true; } // a read that fails proves nothing either way - assume a handler
     }

@@ -419,11 +419,11 @@ internal sealed class FileServers : IDisposable
         }
         if (!config.Enabled)
         {
-            bool pre;
+            bool hadProblem;
             // Returns true only when a problem was cleared, so the window lays out again just when
             // what it shows has changed.
-            lock (_gate) { pre = _problems.Remove(kind); NotWaiting(kind); }
-            return pre;
+            lock (_gate) { hadProblem = _problems.Remove(kind); NotWaiting(kind); }
+            return hadProblem;
         }
         // Here the server is still in _running, which means its config matched and it is switched
         // on. Only the Tailscale switch may have changed: its forwards follow it at once.
@@ -481,8 +481,7 @@ internal sealed class FileServers : IDisposable
         }
         catch (Exception e)
         {
-            var why = e.Message;
-            return Fail(kind, $"The {what} server could not start. {why}", true);
+            return Fail(kind, $"The {what} server could not start. {e.Message}", true);
         }
 
         bool disposed;

@@ -120,7 +120,7 @@ internal sealed class OpusFileEncoder : IAudioEncoder
         {
             // Keeps up to 24000 frames (25 packets of 960, RollPackets) of this section's end as
             // the lead-in that primes the next section's encoder.
-            var n = Math.Min(24000, frames);
+            var n = Math.Min(RollPackets * Frame, frames);
             _roll = Pool.Rent(n * ch);
             _rollFrames = n;
             Array.Copy(section, (frames - n) * ch, _roll, 0, n * ch);
@@ -199,8 +199,8 @@ internal sealed class OpusFileEncoder : IAudioEncoder
 
     private void FlushPage(byte flags, long granule)
     {
-        int segments = 0;
-        foreach (var p in _page) segments += p.Length;
+        int bodyBytes = 0;
+        foreach (var p in _page) bodyBytes += p.Length;
         var table = new List<byte>(_pageSegments);
         foreach (var p in _page)
         {
@@ -208,7 +208,7 @@ internal sealed class OpusFileEncoder : IAudioEncoder
             while (left >= 255) { table.Add(255); left -= 255; }
             table.Add((byte)left);
         }
-        var page = new byte[27 + table.Count + segments];
+        var page = new byte[27 + table.Count + bodyBytes];
         int at = 27 + table.Count;
         table.CopyTo(page, 27);
         foreach (var p in _page) { p.CopyTo(page, at); at += p.Length; }
@@ -314,8 +314,8 @@ internal sealed class NativeOpus : IOpusSection
             // Tries the normal search path first, then opus.dll beside the application.
             if (!NativeLibrary.TryLoad("opus.dll", typeof(NativeOpus).Assembly, null, out var lib))
             {
-                var correct = Path.Combine(AppContext.BaseDirectory, "opus.dll");
-                if (!NativeLibrary.TryLoad(correct, out lib)) return;
+                var besideApp = Path.Combine(AppContext.BaseDirectory, "opus.dll");
+                if (!NativeLibrary.TryLoad(besideApp, out lib)) return;
             }
             _create = (delegate* unmanaged[Cdecl]<int, int, int, int*, nint>)NativeLibrary.GetExport(lib, "opus_encoder_create");
             _encode = (delegate* unmanaged[Cdecl]<nint, float*, int, byte*, int, int>)NativeLibrary.GetExport(lib, "opus_encode_float");

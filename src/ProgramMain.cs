@@ -142,7 +142,7 @@ internal static class Program
             return 1;
         }
         if (reply is null) return 0;
-        // Window commands wait up to ten seconds for the window to finish starting.
+        // Window commands wait up to thirty seconds for the window's answer, looking every 50 ms.
         for (var waited = Stopwatch.StartNew(); waited.Elapsed < TimeSpan.FromSeconds(30); Thread.Sleep(50))
         {
             if (!File.Exists(reply)) continue;

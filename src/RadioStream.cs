@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Security.Authentication;
 using System.Text.RegularExpressions;
-using ByteStream = System.IO.Stream;
 using Sockets = System.Net.Sockets;
 
 namespace ExplorerNative;
@@ -411,10 +410,10 @@ internal sealed class RadioStream : IStream, IDisposable
         // The first 1024 bytes are read ahead for sniffing; Read hands them out again, so the
         // sound that follows is not short of them.
         var head = response.Peek(1024);
-        var whole = StreamPlaylists.IsPlaylistName(response.Url.AbsolutePath);
+        var namedLikePlaylist = StreamPlaylists.IsPlaylistName(response.Url.AbsolutePath);
         if (StreamPlaylists.IsPlaylistType(type) || StreamPlaylists.LooksLikePlaylist(head) ||
             // An address named like a playlist is one unless it says it is sound.
-            (whole && type?.StartsWith("audio/", StringComparison.OrdinalIgnoreCase) != true))
+            (namedLikePlaylist && type?.StartsWith("audio/", StringComparison.OrdinalIgnoreCase) != true))
         {
             var text = StreamPlaylists.Decode(response.ReadAll(2 << 20));
             var final = response.Url;
@@ -585,7 +584,7 @@ internal sealed class RadioStream : IStream, IDisposable
     // own headers and ICY metadata come through untouched.
     private sealed class Response : IDisposable
     {
-        private readonly ByteStream _stream;
+        private readonly Stream _stream;
         private readonly byte[] _buffer = new byte[16 * 1024];
         private int _start;
         private int _count;
@@ -595,7 +594,7 @@ internal sealed class RadioStream : IStream, IDisposable
         private byte[] _peeked = [];
         private int _peekedAt;
 
-        public Response(ByteStream stream, Uri url)
+        public Response(Stream stream, Uri url)
         {
             _stream = stream;
             Url = url;
@@ -754,7 +753,7 @@ internal sealed class RadioStream : IStream, IDisposable
             _onMeta = onMeta;
         }
 
-        public void Feed(ReadOnlySpan<byte> data, ByteStream sound)
+        public void Feed(ReadOnlySpan<byte> data, Stream sound)
         {
             // With no interval given, every byte is sound.
             if (_every <= 0) { sound.Write(data); return; }
@@ -1125,12 +1124,12 @@ internal sealed class RadioStream : IStream, IDisposable
                 var segment = media.Segments[index];
                 if (segment.Sequence <= last) continue;
 
-                long newStart = Environment.TickCount64;
+                long waitStarted = Environment.TickCount64;
                 WaitForRoom();
                 // A wait for room longer than three target durations, at least 18 s, means the
                 // list has gone stale, so it is fetched again instead of fetching segments that
                 // may have rotated off.
-                if (!media.EndList && Environment.TickCount64 - newStart > Math.Max(media.TargetDuration, 6) * 3000.0)
+                if (!media.EndList && Environment.TickCount64 - waitStarted > Math.Max(media.TargetDuration, 6) * 3000.0)
                     break; // It has fallen behind where it was; ask again.
 
                 if (segment.KeyMethod is not null)

@@ -499,7 +499,7 @@ internal sealed class SftpServer : IDisposable
         }
 
         /// <summary>The flags of an SFTP open request.</summary>
-        private static class PutFlags
+        private static class OpenFlags
         {
             public const uint Read = 1, Write = 2, Append = 4, Create = 8, Trunc = 16, Excl = 32;
         }
@@ -978,13 +978,13 @@ internal sealed class SftpServer : IDisposable
         {
             // Sign-in is bounded three ways: this grace, MaxSignInRequests messages, and the
             // connection deadline still running from Serve.
-            long give = Environment.TickCount64 + SignInGraceMs;
+            long signInDeadline = Environment.TickCount64 + SignInGraceMs;
             int wrongTries = 0;
 
             for (int seen = 0; seen < MaxSignInRequests; seen++)
             {
                 byte[] message = Next();
-                if (Environment.TickCount64 > give) break;
+                if (Environment.TickCount64 > signInDeadline) break;
                 var r = new Reader(message, 1, message.Length - 1);
 
                 if (message[0] == Message.ServiceRequest)
@@ -1366,7 +1366,7 @@ internal sealed class SftpServer : IDisposable
                     string path = message.Name();
                     uint flags = message.U32();
                     ReadAttributes(message);
-                    bool wantsWriting = (flags & (PutFlags.Write | PutFlags.Append | PutFlags.Trunc | PutFlags.Create)) != 0;
+                    bool wantsWriting = (flags & (OpenFlags.Write | OpenFlags.Append | OpenFlags.Trunc | OpenFlags.Create)) != 0;
                     if (wantsWriting && readOnly) return ReadOnly(id);
                     if (!Locate(path, out List<string> parts, out string target)) return NotAllowed(id);
                     // No parts means the shared folder itself.
@@ -1377,19 +1377,19 @@ internal sealed class SftpServer : IDisposable
 
                     // CREAT+EXCL gives CreateNew, CREAT+TRUNC gives Create, CREAT alone
                     // OpenOrCreate, TRUNC alone Truncate, and otherwise Open.
-                    var mode = (flags & PutFlags.Create) != 0
-                                   ? (flags & PutFlags.Excl) != 0 ? FileMode.CreateNew
-                                   : (flags & PutFlags.Trunc) != 0 ? FileMode.Create : FileMode.OpenOrCreate
-                             : (flags & PutFlags.Trunc) != 0 ? FileMode.Truncate
+                    var mode = (flags & OpenFlags.Create) != 0
+                                   ? (flags & OpenFlags.Excl) != 0 ? FileMode.CreateNew
+                                   : (flags & OpenFlags.Trunc) != 0 ? FileMode.Create : FileMode.OpenOrCreate
+                             : (flags & OpenFlags.Trunc) != 0 ? FileMode.Truncate
                              : FileMode.Open;
-                    var access = !wantsWriting ? FileAccess.Read : (flags & PutFlags.Read) != 0 ? FileAccess.ReadWrite : FileAccess.Write;
+                    var access = !wantsWriting ? FileAccess.Read : (flags & OpenFlags.Read) != 0 ? FileAccess.ReadWrite : FileAccess.Write;
                     // While writing, others may read or delete but not write; while reading, they
                     // may also write.
                     var share = wantsWriting ? FileShare.Read | FileShare.Delete : FileShare.ReadWrite | FileShare.Delete;
                     var handle = new OpenHandle
                     {
                         Path = target,
-                        Append = (flags & PutFlags.Append) != 0,
+                        Append = (flags & OpenFlags.Append) != 0,
                         File = new FileStream(target, mode, access, share, MaxReadBytes)
                     };
                     return NewHandle(channel, id, handle);

@@ -28,10 +28,10 @@ internal class SpokenCheckBox : CheckBox
             // Any other shape of the method means nothing is raised, and the box behaves as a
             // plain checkbox.
             if (raise == null || sig == null || sig.Length != 3 || !sig[0].ParameterType.IsEnum || sig[1].ParameterType != sig[2].ParameterType || raise.ReturnType != typeof(bool)) return null;
-            var propId = sig[1].ParameterType;
+            var valueType = sig[1].ParameterType;
             MethodInfo fromInt = null;
-            foreach (var m in propId.GetMethods(BindingFlags.Public | BindingFlags.Static))
-                if (m.Name == "op_Explicit" && m.ReturnType == propId && m.GetParameters() is { Length: 1 } p && p[0]?.ParameterType == typeof(int)) { fromInt = m; break; }
+            foreach (var m in valueType.GetMethods(BindingFlags.Public | BindingFlags.Static))
+                if (m.Name == "op_Explicit" && m.ReturnType == valueType && m.GetParameters() is { Length: 1 } p && p[0]?.ParameterType == typeof(int)) { fromInt = m; break; }
             if (fromInt == null) return null;
             // The property id is the first parameter's enum type, built from the UIA number.
             var property = Enum.ToObject(sig[0].ParameterType, UIA_ToggleToggleStatePropertyId);

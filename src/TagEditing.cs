@@ -71,7 +71,7 @@ public static class TagEditing
 	public static Dictionary<TagField, TagFieldState> Merge(
 		IEnumerable<IReadOnlyDictionary<TagField, string>> files)
 	{
-		var all = files.Where(f => f is not null).Select(f => f).ToList();
+		var all = files.Where(f => f is not null).ToList();
 		var merged = new Dictionary<TagField, TagFieldState>();
 		foreach (var field in TagFields.All)
 		{

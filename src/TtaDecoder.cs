@@ -316,10 +316,10 @@ sealed class TtaDecoder : ITrackDecoder, IDisposable
     long totalBits = (long)size * 8;
 
     // the filter's shift, which the sample width picks
-    int bits = _bytesPerSample switch { 1 => 10, 2 => 9, _ => 10 };
+    int shift = _bytesPerSample switch { 1 => 10, 2 => 9, _ => 10 };
     // The width is 10 for one- and three-byte samples and 9 for two-byte samples, giving Shift1[9]
     // = 512 or Shift1[8] = 256.
-    int shift = (int)Shift1[bits - 1];
+    int round = (int)Shift1[shift - 1];
     // All state restarts at each frame, which is what lets Seek jump straight to any frame.
     foreach (var c in _state)
     {
@@ -369,13 +369,13 @@ sealed class TtaDecoder : ITrackDecoder, IDisposable
       else if (c.Sum0 > Shift1[(int)c.K0 + 5]) c.K0++;
 
       // zigzag to signed, then the hybrid filter
-      int value2 = 1 + ((x >> 1) ^ ((x & 1) - 1));
+      int sample = 1 + ((x >> 1) ^ ((x & 1) - 1));
       // The zigzag above maps x = 0, 1, 2, 3, 4 to 0, 1, -1, 2, -2, and the filter then adds its
       // prediction to that residual.
-      Filter(c, ref value2, bits, shift);
+      Filter(c, ref sample, shift, round);
 
       // and the fixed first-order predictor, scaled by the sample width
-      value2 += _bytesPerSample switch
+      sample += _bytesPerSample switch
       {
         1 => (int)(c.Predictor * 15L >> 4),
         2 or 3 => (int)(c.Predictor * 31L >> 5),
@@ -383,7 +383,7 @@ sealed class TtaDecoder : ITrackDecoder, IDisposable
       };
       // Predictor keeps the value from before the channels are recombined. For 16-bit samples it
       // passes 31/32 of itself to the next sample.
-      c.Predictor = output[i] = value2;
+      c.Predictor = output[i] = sample;
 
       // the channel decorrelation: half sums, undone a pair at a time
       if (channel < channels - 1)

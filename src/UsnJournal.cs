@@ -31,7 +31,7 @@ internal static class UsnJournal
     const uint AttributeDirectory = 0x00000010;
     const uint ShareAll = 7;
     const uint GenericZero = 0;
-    const uint OpeningExisting = 3;
+    const uint OpenExisting = 3;
     const uint BackupSemantics = 0x02000000;
 
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -235,7 +235,7 @@ internal static class UsnJournal
     static SafeFileHandle? OpenFolder(string path)
     {
         // Backup semantics is what lets a folder be opened, and no access rights are asked for.
-        var handle = CreateFileW(path, GenericZero, ShareAll, IntPtr.Zero, OpeningExisting, BackupSemantics, IntPtr.Zero);
+        var handle = CreateFileW(path, GenericZero, ShareAll, IntPtr.Zero, OpenExisting, BackupSemantics, IntPtr.Zero);
         if (!handle.IsInvalid) return handle;
         // An invalid handle is still disposed before null is returned.
         handle.Dispose();
