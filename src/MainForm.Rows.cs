@@ -700,7 +700,7 @@ public sealed partial class MainForm : Form
             _suppressStatus++;
             try
             {
-                var item = new LVITEM { mask = LVIF_STATE, state = LVIS_SELECTED, stateMask = LVIS_SELECTED }; // LVIS_SELECTED
+                var item = new LVITEM { mask = LVIF_STATE, state = LVIS_SELECTED, stateMask = LVIS_SELECTED };
                 SendMessage(pane.List.Handle, LVM_SETITEMSTATE, new IntPtr(-1), ref item);
             }
             finally { _suppressStatus--; }
