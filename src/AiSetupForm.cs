@@ -217,9 +217,9 @@ sealed class AiSetupForm : Form
         // Measured before the buttons are placed: max(300, 26 + 16) + 8 = 308.
         ClientSize = new Size(540, Math.Max(_modelPage.Bottom, _cancel.Bottom + 16) + 8);
 
-        // With a client width of 540: 540 − 12 − 240 − 16 = 272 for Back, then Next at 352 and
-        // Cancel at 448, all 266 from the top.
-        _back.Left = ClientSize.Width - margin - buttonW * 3 - gap * 2; _back.Top = ClientSize.Height - 16 - buttonH;
+        // With a client width of 540: 540 − 12 − 160 − Next's width − 16 = 242 for Back in the
+        // wizard (272 standing alone), then Next at 330 (360) and Cancel at 448, all 266 from the top.
+        _back.Left = ClientSize.Width - margin - buttonW * 2 - _next.Width - gap * 2; _back.Top = ClientSize.Height - 16 - buttonH;
         _next.Left = _back.Right + gap;                                  _next.Top = _back.Top;
         _cancel.Left = ClientSize.Width - margin - buttonW;              _cancel.Top = _back.Top;
 
@@ -378,10 +378,11 @@ sealed class AiSetupForm : Form
 
                 // When switching between providers, fill the box from this
                 // one's own key rather than leaving the other provider's there.
-                bool switched = _keyShownFor != p;
+                bool switched = _keyShownFor != p, first = _keyShownFor is null;
                 _provider = p; _keyShownFor = p;
-                // Coming back to the same provider passes null, so the box keeps what was typed.
-                ShowKey(switched ? (_keyFor(p) ?? "").Trim() : null);
+                // Coming back to the same provider passes null, so the box keeps what was typed; so
+                // does a first visit with nothing to look up, so a key passed in stays.
+                ShowKey(switched ? (_keyFor(p) ?? (first ? null : ""))?.Trim() : null);
                 break;
 
             case Step.Key: await CheckKeyAsync(); break;

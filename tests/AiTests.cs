@@ -197,6 +197,7 @@ public sealed class AiTests
     {
         var all = Controls(setup).ToList();
         Button next = all.OfType<Button>().Single(b => b.AccessibleName == "Next");
+        Assert.IsFalse(next.Bounds.IntersectsWith(all.OfType<Button>().Single(b => b.AccessibleName == "Cancel").Bounds), "Next covers Cancel");
         all.OfType<RadioButton>().Single(r => r.AccessibleName == "OpenRouter").Checked = true;
         Click(next);
         TextBox key = all.OfType<TextBox>().Single();
