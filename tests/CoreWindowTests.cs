@@ -47,7 +47,8 @@ public sealed class CoreWindowTests
     public void BrowsingGoesInUpAndRemembersWhereItWas()
     {
         var root = MakeTree();
-        using var form = Open(root);
+        // The first row is asked for: without it, the caret lands there only when the list takes focus after the rows came.
+        using var form = Open(root, s => s.SelectFirstItemOnNavigate = true);
         var list = ShownList(form);
         Assert.IsTrue(WaitFor(() => list.VirtualListSize == 5));
         CollectionAssert.AreEqual(new[] { "Docs", "Music", "file1.txt", "file2.txt", "file10.txt" }, Rows(list));
@@ -137,7 +138,7 @@ public sealed class CoreWindowTests
     public void FolderSizeIsShownInTheSizeColumn()
     {
         var root = MakeTree();
-        using var form = Open(root);
+        using var form = Open(root, s => s.SelectFirstItemOnNavigate = true);
         var list = ShownList(form);
         Assert.IsTrue(WaitFor(() => list.VirtualListSize == 5));
         Assert.IsTrue(WaitFor(() => list.SelectedIndices.Count > 0 && Focused(list) == "Docs"));
